@@ -1,0 +1,8 @@
+namespace LANLETRA.ProRender.Engine.Cameras
+{
+    public enum CameraType
+    {
+        OrbitCamera,
+        DataCamera
+    }
+}

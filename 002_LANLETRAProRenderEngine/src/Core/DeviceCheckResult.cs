@@ -1,0 +1,10 @@
+namespace LANLETRA.ProRender.Engine.Core
+{
+    public enum DeviceCheckResult
+    {
+        Error,
+        HasUncertifiedDevice,
+        HasUncertifiedDeviceOnly,
+        HasCertifiedDeviceOnly,
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+
+namespace LANLETRA.ProRender.Engine.Core
+{
+    /// <summary>
+    /// Wraps a render context together with its main and prepass scenes.
+    /// </summary>
+    public interface IRprContext : IRprObject
+    {
+        bool IsUsingCpu { get; }
+
+        bool AllDevicesWhiteListed { get; }
+
+        IRprScene Scene { get; }
+
+        /// <summary>
+        /// Can be null; callers in this file check it before use.
+        /// </summary>
+        IRprScene PrepassScene { get; }
+
+        bool ShaderCachePathExists { get; }
+
+        RprContextStatus Status { get; }
+
+        IntPtr GetCLCommandQueue();
+
+        IntPtr GetCLContext();
+
+        IntPtr GetCLDevice();
+
+        uint GetObjectId();
+
+        bool IsDeviceEnabled(uint flag);
+
+        void PrintParameterInfo();
+
+        void BeginPrepass();
+
+        void BeginPass();
+
+        void Render();
+
+        void AbortRender();
+
+        void ResetRayCastEpsilon();
+
+        void SetIterations(uint iterations);
+
+        void ReturnObjectId(uint id);
+
+        void UpdateRayCastEpsilon(float cameraDistance);
+
+        void SetRayCastEpsilon(float e);
+    }
+}

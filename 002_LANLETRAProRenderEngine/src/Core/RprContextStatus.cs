@@ -1,0 +1,8 @@
+namespace LANLETRA.ProRender.Engine.Core
+{
+    public enum RprContextStatus
+    {
+        Ready,
+        Error
+    }
+}

@@ -1,0 +1,14 @@
+namespace LANLETRA.ProRender.Engine.Materials.Xml
+{
+    public enum TextValueType
+    {
+        None,
+        String,
+        StringPath,
+        Float,
+        Float4,
+        Int,
+        Bool,
+        Color
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+
+namespace LANLETRA.ProRender.Framework.Data
+{
+    /// <summary>
+    /// Kind of scene background; None is zero.
+    /// </summary>
+    public enum BackgroundType
+    {
+        None = 0,
+
+        Color = 1,
+
+        Gradient = 2,
+
+        Image = 3,
+
+        Environment = 4
+    }
+}

@@ -1,0 +1,16 @@
+namespace LANLETRA.ProRender.Framework.Data
+{
+    /// <summary>
+    /// Role of mesh data; values are explicit from zero.
+    /// </summary>
+    public enum MeshDataType
+    {
+        BaseMesh = 0,
+
+        BaseMeshUpdate = 1,
+
+        MeshInstance = 2,
+
+        Unique = 3,
+    }
+}
