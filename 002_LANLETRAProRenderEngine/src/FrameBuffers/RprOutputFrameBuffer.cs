@@ -4,7 +4,7 @@ using System.Reflection;
 using LANLETRA.ProRender.Engine.Composites;
 using LANLETRA.ProRender.Engine.Core;
 using LANLETRA.ProRender.Engine.Core.Rif;
-using LANLETRA.ProRender.Engine.Core.Rpr;
+using static LANLETRA.ProRender.Engine.Core.Rpr;
 using LANLETRA.ProRender.Framework.Config;
 using LANLETRA.ProRender.Framework.Data;
 

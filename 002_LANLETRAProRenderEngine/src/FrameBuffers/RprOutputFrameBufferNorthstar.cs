@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using LANLETRA.ProRender.Engine.Composites;
 using LANLETRA.ProRender.Engine.Core;
-using LANLETRA.ProRender.Engine.Core.Rpr;
+using static LANLETRA.ProRender.Engine.Core.Rpr;
 using LANLETRA.ProRender.Framework.Config;
 using LANLETRA.ProRender.Framework.Data;
 

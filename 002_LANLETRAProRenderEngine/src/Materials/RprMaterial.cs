@@ -4,7 +4,7 @@ namespace LANLETRA.ProRender.Engine.Materials {
 	using System.Collections.Generic;
 
 	using Core;
-	using Core.Rpr;
+	using static Core.Rpr;
 	using Shapes;
 	using Images;
 	using Nodes;

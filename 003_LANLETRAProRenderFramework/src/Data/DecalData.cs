@@ -17,8 +17,30 @@ namespace LANLETRA.ProRender.Framework.Data
         public string Name;
 
         public DecalProjectionType ProjectionType;
-        public ImageData ColorImage;
-        public ImageData MaskImage;
+
+        /// <summary>
+        /// Image paths, each relative to its location (see SceneData.GetAssetData).
+        /// </summary>
+        public string ColorImagePath;
+        public AssetLocation ColorImageLocation;
+        public string MaskImagePath;
+        public AssetLocation MaskImageLocation;
+        public string BumpImagePath;
+        public AssetLocation BumpImageLocation;
+
+        private ImageData _colorImage;
+        private ImageData _maskImage;
+
+        /// <summary>
+        /// The colour and mask images at the full paths the fields above give. The same object is
+        /// returned until the full path changes, so data loaded into it is kept.
+        /// </summary>
+        [JsonIgnore]
+        public ImageData ColorImage => _colorImage = GetImage(_colorImage, ColorImagePath, ColorImageLocation);
+
+        [JsonIgnore]
+        public ImageData MaskImage => _maskImage = GetImage(_maskImage, MaskImagePath, MaskImageLocation);
+
         public bool Repeat;
         public bool MirrorX;
         public bool MirrorY;
@@ -119,8 +141,9 @@ namespace LANLETRA.ProRender.Framework.Data
         {
             Name = "";
             ProjectionType = DecalProjectionType.Project;
-            ColorImage = new ImageData();
-            MaskImage = new ImageData();
+            ColorImagePath = "";
+            MaskImagePath = "";
+            BumpImagePath = "";
             BumpIsNormal = true;
             LockRatio = true;
             BaseSize = 1;
@@ -129,6 +152,12 @@ namespace LANLETRA.ProRender.Framework.Data
             Opacity = 1;
             BumpScale = 1;
             UvTransform = Matrix.Identity;
+        }
+
+        public DecalData(string colorImagePath, AssetLocation colorImageLocation) : this()
+        {
+            ColorImagePath = colorImagePath;
+            ColorImageLocation = colorImageLocation;
         }
 
         public DecalData(DecalData other)
@@ -153,8 +182,14 @@ namespace LANLETRA.ProRender.Framework.Data
 
             ProjectionType = other.ProjectionType;
 
-            ColorImage = other.ColorImage;
-            MaskImage = other.MaskImage;
+            ColorImagePath = other.ColorImagePath;
+            ColorImageLocation = other.ColorImageLocation;
+            MaskImagePath = other.MaskImagePath;
+            MaskImageLocation = other.MaskImageLocation;
+            BumpImagePath = other.BumpImagePath;
+            BumpImageLocation = other.BumpImageLocation;
+            _colorImage = other._colorImage;
+            _maskImage = other._maskImage;
             Repeat = other.Repeat;
             MirrorX = other.MirrorX;
             MirrorY = other.MirrorY;
@@ -330,8 +365,9 @@ namespace LANLETRA.ProRender.Framework.Data
         }
 
         /// <summary>
-        /// Equals adds identity and LockRatio on top of RenderEquals, so a change that leaves
-        /// RenderEquals true does not alter the render.
+        /// Equals adds identity, LockRatio and the image paths and locations on top of RenderEquals
+        /// (which compares the images at their full paths), so a change that leaves RenderEquals
+        /// true does not alter the render.
         /// </summary>
         public bool Equals(DecalData other)
         {
@@ -339,6 +375,12 @@ namespace LANLETRA.ProRender.Framework.Data
                 && Id == other.Id
                 && Name == other.Name
                 && LockRatio == other.LockRatio
+                && ColorImagePath == other.ColorImagePath
+                && ColorImageLocation == other.ColorImageLocation
+                && MaskImagePath == other.MaskImagePath
+                && MaskImageLocation == other.MaskImageLocation
+                && BumpImagePath == other.BumpImagePath
+                && BumpImageLocation == other.BumpImageLocation
                 && RenderEquals(other);
         }
 
@@ -380,6 +422,17 @@ namespace LANLETRA.ProRender.Framework.Data
                  && UvTransform == other.UvTransform
                  && Material == other.Material
                  && Targets.SequenceEqual(other.Targets);
+        }
+
+        private static ImageData GetImage(ImageData image, string path, AssetLocation location)
+        {
+            string fullPath = SceneData.GetFullAssetPath(path, location);
+            if (image != null && image.Path == fullPath)
+            {
+                return image;
+            }
+
+            return new ImageData { Path = fullPath };
         }
 
         private Matrix GetTargetTransform(string componentId, Matrix transform)

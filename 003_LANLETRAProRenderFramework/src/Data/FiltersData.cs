@@ -13,12 +13,14 @@ namespace LANLETRA.ProRender.Framework.Data
         public BloomData Bloom { get; private set; }
         public DenoiserData Denoiser { get; private set; }
         public ToneMapperData ToneMapper { get; private set; }
+        public ToonData Toon { get; private set; }
 
         public FiltersData()
         {
             Denoiser = new DenoiserData();
             Bloom = new BloomData();
             ToneMapper = new ToneMapperData();
+            Toon = new ToonData();
         }
 
         public FiltersData(FiltersData other) : this()
@@ -37,6 +39,7 @@ namespace LANLETRA.ProRender.Framework.Data
             Denoiser = new DenoiserData(other.Denoiser);
             Bloom = new BloomData(other.Bloom);
             ToneMapper = new ToneMapperData(other.ToneMapper);
+            Toon = new ToonData(other.Toon);
         }
 
         public FiltersData Copy()
@@ -55,7 +58,8 @@ namespace LANLETRA.ProRender.Framework.Data
             return other != null
                 && Denoiser.Equals(other.Denoiser)
                 && ToneMapper.Equals(other.ToneMapper)
-                && Bloom.Equals(other.Bloom);
+                && Bloom.Equals(other.Bloom)
+                && Toon.Equals(other.Toon);
         }
     }
 

@@ -343,6 +343,11 @@ namespace LANLETRA.ProRender.Framework.Data
         public Color EdgeColor { get; set; } = Color.Black;
 
         /// <summary>
+        /// Number of toon shading steps; 0 gives flat shading
+        /// </summary>
+        public int Ramp { get; set; }
+
+        /// <summary>
         /// Flag indicating if the material is metallic paint
         /// </summary>
         public bool IsMetallicPaint { get; set; }

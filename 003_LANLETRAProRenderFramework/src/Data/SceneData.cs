@@ -40,6 +40,8 @@ namespace LANLETRA.ProRender.Framework.Data
 		public DecalsData Decals { get; set; }
 		public EnvironmentData Environment { get; set; }
 		public FrameBuffersData FrameBuffers { get; set; }
+		public AnimationData Animation { get; set; }
+		public LightingData Lighting { get; set; }
 
 		public SceneData()
 		{
@@ -56,6 +58,8 @@ namespace LANLETRA.ProRender.Framework.Data
 			Decals = new DecalsData();
 			Environment = new EnvironmentData();
 			FrameBuffers = new FrameBuffersData();
+			Animation = new AnimationData();
+			Lighting = new LightingData();
 		}
 
 		/// <summary>
@@ -75,6 +79,8 @@ namespace LANLETRA.ProRender.Framework.Data
 			Decals = new DecalsData(other.Decals);
 			Environment = new EnvironmentData(other.Environment);
 			FrameBuffers = new FrameBuffersData(other.FrameBuffers);
+			Animation = new AnimationData(other.Animation);
+			Lighting = new LightingData(other.Lighting);
 		}
 
 		/// <summary>
@@ -103,6 +109,7 @@ namespace LANLETRA.ProRender.Framework.Data
 		{
 			Environment.UpdateAssetLocations();
 			RenderCompletion.UpdateAssetLocations();
+			Animation.UpdateAssetLocations();
 		}
 
 		/// <summary>
@@ -260,7 +267,9 @@ namespace LANLETRA.ProRender.Framework.Data
 					Floor.Equals( other.Floor ) &&
 					Decals.Equals( other.Decals ) &&
 					Environment.Equals( other.Environment ) &&
-					FrameBuffers.Equals( other.FrameBuffers );
+					FrameBuffers.Equals( other.FrameBuffers ) &&
+					Animation.Equals( other.Animation ) &&
+					Lighting.Equals( other.Lighting );
 		}
 	}
 

@@ -73,7 +73,7 @@ namespace LANLETRA.ProRender.Framework.Maths
         /// <param name="min">Minimum value</param>
         /// <param name="max">Maximum value</param>
         /// <returns>The clamped value</returns>
-        public static float Clamp(float v, float min, float max)
+        public static float Clamp(this float v, float min, float max)
         {
             // When min exceeds max, the result is always max.
             return Math.Min(Math.Max(v, min), max);
@@ -88,7 +88,7 @@ namespace LANLETRA.ProRender.Framework.Maths
         /// <param name="min">Minimum</param>
         /// <param name="max">Maximum</param>
         /// <returns>The wrapped value</returns>
-        public static float Wrap(float v, float min, float max)
+        public static float Wrap(this float v, float min, float max)
         {
             // The value shifts by one range width only, and max itself maps to min. With 0..360:
             // 360 gives 0, 370 gives 10 and -10 gives 350, but 730 gives 370.
@@ -101,6 +101,17 @@ namespace LANLETRA.ProRender.Framework.Maths
                 return max + (v - min);
             }
             return v;
+        }
+
+        /// <summary>
+        /// Are both values equal within 1e-05 ?
+        /// </summary>
+        /// <param name="a">Value A</param>
+        /// <param name="b">Value B</param>
+        /// <returns>True if they are nearly equal</returns>
+        public static bool IsEqual(this float a, float b)
+        {
+            return Compare.IsEqual(a, b, 1e-05f);
         }
     }
 }

@@ -1,5 +1,5 @@
 using System;
-using LANLETRA.ProRender.Engine.Core.Rpr;
+using static LANLETRA.ProRender.Engine.Core.Rpr;
 using LANLETRA.ProRender.Engine.Images;
 using LANLETRA.ProRender.Engine.Materials.Nodes;
 using LANLETRA.ProRender.Engine.Materials.Nodes.Shaders;

@@ -1,5 +1,5 @@
 using LANLETRA.ProRender.Engine.Core;
-using LANLETRA.ProRender.Engine.Core.Rpr;
+using static LANLETRA.ProRender.Engine.Core.Rpr;
 using LANLETRA.ProRender.Engine.Extensions;
 using LANLETRA.ProRender.Engine.Shapes;
 using LANLETRA.ProRender.Framework.Maths;

@@ -1,4 +1,4 @@
-using LANLETRA.ProRender.Engine.Core.Rpr;
+using static LANLETRA.ProRender.Engine.Core.Rpr;
 using LANLETRA.ProRender.Engine.Materials.Nodes.Values;
 
 namespace LANLETRA.ProRender.Engine.Materials.Nodes {

@@ -1,4 +1,4 @@
-using LANLETRA.ProRender.Engine.Core.Rpr;
+using static LANLETRA.ProRender.Engine.Core.Rpr;
 using LANLETRA.ProRender.Engine.Images;
 using LANLETRA.ProRender.Engine.Materials.Nodes;
 using LANLETRA.ProRender.Engine.Materials.Nodes.Shaders;

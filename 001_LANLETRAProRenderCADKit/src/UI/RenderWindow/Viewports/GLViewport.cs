@@ -7,7 +7,7 @@ using System.Windows.Threading;
 using LANLETRA.ProRender.CADKit.UI.RenderWindow.Viewports.Layers;
 using LANLETRA.ProRender.Engine.Cameras;
 using LANLETRA.ProRender.Engine.Core;
-using LANLETRA.ProRender.Engine.Core.Rpr;
+using static LANLETRA.ProRender.Engine.Core.Rpr;
 using LANLETRA.ProRender.Engine.FrameBuffers;
 using LANLETRA.ProRender.Framework.Events;
 using LANLETRA.ProRender.Framework.Logging;

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using LANLETRA.ProRender.Engine.Core;
-using LANLETRA.ProRender.Engine.Core.Rpr;
+using static LANLETRA.ProRender.Engine.Core.Rpr;
 using LANLETRA.ProRender.Engine.FrameBuffers;
 using LANLETRA.ProRender.Framework.Events;
 using LANLETRA.ProRender.Framework.Logging;

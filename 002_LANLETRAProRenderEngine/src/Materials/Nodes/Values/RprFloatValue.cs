@@ -1,5 +1,6 @@
-using LANLETRA.ProRender.Engine.Core.Rpr;
-using LANLETRA.ProRender.Engine.Core.Rprx;
+using LANLETRA.ProRender.Engine.Core;
+using static LANLETRA.ProRender.Engine.Core.Rpr;
+using static LANLETRA.ProRender.Engine.Core.Rprx;
 using LANLETRA.ProRender.Framework.Maths;
 
 namespace LANLETRA.ProRender.Engine.Materials.Nodes.Values {

@@ -1,4 +1,4 @@
-using LANLETRA.ProRender.Engine.Core.Rprx;
+using static LANLETRA.ProRender.Engine.Core.Rprx;
 
 namespace LANLETRA.ProRender.Engine.Materials.Nodes.Values {
 	/// <summary>
