@@ -195,7 +195,7 @@ namespace LANLETRA.ProRender.CADKit.Animations
                 string frameStr = _renderedFrames.ToString("D4");
                 string filePath = _framesPath + @"\" + _fileName + "_" + frameStr + ".png";
 
-                FrameBuffer.WriteToFile(filePath, ImageFormat.PNG);
+                FrameBuffer.WriteToFile(filePath, ImageFormat.Png);
 
                 _estimatedTimeRemaining.FrameComplete();
 

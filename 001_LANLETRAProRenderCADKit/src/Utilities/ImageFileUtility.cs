@@ -140,16 +140,16 @@ namespace LANLETRA.ProRender.CADKit.Utilities
         {
             switch (format.FileWriter)
             {
-                case ImageFileWriter.PNG_WRITER:
+                case ImageFileWriter.PNG:
                     BitmapFileUtilities.PNGWriteFile(bitmapsource, outputpath);
                     break;
-                case ImageFileWriter.BMP_WRITER:
+                case ImageFileWriter.BMP:
                     BitmapFileUtilities.BmpWriteFile(bitmapsource, outputpath);
                     break;
-                case ImageFileWriter.JPG_WRITER:
+                case ImageFileWriter.Jpeg:
                     BitmapFileUtilities.JpegWriteFile(bitmapsource, outputpath, 90);
                     break;
-                case ImageFileWriter.TIFF_WRITER:
+                case ImageFileWriter.TIFF:
                     BitmapFileUtilities.TiffWriteFile(bitmapsource, outputpath);
                     break;
                 default:

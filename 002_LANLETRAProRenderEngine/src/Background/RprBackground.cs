@@ -297,7 +297,7 @@ namespace LANLETRA.ProRender.Engine.Background
             // and RGBE pixel buffers, then plain white.
             switch (data.EnvironmentType)
             {
-                case EnvironmentType.Image:
+                case EnvironmentType.Ibl:
                     if (!string.IsNullOrEmpty(data.EnvironmentImagePath) && File.Exists(data.EnvironmentImagePath))
                     {
                         // The old light and image are released before the new ones are created;
@@ -358,7 +358,7 @@ namespace LANLETRA.ProRender.Engine.Background
                         IblImage = env.Image;
                     }
                     break;
-                case EnvironmentType.Color:
+                case EnvironmentType.SingleColor:
 
                     IblLight = IntPtr.Zero;
                     IblImage = IntPtr.Zero;

@@ -25,11 +25,11 @@ namespace LANLETRA.ProRender.Engine.Background
 		{
 			Back = TransparentShader();
 			Front = PassthroughShader();
-			Brightness = Mul();
+			Brightness = Mul(null, null);
 			Uv = UvProcedural(Rpr.MaterialNodeUvType.SPHERICAL);
 			// The rotation offset is added to the spherical UVs, shifting the texture
 			// horizontally.
-			Rotation = Add(Uv);
+			Rotation = Add(Uv, null);
 
 			SurfaceShader = TwoSidedShader(Front, Back);
 

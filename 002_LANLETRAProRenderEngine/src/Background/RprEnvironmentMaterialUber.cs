@@ -30,7 +30,7 @@ namespace LANLETRA.ProRender.Engine.Background
         {
             _shader = UberShader();
             Brightness = Mul(null, null);
-            Uv = UvProcedural(MaterialNodeUvtype.SPHERICAL);
+            Uv = UvProcedural(MaterialNodeUvType.SPHERICAL);
             // Rotation adds an offset to the spherical UV; SetRotation fills in the second
             // operand.
             Rotation = Add(Uv, null);

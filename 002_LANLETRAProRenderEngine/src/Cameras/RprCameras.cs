@@ -57,8 +57,8 @@ namespace LANLETRA.ProRender.Engine.Cameras
                 ActiveCamera.Apply();
                 // Always marks the camera as changed, and adds either the moving or the stopped
                 // viewport flag.
-                return RefreshFlags.CameraChanged |
-                       (ActiveCamera.Moving ? RefreshFlags.ViewportCameraMoving : RefreshFlags.ViewportCameraStopped);
+                return RefreshFlags.RestartRender |
+                       (ActiveCamera.Moving ? RefreshFlags.StartInteractiveMode : RefreshFlags.StopInteractiveMode);
             }
         }
 

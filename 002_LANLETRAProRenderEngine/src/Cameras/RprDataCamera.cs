@@ -1,7 +1,6 @@
 using LANLETRA.ProRender.Engine.Core;
 using LANLETRA.ProRender.Framework.Data;
 using LANLETRA.ProRender.Framework.Events;
-using LANLETRA.ProRender.Framework.Types;
 using System;
 using LANLETRA.ProRender.Framework.Maths;
 using Matrix = LANLETRA.ProRender.Framework.Maths.Matrix;
@@ -34,7 +33,7 @@ namespace LANLETRA.ProRender.Engine.Cameras
         {
             get
             {
-                return _data.Mode == CameraMode.Ortho
+                return _data.Mode == CameraMode.Orthographic
                     ? _orthoPtr
                     : base.Ptr;
             }
@@ -61,6 +60,16 @@ namespace LANLETRA.ProRender.Engine.Cameras
                 return _data?.IsStereo ?? false;
             }
         }
+
+        /// <summary>
+        /// The focal length of the data; 0 before any data has arrived.
+        /// </summary>
+        public float FocalLength => _data?.FocalLength ?? 0f;
+
+        /// <summary>
+        /// Every mode except orthographic is rendered with a perspective projection (see Apply).
+        /// </summary>
+        public bool IsPerspective => _data != null && _data.Mode != CameraMode.Orthographic;
 
         public RprDataCamera(IRprContext context, IEventAggregator events) : base(context, events)
         {
@@ -141,7 +150,7 @@ namespace LANLETRA.ProRender.Engine.Cameras
 
                 View = Matrix.LookAt(_data.Target, _data.Position, _data.UpDirection);
 
-                if (_data.Mode == CameraMode.Ortho)
+                if (_data.Mode == CameraMode.Orthographic)
                 {
                     // The ortho width is scaled to the tile's share of the image; a 1000 wide view
                     // with a 250 px tile at 1000 px resolution gives 250. Height keeps the tile's
@@ -198,10 +207,10 @@ namespace LANLETRA.ProRender.Engine.Cameras
         {
             switch (_data.Mode)
             {
-                case CameraMode.Projection: return Rpr.CameraMode.PERSPECTIVE;
-                case CameraMode.Ortho: return Rpr.CameraMode.ORTHOGRAPHIC;
-                case CameraMode.LatLong: return Rpr.CameraMode.LATITUDE_LONGITUDE_360;
-                case CameraMode.StereoLatLong: return Rpr.CameraMode.LATITUDE_LONGITUDE_STEREO;
+                case CameraMode.Perspective: return Rpr.CameraMode.PERSPECTIVE;
+                case CameraMode.Orthographic: return Rpr.CameraMode.ORTHOGRAPHIC;
+                case CameraMode.LatLon360: return Rpr.CameraMode.LATITUDE_LONGITUDE_360;
+                case CameraMode.LatLonStereo: return Rpr.CameraMode.LATITUDE_LONGITUDE_STEREO;
                 // Unknown modes fall back to perspective.
                 default: return Rpr.CameraMode.PERSPECTIVE;
             }

@@ -1,7 +1,6 @@
 using LANLETRA.ProRender.Engine.Core;
 using LANLETRA.ProRender.Framework.Events;
 using LANLETRA.ProRender.Framework.Maths;
-using LANLETRA.ProRender.Framework.Types;
 using System;
 using Matrix = LANLETRA.ProRender.Framework.Maths.Matrix;
 using Vector3 = LANLETRA.ProRender.Framework.Maths.Vector3;

@@ -1,4 +1,5 @@
 using LANLETRA.ProRender.Engine.Core;
+using LANLETRA.ProRender.Engine.Core.Rif;
 using LANLETRA.ProRender.Engine.FrameBuffers;
 using System;
 using System.Linq;
@@ -34,6 +35,25 @@ namespace LANLETRA.ProRender.Engine.Composites
         {
             this.Context = context;
             Rpr.ContextCreateComposite(context.Ptr, type, out this._ptr);
+        }
+
+        /// <summary>
+        /// An image-filter stage: it is described by RifComposite and has no native composite.
+        /// </summary>
+        public RprComposite(IRprContext context, RifComposite.CompositeType type, string name)
+        {
+            this.Context = context;
+            this.RifComposite = new RifComposite(type, name);
+        }
+
+        /// <summary>
+        /// Null for composites built from a native composite type.
+        /// </summary>
+        public RifComposite RifComposite { get; }
+
+        public void SetEnabled(bool enabled)
+        {
+            RifComposite.Enabled = enabled;
         }
 
 

@@ -148,7 +148,7 @@ namespace LANLETRA.ProRender.Engine.Composites
             UpdateImages();
         }
 
-        public void SetEnabled(bool enabled)
+        public new void SetEnabled(bool enabled)
         {
             if (enabled == IsEnabled)
                 return;

@@ -9,9 +9,12 @@ namespace LANLETRA.ProRender.Engine.Composites
     /// </summary>
     public class RprGammaCorrectionComposite : RprComposite
     {
+        private readonly IRprContext _context;
+
         public RprGammaCorrectionComposite(IRprContext context)
             : base(context, CompositeType.GAMMA_CORRECTION)
         {
+            _context = context;
         }
 
         public RprGammaCorrectionComposite(IRprContext context, RprComposite color)
@@ -24,6 +27,14 @@ namespace LANLETRA.ProRender.Engine.Composites
         {
             // composite must not be null, since its Ptr is read.
             CompositeSetInputC(Ptr, "gammacorrection.color", composite.Ptr);
+        }
+
+        /// <summary>
+        /// The composite corrects with the context's display gamma, so this sets that parameter.
+        /// </summary>
+        public void SetGamma(float gamma)
+        {
+            ContextSetParameter1f(_context.Ptr, "displaygamma", gamma);
         }
     }
 }

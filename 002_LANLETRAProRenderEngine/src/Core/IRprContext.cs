@@ -1,4 +1,5 @@
 using System;
+using SharpGL;
 
 namespace LANLETRA.ProRender.Engine.Core
 {
@@ -21,6 +22,23 @@ namespace LANLETRA.ProRender.Engine.Core
         bool ShaderCachePathExists { get; }
 
         RprContextStatus Status { get; }
+
+        bool IsHybrid { get; }
+
+        /// <summary>
+        /// The offscreen OpenGL context that GL views and textures share.
+        /// </summary>
+        RprGLContext GLContext { get; }
+
+        /// <summary>
+        /// Runs action with the GL context current, one caller at a time.
+        /// </summary>
+        void AcquireGL(Action<OpenGL> action);
+
+        /// <summary>
+        /// Writes the scene to a ProRender scene file (.frs); a failure throws RprException.
+        /// </summary>
+        void ExportScene(string fileName);
 
         IntPtr GetCLCommandQueue();
 

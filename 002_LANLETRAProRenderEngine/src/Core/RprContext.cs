@@ -8,6 +8,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
+using SharpGL;
 
 using IConfig = LANLETRA.ProRender.Framework.Config.IConfig;
 
@@ -59,13 +60,37 @@ namespace LANLETRA.ProRender.Engine.Core
 
         public RprContextStatus Status { get; }
 
+        /// <summary>
+        /// The context always runs the Tahoe plugin (see Initialize), never the hybrid one.
+        /// </summary>
+        public bool IsHybrid => false;
+
+        /// <summary>
+        /// Created on first use, sized from the scene resolution given to the constructor.
+        /// </summary>
+        public RprGLContext GLContext
+        {
+            get
+            {
+                lock (_glLock)
+                {
+                    return _glContext ?? (_glContext = new RprGLContext(_sceneData));
+                }
+            }
+        }
+
+        private readonly SceneData _sceneData;
+        private readonly object _glLock = new object();
+        private RprGLContext _glContext;
+
         public RprContext(SceneData sceneData, IConfig config)
         {
+            _sceneData = sceneData;
             // Tracing has to be configured before the context is created, since SetTracePath works
             // on the global (zero) context handle.
             SetTracePath(config.Renderer.EnableTrace ? config.Renderer.TracePath : null);
             bool is_inited = Initialize(sceneData, config);
-            this.Status = is_inited ? RprContextStatus.Inited : RprContextStatus.Error;
+            this.Status = is_inited ? RprContextStatus.Ready : RprContextStatus.Error;
 
             // On failure the constructor stops here, leaving Scene and PrepassScene null and the
             // render parameters unset.
@@ -101,6 +126,28 @@ namespace LANLETRA.ProRender.Engine.Core
         public void AbortRender()
         {
             Rpr.ContextAbortRender(Ptr);
+        }
+
+        public void AcquireGL(Action<OpenGL> action)
+        {
+            lock (_glLock)
+            {
+                var context = GLContext;
+                context.MakeCurrent();
+                try
+                {
+                    action(context.GL);
+                }
+                finally
+                {
+                    context.MakeNothingCurrent();
+                }
+            }
+        }
+
+        public void ExportScene(string fileName)
+        {
+            Rpr.Check(RprLoadStore.Export(fileName, Ptr, Scene.Ptr, 0, null, IntPtr.Zero));
         }
 
         public void BeginPrepass()

@@ -2,9 +2,7 @@ using LANLETRA.ProRender.Framework;
 using LANLETRA.ProRender.Framework.Config;
 using LANLETRA.ProRender.Framework.Data;
 using LANLETRA.ProRender.Framework.Events;
-using LANLETRA.ProRender.Framework.Helpers;
 using LANLETRA.ProRender.Framework.Maths;
-using LANLETRA.ProRender.Framework.MaterialSystem.Data;
 using System;
 
 namespace LANLETRA.ProRender.Engine.Core

@@ -286,9 +286,9 @@ namespace LANLETRA.ProRender.Engine.Core
                     //1 - have certified and uncertified gpus, uncertified used, show warning
                     //2 - no certified gpu, uncertified gpu used, show message and revert to cpu.
                     if (RenderDevices.Where(rd => rd.IsWhiteListed && (rd.Type != RenderDeviceType.CPU)).Any())
-                        return DeviceCheckResult.UnCertifiedDevice;
+                        return DeviceCheckResult.HasUncertifiedDevice;
                     else
-                        return DeviceCheckResult.NoCertifiedFoundUsingCPU;
+                        return DeviceCheckResult.HasUncertifiedDeviceOnly;
                 }
 
                 // Also returned when no GPU was found at all, since an empty list has no

@@ -456,6 +456,20 @@ namespace LANLETRA.ProRender.Engine.Core
         }
 
         /// <summary>
+        /// Writes the main scene, with its material system, as glTF. Runs under RenderLock, so it
+        /// never overlaps a pass; a failure throws RprException.
+        /// </summary>
+        public unsafe void ExportSceneAsGltf(string fileName)
+        {
+            lock(RenderLock)
+            {
+                var materialSystem = Systems.Materials.System;
+                var scene = Context.Scene.Ptr;
+                RprGLTF.ExportToGLTF(fileName, Context.Ptr, materialSystem.Ptr, materialSystem.XPtr, new IntPtr(&scene), 1);
+            }
+        }
+
+        /// <summary>
         /// A change of completion type restarts the timer. A change of autosave settings restarts
         /// the autosave cycle. Completion state is then reevaluated, with pause time taken into
         /// account.
@@ -557,7 +571,7 @@ namespace LANLETRA.ProRender.Engine.Core
         {
             switch(CompletionData.Type)
             {
-                case CompletionType.MinuteLimit:
+                case CompletionType.Time:
                 {
                     if(Iteration <= 0)
                     {
@@ -573,7 +587,7 @@ namespace LANLETRA.ProRender.Engine.Core
 
                     return span >= CompletionData.TimeLimit.TimeSpan;
                 }
-                case CompletionType.IterationLimit:
+                case CompletionType.Iterations:
                 {
                     return Iteration >= CompletionData.PassLimit.LimitCount;
                 }
@@ -752,7 +766,7 @@ namespace LANLETRA.ProRender.Engine.Core
              * If we have a limit iteration completion type and we are about to go over that count we want to limit the
              * iteration attempt
              */
-            if(CompletionData.Type == CompletionType.IterationLimit)
+            if(CompletionData.Type == CompletionType.Iterations)
             {
                 uint limit = CompletionData.PassLimit.LimitCount;
                 if( (Iteration + iterations) > limit)
@@ -772,7 +786,7 @@ namespace LANLETRA.ProRender.Engine.Core
 
             switch(CompletionData.Type)
             {
-                case CompletionType.MinuteLimit:
+                case CompletionType.Time:
                 {
                     TimeSpan span = DateTime.Now - _renderStartTime;
 
@@ -783,7 +797,7 @@ namespace LANLETRA.ProRender.Engine.Core
 
                     break;
                 }
-                case CompletionType.IterationLimit:
+                case CompletionType.Iterations:
                 {
                     uint limit = CompletionData.PassLimit.LimitCount;
                     // An iteration limit of zero gives an infinite or NaN progress value.

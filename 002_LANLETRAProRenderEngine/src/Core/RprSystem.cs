@@ -68,6 +68,11 @@ namespace LANLETRA.ProRender.Engine.Core
             _children.Add(system);
         }
 
+        public void RemoveChild(IRprSystem system)
+        {
+            _children.Remove(system);
+        }
+
         public RefreshFlags Refresh()
         {
             var flags = RefreshFlags.None;

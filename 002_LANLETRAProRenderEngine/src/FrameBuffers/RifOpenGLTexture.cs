@@ -2,6 +2,8 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
 {
     using System;
     using Core;
+    using Core.Rif;
+    using Images;
     using SharpGL;
     using SharpGL.Enumerations;
 

@@ -241,6 +241,51 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
             return Composites.GammaCorrection(color);
         }
 
+        /// <summary>
+        /// The named forms serve the filter-stage outputs (RprOutputFrameBufferHybrid and
+        /// Northstar). A name labels a filter stage; native composites carry none, so for them it
+        /// is not kept.
+        /// </summary>
+        protected RprFrameBufferComposite FrameBuffer(string name)
+        {
+            return FrameBuffer();
+        }
+
+        protected RprNormalizeComposite Normalize(RprComposite color, Core.Rpr.Aov aov, string name)
+        {
+            return Normalize(color, aov);
+        }
+
+        protected RprGammaCorrectionComposite GammaCorrection(RprComposite color, string name)
+        {
+            return GammaCorrection(color);
+        }
+
+        protected RprBloomComposite Bloom(RprComposite color, string name)
+        {
+            return Composites.RegisterComposite(new RprBloomComposite(Context, color, name));
+        }
+
+        protected RprToneMapComposite ToneMap(RprComposite color, string name)
+        {
+            return Composites.RegisterComposite(new RprToneMapComposite(Context, color, name));
+        }
+
+        protected RprDenoiserComposite Denoiser(RprComposite color, string name)
+        {
+            return Composites.RegisterComposite(new RprDenoiserComposite(Context, color, name));
+        }
+
+        protected RprContourComposite Contour(RprComposite color, string name)
+        {
+            return Composites.RegisterComposite(new RprContourComposite(Context, color, name));
+        }
+
+        protected RprVizComposeFilterComposite VizComposeFilter(string name)
+        {
+            return Composites.RegisterComposite(new RprVizComposeFilterComposite(Context, name));
+        }
+
         protected RprSaturationComposite Saturation(RprComposite color, float saturation = 1.0f)
         {
             return Composites.Saturation(color, saturation);

@@ -48,11 +48,30 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
         /// </summary>
         private Rect2 _tile = new Rect2(Point2.Zero, new Point2(DefaultSize - 1, DefaultSize - 1));
 
-        public RprFrameBuffers(RprRenderer renderer, IEventAggregator events) : base(renderer, events)
+        public RprFrameBuffers(IRprRenderer renderer, IEventAggregator events) : base(renderer, events)
         {
             _frameBuffers = new List<RprFrameBuffer>();
             _aovs = new Dictionary<Aov, RprAovFrameBuffer>();
             _composites = new Dictionary<string, RprCompositeFrameBuffer>();
+        }
+
+        /// <summary>
+        /// A second set with the configuration of other: the same kinds of buffers (its own ones),
+        /// the same settings, and the same size once the next Apply has run.
+        /// </summary>
+        public RprFrameBuffers(RprFrameBuffers other) : this(other.Renderer, other.Events)
+        {
+            base.Initialize(null, other.Config);
+
+            _frameBuffersData = other._frameBuffersData;
+            _filtersData = other._filtersData;
+            _backgroundData = other._backgroundData;
+            _resolutionData = other._resolutionData;
+            _cameraData = other._cameraData;
+            _resolution = other._resolution;
+            _tile = other._tile;
+
+            UpdateFrameBuffers();
         }
 
         public override void Dispose()
@@ -455,14 +474,14 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
             {
                 switch (fbData.Type)
                 {
-                    case FrameBufferType.Output:
+                    case FrameBufferType.OutputComposite:
                         if (!_composites.ContainsKey("output"))
                         {
                             AddFrameBuffer(new RprOutputFrameBuffer(Renderer, Config));
                             changed = true;
                         }
                         break;
-                    case FrameBufferType.Alpha:
+                    case FrameBufferType.AlphaComposite:
                         if (!_composites.ContainsKey("alpha"))
                         {
                             AddFrameBuffer(new RprAlphaFrameBuffer(Renderer));
@@ -476,7 +495,7 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
                             changed = true;
                         }
                         break;
-                    case FrameBufferType.ObjectId:
+                    case FrameBufferType.ObjectIdComposite:
                         if (!_composites.ContainsKey("objectId"))
                         {
                             AddFrameBuffer(new RprObjectIdFrameBuffer(Renderer));
@@ -485,7 +504,7 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
                         break;
                     // The prepass is added to the list but not to _aovs, so its COLOR AOV does not
                     // collide with the colour buffer.
-                    case FrameBufferType.Prepass:
+                    case FrameBufferType.BackgroundPrepass:
                         if (_backgroundPrepass == null)
                         {
                             var aov = GetAovForType(fbData.Type);
@@ -524,9 +543,9 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
                     return Aov.DEPTH;
                 case FrameBufferType.Background:
                     return Aov.BACKGROUND;
-                case FrameBufferType.ShadowMask:
+                case FrameBufferType.ShadowCatcher:
                     return Aov.SHADOW_CATCHER;
-                case FrameBufferType.ReflectionMask:
+                case FrameBufferType.ReflectionCatcher:
                     return Aov.REFLECTION_CATCHER;
                 case FrameBufferType.ShadingNormal:
                     return Aov.SHADING_NORMAL;
@@ -536,7 +555,7 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
                     return Aov.DIFFUSE_ALBEDO;
                 case FrameBufferType.ObjectGroupId:
                     return Aov.OBJECT_GROUP_ID;
-                case FrameBufferType.Prepass:
+                case FrameBufferType.BackgroundPrepass:
                     return Aov.COLOR;
                 default:
                     return Aov.COLOR;

@@ -63,7 +63,7 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
             _backgroundData != null &&
             _filtersData.ToneMapper.GeometryOnly &&
             (_backgroundData.BackgroundType == BackgroundType.Transparent ||
-             _backgroundData.BackgroundType == BackgroundType.SingleColor);
+             _backgroundData.BackgroundType == BackgroundType.Color);
 
         /// <summary>
         /// Bloom is held back until iteration 3, the first one after BloomStartIteration.
@@ -82,7 +82,7 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
         private bool IsDenoiserEnabled => Config.Renderer.EnableDenoiser && !Renderer.IsUsingCpu &&
                                           _filtersData != null &&
                                           _filtersData.Denoiser.State ==
-                                          DenoiserType.OptiX;
+                                          DenoiserType.AI;
 
         /// <summary>
         /// Before the configured start iteration the denoiser exists but stays disabled, so early
@@ -203,7 +203,7 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
 
             // The prepass background replaces the background output as the first factor of the
             // shadow term. Any other background type switches back to the plain background output.
-            if (data.BackgroundType == BackgroundType.Prepass)
+            if (data.BackgroundType == BackgroundType.Wireframe)
                 BackgroundShadow.SetColor0(BackgroundPrepassNormalized);
             else
                 BackgroundShadow.SetColor0(BackgroundNormalized);

@@ -70,7 +70,7 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
             {
                 return Config.Renderer.EnableDenoiser 
                     && _filtersData != null
-                    && (_filtersData.Denoiser.State == DenoiserType.Enabled);
+                    && (_filtersData.Denoiser.State == DenoiserType.AI);
             }
         }
 

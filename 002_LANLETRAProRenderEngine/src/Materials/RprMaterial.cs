@@ -10,7 +10,6 @@ namespace LANLETRA.ProRender.Engine.Materials {
 	using Nodes;
 	using Nodes.Shaders;
 	using Nodes.Values;
-	using Framework.IO;
 	using Framework.Maths;
 	using Framework.Data;
 
@@ -243,6 +242,27 @@ namespace LANLETRA.ProRender.Engine.Materials {
 
 		protected RprImageTextureNode ImageTexture(RprValue uv) {
 			return RegisterNode(new RprImageTextureNode(System, uv));
+		}
+
+		/// <summary>
+		/// The texture of ImageTexture(data), gamma-inverted when invertGamma and the data ask for
+		/// it (as GetColor does with invertImageGamma).
+		/// </summary>
+		protected RprMaterialNode ImageTexture(ImageData data, bool invertGamma) {
+			var node = ImageTexture(data);
+			return invertGamma && data.InvertGamma ? Pow(node, new RprFloatValue(2.2f)) : node;
+		}
+
+		protected RprUberShader UberShader() {
+			return RegisterNode(new RprUberShader(System));
+		}
+
+		protected RprToonClosureShader ToonClosureShader(RprValue color, RprValue diffuseRamp, RprValue normal, RprValue roughness) {
+			return RegisterNode(new RprToonClosureShader(System, color, diffuseRamp, normal, roughness));
+		}
+
+		protected RprBufferSamplerNode BufferSampler(float[] data, RprValue uv) {
+			return RegisterNode(new RprBufferSamplerNode(System, data, uv));
 		}
 
 		protected RprBumpNode Bump(RprImage image, bool isNormal) {

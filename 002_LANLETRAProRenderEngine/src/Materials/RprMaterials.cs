@@ -3,7 +3,6 @@ using LANLETRA.ProRender.Engine.Core;
 using LANLETRA.ProRender.Engine.Lights;
 using LANLETRA.ProRender.Engine.Materials.Axf;
 using LANLETRA.ProRender.Engine.Materials.Decals;
-using LANLETRA.ProRender.Engine.Materials.IO;
 using LANLETRA.ProRender.Engine.Materials.Nodes.Values;
 using LANLETRA.ProRender.Engine.Materials.Xml;
 using LANLETRA.ProRender.Engine.Shapes;
@@ -512,8 +511,11 @@ namespace LANLETRA.ProRender.Engine.Materials
 
         public float MinRoughness { get; private set; }
 
+        public IRprContext Context { get; }
+
         public RprMaterialSystem(IRprContext context)
         {
+            Context = context;
             // The extension context is created from the material system pointer, so it is deleted
             // in Dispose before the base object releases that pointer.
             Rpr.ContextCreateMaterialSystem(context.Ptr, 0, out _ptr);

@@ -1,4 +1,5 @@
 using LANLETRA.ProRender.Engine.Core;
+using LANLETRA.ProRender.Engine.Images;
 using LANLETRA.ProRender.Engine.Materials.Nodes;
 using LANLETRA.ProRender.Engine.Materials.Nodes.Shaders;
 using LANLETRA.ProRender.Engine.Shapes;
@@ -10,6 +11,11 @@ namespace LANLETRA.ProRender.Engine.Materials
     {
         public RprNodeMaterial(RprMaterialSystem system)
             : base(system)
+        {
+        }
+
+        public RprNodeMaterial(RprMaterialSystem system, RprImages images, Nodes.Values.RprValue uvSource = null)
+            : base(system, images, uvSource)
         {
         }
 

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LANLETRA.ProRender.Engine.Converters;
 using LANLETRA.ProRender.Engine.Core;
 using LANLETRA.ProRender.Engine.Materials.Nodes;
-using LANLETRA.ProRender.Engine.Materials.Nodes.Enums;
 using LANLETRA.ProRender.Engine.Materials.Nodes.Values;
 using LANLETRA.ProRender.Engine.Shapes;
 using LANLETRA.ProRender.Framework.Data;
@@ -153,7 +151,7 @@ namespace LANLETRA.ProRender.Engine.Materials
                 if(data.IsMetallicPaint)
                     reflectionColor = Mul(reflectionColor, new RprFloatValue(data.CoatingTint));
 
-                var anisoDir = GetColor(data.ReflectionAnisotropyRotationImage, data.ReflectionAnisotropyRotation, isSrgb: false);
+                var anisoDir = GetColor(data.ReflectionAnisotropyRotationImage, data.ReflectionAnisotropyRotation, invertImageGamma: false);
                 var reflectionRoughness = GetColor(Data.ReflectionRoughnessImage, data.ReflectionRoughness);
 
                 SetParameter(Rprx.UberParameter.REFLECTION_COLOR, reflectionColor);
@@ -269,7 +267,7 @@ namespace LANLETRA.ProRender.Engine.Materials
             // Transparency
             if(data.HasTransparency)
             {
-                var transparency = GetColor(data.TransparencyImage, data.Transparency, isInvert: data.TransparencyIsInverted);
+                var transparency = GetColor(data.TransparencyImage, data.Transparency, invert: data.TransparencyIsInverted);
                 SetParameter(Rprx.UberParameter.TRANSPARENCY, transparency);
             }
             else
@@ -283,7 +281,7 @@ namespace LANLETRA.ProRender.Engine.Materials
             // it does not set, so stale nodes from earlier data never remain.
             if(data.HasBump && data.BumpIsDisplacement)
             {
-                var displacement = GetColor(data.BumpImage, Color.White, isSrgb: false);
+                var displacement = GetColor(data.BumpImage, Color.White, invertImageGamma: false);
                 SetParameter(Rprx.UberParameter.DIFFUSE_NORMAL, new RprClearNodeValue());
                 SetParameter(Rprx.UberParameter.REFLECTION_NORMAL, new RprClearNodeValue());
                 SetParameter(Rprx.UberParameter.REFRACTION_NORMAL, new RprClearNodeValue());

@@ -1,4 +1,5 @@
 using static LANLETRA.ProRender.Engine.Core.Rpr;
+using CoreInterface = LANLETRA.ProRender.Engine.Core.Rpr;
 using LANLETRA.ProRender.Engine.Images;
 using LANLETRA.ProRender.Engine.Materials.Nodes;
 using LANLETRA.ProRender.Engine.Materials.Nodes.Values;

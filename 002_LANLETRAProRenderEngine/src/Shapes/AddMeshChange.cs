@@ -21,15 +21,15 @@ namespace LANLETRA.ProRender.Engine.Shapes
 
             switch (Data.Type)
             {
-                case MeshDataType.MESH:
+                case MeshDataType.BaseMesh:
                     shapeGroup.Add(new RprShape(model.Context, materialSystem, Data));
                     break;
-                case MeshDataType.UPDATE:
+                case MeshDataType.BaseMeshUpdate:
                     // UPDATE and REFERENCE look groups up without creating them and always use the
                     // group's first shape.
                     model.GetShapeGroup(Data.GroupId, false).GetShape(0).Update(Data);
                     break;
-                case MeshDataType.REFERENCE:
+                case MeshDataType.MeshInstance:
                     // The instance shares the base group's first shape, so that base mesh must
                     // already have been added.
                     var baseMesh = model.GetShapeGroup(Data.BaseMeshId, false).GetShape(0);

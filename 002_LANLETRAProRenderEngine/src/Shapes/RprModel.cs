@@ -163,6 +163,16 @@ namespace LANLETRA.ProRender.Engine.Shapes
 
         private object _meshLock = new object();
 
+        /// <summary>
+        /// Public views of the system's renderer and context, and of the groups by id, for the
+        /// change objects (BaseChange) that act on the model.
+        /// </summary>
+        public new IRprRenderer Renderer => base.Renderer;
+
+        public new IRprContext Context => base.Context;
+
+        public IReadOnlyDictionary<string, RprShapeGroup> ShapeGroups => _shapeGroups;
+
         public RprModel(IRprRenderer renderer, IEventAggregator events) : base(renderer, events)
         {
             _shapeGroups = new Dictionary<string, RprShapeGroup>();
@@ -208,7 +218,7 @@ namespace LANLETRA.ProRender.Engine.Shapes
             {
                 // Update meshes reuse an existing shape, so only new meshes take a fresh object
                 // id.
-                if (data.Type != MeshDataType.Update)
+                if (data.Type != MeshDataType.BaseMeshUpdate)
                     data.RprId = Context.GetObjectId();
 
                 _addMeshes.Add(data);
@@ -395,25 +405,25 @@ namespace LANLETRA.ProRender.Engine.Shapes
 
             switch (data.Type)
             {
-                    case MeshDataType.Mesh:
+                    case MeshDataType.BaseMesh:
                         shapeGroup.Add(new RprShape(Context, materials, data));
                         break;
 
-                    case MeshDataType.Update:
+                    case MeshDataType.BaseMeshUpdate:
                         // Update and Instance expect the target group to exist already; its first
                         // shape is the one used.
                         var shape = GetShapeGroup(data.GroupId).GetShape(0);
                         shape.Update(data);
                         break;
 
-                    case MeshDataType.Instance:
+                    case MeshDataType.MeshInstance:
                         var baseShape = GetShapeGroup(data.BaseMeshId).GetShape(0);
                         shapeGroup.Add(new RprShapeInstance(Context, materials, baseShape, data));
                         break;
             }
         }
 
-        private RprShapeGroup GetShapeGroup(string id, bool create = false)
+        public RprShapeGroup GetShapeGroup(string id, bool create = false)
         {
             RprShapeGroup shapeGroup;
             // Without create, a missing id returns null, and callers must check for it.

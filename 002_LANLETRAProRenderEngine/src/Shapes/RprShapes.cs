@@ -556,6 +556,16 @@ namespace LANLETRA.ProRender.Engine.Shapes
             }
         }
 
+        /// <summary>
+        /// The longest edge the group's mesh approximation may have; it is only recorded here.
+        /// </summary>
+        public float MaxEdgeLength { get; private set; }
+
+        public void SetApprox(float maxEdgeLength)
+        {
+            MaxEdgeLength = maxEdgeLength;
+        }
+
         public MeshData GetMesh(int shapeId)
         {
             var shape = GetShape(shapeId);

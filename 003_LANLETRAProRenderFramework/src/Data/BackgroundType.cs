@@ -15,6 +15,12 @@ namespace LANLETRA.ProRender.Framework.Data
 
         Image = 3,
 
-        Environment = 4
+        Environment = 4,
+
+        Transparent = 5,
+
+        Keep = 6,
+
+        Wireframe = 7
     }
 }

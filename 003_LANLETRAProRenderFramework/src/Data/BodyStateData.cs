@@ -6,15 +6,12 @@ namespace LANLETRA.ProRender.Framework.Data
     {
         public BodyStateData() {}
 
-        /// <summary>
-        /// Copies Name, Uid and ParentUid only. MeshQuality keeps its default, so the copy does not
-        /// Equal the source unless that value is the default.
-        /// </summary>
         public BodyStateData(BodyStateData other)
         {
             Name = other.Name;
             Uid = other.Uid;
             ParentUid = other.ParentUid;
+            MeshQuality = other.MeshQuality;
         }
 
         public BodyStateData(string uid, string name, string parentUid)

@@ -46,8 +46,6 @@ namespace LANLETRA.ProRender.Framework.Data
         /// <param name="other">Other data</param>
         public CompletionData(CompletionData other)
         {
-            // AutoSaveLocation is not carried over. The AutoSaveData copy constructor leaves it at
-            // its ModelDirectory default.
             Type = other.Type;
             PassLimit = new PassLimitData(other.PassLimit);
             TimeLimit = new TimeLimitData(other.TimeLimit);
@@ -279,8 +277,8 @@ namespace LANLETRA.ProRender.Framework.Data
         }
 
         /// <summary>
-        /// AutoSaveLocation is not a parameter here, so objects built this way, copies among them,
-        /// always start at ModelDirectory.
+        /// AutoSaveLocation is not a parameter here, so objects built this way start at
+        /// ModelDirectory; the copy constructor then takes the other's location.
         /// </summary>
         public AutoSaveData(bool enabled, uint minutecycle, string autosavepath, ImageFormatInfo format)
         {
@@ -296,6 +294,7 @@ namespace LANLETRA.ProRender.Framework.Data
         /// <param name="other">Other data</param>
         public AutoSaveData(AutoSaveData other) : this(other.Enabled, other.MinuteCycle, other.AutoSavePath, other.ImageFormatInfo)
         {
+            AutoSaveLocation = other.AutoSaveLocation;
         }
 
         /// <summary>

@@ -29,8 +29,6 @@ namespace LANLETRA.ProRender.Framework.Data
         public DecalTarget()
         {
             Transform = new DecalTransform();
-            // Only this constructor creates a default tracker. The (id, name) constructor leaves
-            // Tracker null.
             Tracker = new BodyTrackerData();
         }
 
@@ -39,6 +37,7 @@ namespace LANLETRA.ProRender.Framework.Data
             Id = id;
             Name = name;
             Transform = new DecalTransform(Matrix.Identity);
+            Tracker = new BodyTrackerData();
         }
 
         public DecalTarget(string componentId, string id, BodyTrackerData tracker, string name, Matrix transform)

@@ -39,10 +39,8 @@ namespace LANLETRA.ProRender.Framework.Data
 
             EnvironmentType = EnvironmentType.Ibl;
             BackgroundType = BackgroundType.None;
-            // These assignments replace the white and black gradient field initialisers with
-            // default Colors.
-            TopGradientColor = new Color();
-            BottomGradientColor = new Color();
+            TopGradientColor = Color.White;
+            BottomGradientColor = Color.Black;
         }
 
         public EnvironmentData(EnvironmentData other)

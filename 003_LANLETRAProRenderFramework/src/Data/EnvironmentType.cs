@@ -13,5 +13,8 @@ namespace LANLETRA.ProRender.Framework.Data
 
         [Description("Single Color")]
         SingleColor,
+
+        [Description("Undefined")]
+        Undefined,
     }
 }

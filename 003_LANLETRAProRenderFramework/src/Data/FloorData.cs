@@ -26,7 +26,7 @@ namespace LANLETRA.ProRender.Framework.Data
         }
 
         /// <summary>
-        /// other must not be null. Every field is copied, including those Equals ignores.
+        /// other must not be null. Every field is copied.
         /// </summary>
         public FloorData(FloorData other)
         {
@@ -69,10 +69,6 @@ namespace LANLETRA.ProRender.Framework.Data
             return !(first == second);
         }
 
-        /// <summary>
-        /// Only Normal, Width, Depth and Offset decide equality. Origin, Separation and both flags
-        /// are ignored, so floors at different origins compare equal.
-        /// </summary>
         public bool Equals(FloorData other)
         {
             if (other is null)
@@ -87,7 +83,8 @@ namespace LANLETRA.ProRender.Framework.Data
                 {
                     if (Depth.Equals(other.Depth))
                     {
-                        if (Offset.Equals(other.Offset))
+                        if (Offset.Equals(other.Offset) && Origin.Equals(other.Origin) && Separation.Equals(other.Separation)
+                            && HasShadow == other.HasShadow && HasReflection == other.HasReflection)
                         {
                             return true;
                         }
@@ -99,7 +96,7 @@ namespace LANLETRA.ProRender.Framework.Data
         }
 
         /// <summary>
-        /// Hashes the same four fields Equals compares. They are settable, so changing one on an
+        /// Hashes four of the fields Equals compares. They are settable, so changing one on an
         /// instance held as a hash key changes its hash.
         /// </summary>
         public override int GetHashCode()

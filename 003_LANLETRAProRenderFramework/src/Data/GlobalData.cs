@@ -115,6 +115,7 @@ namespace LANLETRA.ProRender.Framework.Data
                 RenderingType = this.RenderingType,
                 AllowUncertifiedDevices = this.AllowUncertifiedDevices,
                 ReportUncertifiedDevices = this.ReportUncertifiedDevices,
+                FirstPromptAllowingUncertifiedDevices = this.FirstPromptAllowingUncertifiedDevices,
                 TraceOutputPath = this.TraceOutputPath,
                 NotifyOnRenderCompletion = this.NotifyOnRenderCompletion,
                 AutoSynchronize = this.AutoSynchronize,

@@ -208,18 +208,19 @@ namespace LANLETRA.ProRender.Framework.Data
                 hash = (hash * 53) ^ this.Type.GetHashCode();
                 hash = (hash * 53) ^ this.Prepass.GetHashCode();
 
-                // Null arrays are skipped rather than hashed.
+                // Null arrays are skipped; only the lengths are hashed, since Equals compares the
+                // contents, not the references.
                 if (this.Vertices != null)
                 {
-                    hash = (hash * 53) ^ this.Vertices.GetHashCode();
+                    hash = (hash * 53) ^ this.Vertices.Length;
                 }
                 if (this.Normals != null)
                 {
-                    hash = (hash * 53) ^ this.Normals.GetHashCode();
+                    hash = (hash * 53) ^ this.Normals.Length;
                 }
                 if (this.Uvs != null)
                 {
-                    hash = (hash * 53) ^ this.Uvs.GetHashCode();
+                    hash = (hash * 53) ^ this.Uvs.Length;
                 }
                 if (this.Transform != null)
                 {

@@ -12,5 +12,9 @@ namespace LANLETRA.ProRender.Framework.Data
         MeshInstance = 2,
 
         Unique = 3,
+
+        Light = 4,
+
+        Quad = 5,
     }
 }

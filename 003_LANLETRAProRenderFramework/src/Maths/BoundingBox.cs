@@ -12,9 +12,7 @@ namespace LANLETRA.ProRender.Framework.Maths
         /// </summary>
         public BoundingBox()
         {
-            // The box starts as a single point at the origin, so every later Add keeps the origin
-            // inside it.
-            Add(new double[] { 0, 0, 0, 0, 0, 0 });
+            // The box starts empty; the first Add sets it.
         }
 
         /// <summary>
@@ -188,18 +186,16 @@ namespace LANLETRA.ProRender.Framework.Maths
         /// <returns>The transformed box</returns>
         public BoundingBox Transform(Matrix m)
         {
-            // Only the two stored corners are transformed; the result is the box that spans their
-            // images.
-            var min = m.TransformPoint(Min);
-            var max = m.TransformPoint(Max);
-
-            // Per-axis min and max are taken again because a transform can reverse an axis. For
-            // example, a scale of -1 turns x 1..3 into -1..-3.
-            return new BoundingBox(new double[]
+            // All eight corners are transformed, since under a rotation the images of the two
+            // stored corners do not span the box; the result is the box that spans all images.
+            var b = Bounds;
+            var box = new BoundingBox();
+            for (int i = 0; i < 8; i++)
             {
-                Math.Min(min.X, max.X), Math.Min(min.Y, max.Y), Math.Min(min.Z, max.Z),
-                Math.Max(min.X, max.X), Math.Max(min.Y, max.Y), Math.Max(min.Z, max.Z)
-            });
+                var p = m.TransformPoint(new Vector3(b[(i & 1) * 3], b[1 + (i & 2) / 2 * 3], b[2 + (i & 4) / 4 * 3]));
+                box.Add(new double[] { p.X, p.Y, p.Z, p.X, p.Y, p.Z });
+            }
+            return box;
         }
 
         /// <summary>
@@ -260,7 +256,7 @@ namespace LANLETRA.ProRender.Framework.Maths
             // This is the same fold as Color.GetHashCode: start at 47, then for each value
             // multiply by 53 and XOR.
             int hash = 47;
-            foreach (var x in _bounds)
+            foreach (var x in Bounds)
                 hash = (hash * 53) ^ x.GetHashCode();
             return hash;
         }

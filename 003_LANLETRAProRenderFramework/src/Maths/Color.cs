@@ -113,10 +113,10 @@ namespace LANLETRA.ProRender.Framework.Maths
 
         /// <summary>
         /// The array needs at least three elements; a fourth element, when present, is used as
-        /// alpha.
+        /// alpha, otherwise alpha is 255.
         /// </summary>
         public Color(int[] array)
-            : this(array[0], array[1], array[2], array.Length > 3 ? array[3] : 1)
+            : this(array[0], array[1], array[2], array.Length > 3 ? array[3] : 255)
         { }
 
         /// <summary>

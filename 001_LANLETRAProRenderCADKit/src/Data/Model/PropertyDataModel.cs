@@ -1,5 +1,4 @@
 using LANLETRA.ProRender.CADKit.Commands;
-using LANLETRA.ProRender.CADKit.Converters;
 using LANLETRA.ProRender.CADKit.Scripting;
 using LANLETRA.ProRender.Framework.Events;
 

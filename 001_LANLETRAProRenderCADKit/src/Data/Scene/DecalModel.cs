@@ -1,15 +1,12 @@
 using System;
 using LANLETRA.ProRender.CADKit.Data.Intermediate;
 using LANLETRA.ProRender.CADKit.Data.Model;
-using LANLETRA.ProRender.CADKit.Data.Scene.Memento;
-using LANLETRA.ProRender.CADKit.Resources;
 using LANLETRA.ProRender.CADKit.Scripting;
 using LANLETRA.ProRender.CADKit.Commands;
 using LANLETRA.ProRender.CADKit.Utilities;
 using LANLETRA.ProRender.Framework.Data;
 using LANLETRA.ProRender.Framework.Events;
 using LANLETRA.ProRender.Framework.Maths;
-using LANLETRA.ProRender.Framework.Server;
 using System.Linq;
 using System.IO;
 

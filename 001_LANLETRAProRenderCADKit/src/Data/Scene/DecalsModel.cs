@@ -2,15 +2,11 @@ using System.Collections.Generic;
 using System.Linq;
 using LANLETRA.ProRender.CADKit.Data.Intermediate;
 using LANLETRA.ProRender.CADKit.Data.Model;
-using LANLETRA.ProRender.CADKit.Data.Scene.Memento;
-using LANLETRA.ProRender.CADKit.Resources;
 using LANLETRA.ProRender.CADKit.Scripting;
-using LANLETRA.ProRender.CADKit.Statistics;
 using LANLETRA.ProRender.CADKit.Commands;
 using LANLETRA.ProRender.Framework.Data;
 using LANLETRA.ProRender.Framework.Events;
 using LANLETRA.ProRender.Framework.Maths;
-using LANLETRA.ProRender.Framework.Server;
 
 namespace LANLETRA.ProRender.CADKit.Data.Scene
 {

@@ -1,6 +1,5 @@
 using System;
 using LANLETRA.ProRender.CADKit.Commands;
-using LANLETRA.ProRender.CADKit.Data.DataWrappers;
 using LANLETRA.ProRender.CADKit.Scripting;
 using LANLETRA.ProRender.Framework.Data;
 using LANLETRA.ProRender.Framework.Events;

@@ -17,7 +17,7 @@ namespace LANLETRA.ProRender.CADKit.UI.Controls
         public static readonly DependencyProperty ValueProperty =
             DependencyProperty.Register(nameof(Value), typeof(double), typeof(NumericUpDown),
                 new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
-                    OnValueChanged, CoerceValue));
+                    OnValueChanged, OnCoerceValue));
 
         public static readonly DependencyProperty MinimumProperty =
             DependencyProperty.Register(nameof(Minimum), typeof(double), typeof(NumericUpDown),
@@ -148,7 +148,7 @@ namespace LANLETRA.ProRender.CADKit.UI.Controls
             _textBox.Text = Value.ToString("F" + Math.Max(0, DecimalPlaces), CultureInfo.CurrentCulture);
         }
 
-        private static object CoerceValue(DependencyObject d, object baseValue)
+        private static object OnCoerceValue(DependencyObject d, object baseValue)
         {
             var control = (NumericUpDown)d;
             var value = (double)baseValue;

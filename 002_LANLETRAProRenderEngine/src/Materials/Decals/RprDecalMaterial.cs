@@ -305,7 +305,7 @@ namespace LANLETRA.ProRender.Engine.Materials.Decals
         private void UpdateUvProjection(DecalData data, DecalMapping mapping)
         {
             // Projection method
-            if (data.ProjectionType == DecalProjectionType.Orthogonal)
+            if (data.ProjectionType == DecalProjectionType.Uv)
             {
                 // UV transformation
                 Matrix matrix = data.UvTransform;
@@ -373,7 +373,7 @@ namespace LANLETRA.ProRender.Engine.Materials.Decals
         {
             switch (data.ProjectionType)
             {
-                case DecalProjectionType.Projected:
+                case DecalProjectionType.Project:
                     return new RprUintValue(MaterialNodeUvType.PROJECT);
 
                 case DecalProjectionType.Cylindrical:

@@ -1,6 +1,5 @@
 using LANLETRA.ProRender.Engine.Core;
 using static LANLETRA.ProRender.Engine.Core.Rpr;
-using LANLETRA.ProRender.Engine.Extensions;
 using LANLETRA.ProRender.Engine.Shapes;
 using LANLETRA.ProRender.Framework.Maths;
 using System;
@@ -8,7 +7,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using LANLETRA.ProRender.Framework.Data;
 using LANLETRA.ProRender.Framework.Events;
-using LANLETRA.ProRender.Framework.Events.Messages;
 
 namespace LANLETRA.ProRender.Engine.Materials.Decals
 {

@@ -1,4 +1,5 @@
 using static LANLETRA.ProRender.Engine.Core.Rpr;
+using CoreInterface = LANLETRA.ProRender.Engine.Core.Rpr;
 using LANLETRA.ProRender.Engine.Materials.Nodes.Values;
 
 namespace LANLETRA.ProRender.Engine.Materials.Nodes

@@ -70,6 +70,16 @@ namespace LANLETRA.ProRender.Engine.Materials.Nodes {
 			}
 			value.Apply(this, input);
 		}
+
+		/// <summary>
+		/// Key-based form of SetInput, with the same null rule.
+		/// </summary>
+		public void SetInput(MaterialInput input, RprValue value) {
+			if(value == null) {
+				return;
+			}
+			value.Apply(this, input);
+		}
 		public void SetColor(RprValue value) {
 			SetInput(Color, value);
 		}

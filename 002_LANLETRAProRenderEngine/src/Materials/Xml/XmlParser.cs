@@ -1,4 +1,3 @@
-using LANLETRA.ProRender.Engine.InputOutput.XML.MaterialSchemaV2;
 using LANLETRA.ProRender.Engine.Materials.Nodes;
 using LANLETRA.ProRender.Engine.Materials.Nodes.Values;
 using LANLETRA.ProRender.Framework.Logging;

@@ -1,10 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using LANLETRA.ProRender.CADKit.Api;
-using LANLETRA.ProRender.CADKit.Commands.Renderer;
 using LANLETRA.ProRender.CADKit.UI.Controls;
 using LANLETRA.ProRender.CADKit.UI.Mvvm;
-using LANLETRA.ProRender.CADKit.UI.RenderWindow.Services;
 using LANLETRA.ProRender.Framework.Logging;
 
 namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls

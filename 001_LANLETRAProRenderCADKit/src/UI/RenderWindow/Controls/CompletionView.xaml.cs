@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using LANLETRA.ProRender.CADKit.Api;
 using LANLETRA.ProRender.CADKit.UI.Controls;
-using LANLETRA.ProRender.CADKit.UI.RenderWindow.ViewModels;
 
 namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
 {

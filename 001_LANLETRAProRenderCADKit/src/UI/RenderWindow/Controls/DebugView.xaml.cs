@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using LANLETRA.ProRender.CADKit.Api;
 using LANLETRA.ProRender.CADKit.Data.Scene;
-using LANLETRA.ProRender.CADKit.Commands.Renderer;
 using LANLETRA.ProRender.CADKit.UI.Mvvm;
 using LANLETRA.ProRender.CADKit.UI.Controls;
 using System;

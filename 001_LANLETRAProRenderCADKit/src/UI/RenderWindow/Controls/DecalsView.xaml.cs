@@ -1,10 +1,6 @@
 using LANLETRA.ProRender.CADKit.Api;
-using LANLETRA.ProRender.CADKit.Core.Data;
-using LANLETRA.ProRender.CADKit.Core.Infrastructure;
 using LANLETRA.ProRender.CADKit.UI.Controls;
-using LANLETRA.ProRender.CADKit.UI.RenderWindow.ViewModels;
 using LANLETRA.ProRender.CADKit.UI.RenderWindow.Viewports;
-using LANLETRA.ProRender.CADKit.Util;
 using System;
 using System.Windows;
 using System.Windows.Controls;

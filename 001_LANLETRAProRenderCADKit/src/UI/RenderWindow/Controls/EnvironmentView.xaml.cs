@@ -1,14 +1,7 @@
 using LANLETRA.ProRender.CADKit.Api;
-using LANLETRA.ProRender.CADKit.Api.Data;
 using LANLETRA.ProRender.CADKit.Data;
-using LANLETRA.ProRender.CADKit.UI.ContentBrowser;
 using LANLETRA.ProRender.CADKit.UI.Controls;
 using LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls.Effects;
-using LANLETRA.ProRender.Framework.Core;
-using LANLETRA.ProRender.Framework.Core.DataTypes;
-using LANLETRA.ProRender.Framework.Core.DataTypes.Materials.MaterialParameters;
-using LANLETRA.ProRender.Framework.Core.Reflection;
-using LANLETRA.ProRender.Framework.Core.SceneObjects;
 using Newtonsoft.Json;
 using System.Drawing;
 using System.Windows;

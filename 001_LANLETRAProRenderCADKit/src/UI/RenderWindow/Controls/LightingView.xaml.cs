@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using LANLETRA.ProRender.CADKit.Api;
 using LANLETRA.ProRender.CADKit.UI.Controls;
-using LANLETRA.ProRender.CADKit.UI.RenderWindow.ViewModels;
 
 namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
 {

@@ -1,8 +1,5 @@
 using LANLETRA.ProRender.CADKit.Api;
-using LANLETRA.ProRender.CADKit.Core.Data;
 using LANLETRA.ProRender.CADKit.UI.Controls;
-using LANLETRA.ProRender.CADKit.UI.RenderWindow.ViewModels;
-using LANLETRA.ProRender.CADKit.Util;
 using System.Windows.Controls;
 
 namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls

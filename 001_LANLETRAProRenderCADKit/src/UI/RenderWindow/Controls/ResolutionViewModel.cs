@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using LANLETRA.ProRender.CADKit.Commands;
 using LANLETRA.ProRender.CADKit.Data;
-using LANLETRA.ProRender.CADKit.Data.DataWrappers;
 using LANLETRA.ProRender.CADKit.Data.Scene;
 using LANLETRA.ProRender.Framework.Data;
 using LANLETRA.ProRender.Framework.Events;

@@ -8,5 +8,12 @@ namespace LANLETRA.ProRender.Engine.Materials.Nodes.Values {
 		public abstract void Apply(RprMaterialNode target, string input);
 
 		public abstract void Apply(RprUberMaterial target, UberParameter parameter);
+
+		/// <summary>
+		/// A key-based input is set under the key's name.
+		/// </summary>
+		public void Apply(RprMaterialNode target, Core.Rpr.MaterialInput input) {
+			Apply(target, input.ToString());
+		}
 	}
 }

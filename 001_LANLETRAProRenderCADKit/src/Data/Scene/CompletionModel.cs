@@ -1,0 +1,89 @@
+using LANLETRA.ProRender.CADKit.Commands;
+using LANLETRA.ProRender.CADKit.Scripting;
+using LANLETRA.ProRender.Framework.Data;
+using LANLETRA.ProRender.Framework.Events;
+
+namespace LANLETRA.ProRender.CADKit.Data.Scene
+{
+    /// <summary>
+    /// Exposes the auto-save settings of SceneData.RenderCompletion.
+    /// </summary>
+    public class CompletionModel : SceneDataModel
+    {
+        /// <summary>
+        /// The stored path, relative to its asset location unless it is absolute.
+        /// </summary>
+        public string AutoSavePath
+        {
+            get { return Data.AutoSave.AutoSavePath; }
+            set { SetProperty(ref Data.AutoSave.AutoSavePath, value); }
+        }
+
+        public ImageFormatInfo AutoSaveImageFormatInfo
+        {
+            get { return Data.AutoSave.ImageFormatInfo; }
+        }
+
+        /// <summary>
+        /// Read through SceneData on every access, so replacing the scene data retargets every
+        /// property.
+        /// </summary>
+        private CompletionData Data
+        {
+            get { return SceneData.RenderCompletion; }
+            set { SceneData.RenderCompletion = value; }
+        }
+
+        public CompletionModel(ICommandService commands, IScriptEngine scripting, IEventAggregator events)
+            : base("Completion", commands, scripting, events, false)
+        {
+        }
+
+        /// <summary>
+        /// Sets the file and its image format in one batch. The path is split into an asset
+        /// location and a path under it, as the other models store their files.
+        /// </summary>
+        public void SetAutoSaveFile(string path, string longName, string extension, ImageFileFlags flags, ImageFileWriter writer)
+        {
+            var asset = SceneData.GetAssetData(path);
+
+            BeginBatchUpdate();
+
+            Data.AutoSave.AutoSaveLocation = asset.Location;
+            AutoSavePath = asset.Path;
+            Data.AutoSave.ImageFormatInfo = new ImageFormatInfo(longName, extension, flags, writer);
+
+            EndBatchUpdate(nameof(SetAutoSaveFile), path, longName, extension, flags, writer);
+        }
+
+        /// <summary>
+        /// Whether the full auto-save path, location taken into account, can be written.
+        /// </summary>
+        public bool TestAutoSavePath()
+        {
+            return Data.AutoSave.TestPath();
+        }
+
+        public override void SetSceneData(SceneData sceneData)
+        {
+            // Compared before the base call, while Data still reads the previous settings.
+            bool changed = SceneData == null || !Data.Equals(sceneData.RenderCompletion);
+
+            base.SetSceneData(sceneData);
+
+            if (!changed)
+            {
+                return;
+            }
+
+            NotifyPropertyChanged(null);
+            Changed();
+        }
+
+        protected override void Changed()
+        {
+            base.Changed();
+            Events.Publish(new CompletionDataChanged(Data.Copy()));
+        }
+    }
+}
