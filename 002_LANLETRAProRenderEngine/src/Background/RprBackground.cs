@@ -35,6 +35,8 @@ namespace LANLETRA.ProRender.Engine.Background
         BoundingRect? _tile = BoundingRect.Zero;
         bool _useTile;
 
+        float _environmentRotationOffset;
+
         RprEnvironmentSphere _envSphere;
 
         /// <summary>
@@ -103,6 +105,14 @@ namespace LANLETRA.ProRender.Engine.Background
                     return RefreshFlags.None;
                 }
 
+                // The environment is turned by the data's rotation plus the offset.
+                var environmentData = _backgroundData;
+                if (_environmentRotationOffset != 0f)
+                {
+                    environmentData = _backgroundData.Copy();
+                    environmentData.EnvironmentRotation += _environmentRotationOffset;
+                }
+
                 if (_createBackground)
                 {
                     CreateBackground(_backgroundData);
@@ -113,13 +123,13 @@ namespace LANLETRA.ProRender.Engine.Background
                 // cheaper in-place update runs only when no rebuild is pending.
                 if (_createEnvironment)
                 {
-                    CreateEnvironment(_backgroundData);
+                    CreateEnvironment(environmentData);
                     _createEnvironment = false;
                 }
                 else
                 {
                     RprBackgroundUtil.UpdateEnvironmentBrightness(IblLight, _backgroundData);
-                    RprBackgroundUtil.UpdateEnvironmentTransform(IblLight, _backgroundData);
+                    RprBackgroundUtil.UpdateEnvironmentTransform(IblLight, environmentData);
                 }
 
                 // Runs on every apply so the sphere picks up any new IblImage and the current
@@ -127,6 +137,24 @@ namespace LANLETRA.ProRender.Engine.Background
                 UpdateEnvironmentSphere();
 
                 return RefreshFlags.RestartRender;
+            }
+        }
+
+        /// <summary>
+        /// Turns the environment by offset degrees on top of the data's rotation (the turntable
+        /// animation turns it with the camera); 0 removes the offset.
+        /// </summary>
+        public void SetEnvironmentRotationOffset(float offset)
+        {
+            lock (Lock)
+            {
+                if (_environmentRotationOffset == offset)
+                {
+                    return;
+                }
+
+                _environmentRotationOffset = offset;
+                Changed();
             }
         }
 
@@ -405,7 +433,7 @@ namespace LANLETRA.ProRender.Engine.Background
             _envSphere.SetBrightness(_backgroundData.EnvironmentBrightness);
             _envSphere.SetRadius(_backgroundData.EnvironmentRadius);
             _envSphere.SetHeight(_backgroundData.EnvironmentHeight);
-            _envSphere.SetRotation(_backgroundData.EnvironmentRotation);
+            _envSphere.SetRotation(_backgroundData.EnvironmentRotation + _environmentRotationOffset);
             _envSphere.SetFlattenFloor(_backgroundData.EnvironmentFlatten);
         }
 

@@ -242,9 +242,8 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
         }
 
         /// <summary>
-        /// The named forms serve the filter-stage outputs (RprOutputFrameBufferHybrid and
-        /// Northstar). A name labels a filter stage; native composites carry none, so for them it
-        /// is not kept.
+        /// The named forms serve the filter-stage outputs (RprOutputFrameBufferBase). A name
+        /// labels a filter stage; native composites carry none, so for them it is not kept.
         /// </summary>
         protected RprFrameBufferComposite FrameBuffer(string name)
         {
@@ -261,29 +260,13 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
             return GammaCorrection(color);
         }
 
-        protected RprBloomComposite Bloom(RprComposite color, string name)
+        /// <summary>
+        /// Adds a composite built elsewhere to this buffer's graph, so it is sized, computed and
+        /// disposed with the rest.
+        /// </summary>
+        protected T RegisterComposite<T>(T composite) where T : RprComposite
         {
-            return Composites.RegisterComposite(new RprBloomComposite(Context, color, name));
-        }
-
-        protected RprToneMapComposite ToneMap(RprComposite color, string name)
-        {
-            return Composites.RegisterComposite(new RprToneMapComposite(Context, color, name));
-        }
-
-        protected RprDenoiserComposite Denoiser(RprComposite color, string name)
-        {
-            return Composites.RegisterComposite(new RprDenoiserComposite(Context, color, name));
-        }
-
-        protected RprContourComposite Contour(RprComposite color, string name)
-        {
-            return Composites.RegisterComposite(new RprContourComposite(Context, color, name));
-        }
-
-        protected RprVizComposeFilterComposite VizComposeFilter(string name)
-        {
-            return Composites.RegisterComposite(new RprVizComposeFilterComposite(Context, name));
+            return Composites.RegisterComposite(composite);
         }
 
         protected RprSaturationComposite Saturation(RprComposite color, float saturation = 1.0f)

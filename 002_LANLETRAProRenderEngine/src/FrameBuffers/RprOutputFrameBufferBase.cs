@@ -108,5 +108,33 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
         public abstract void SetPostEffectsData(PostEffectsData data);
 
         public abstract void SetBackgroundData(BackgroundData data);
+
+        /// <summary>
+        /// Filter stages of the output chain; name labels the stage.
+        /// </summary>
+        protected RprBloomComposite Bloom(RprComposite color, string name)
+        {
+            return RegisterComposite(new RprBloomComposite(Context, color, name));
+        }
+
+        protected RprToneMapComposite ToneMap(RprComposite color, string name)
+        {
+            return RegisterComposite(new RprToneMapComposite(Context, color, name));
+        }
+
+        protected RprDenoiserComposite Denoiser(RprComposite color, string name)
+        {
+            return RegisterComposite(new RprDenoiserComposite(Context, color, name));
+        }
+
+        protected RprContourComposite Contour(RprComposite color, string name)
+        {
+            return RegisterComposite(new RprContourComposite(Context, color, name));
+        }
+
+        protected RprVizComposeFilterComposite VizComposeFilter(string name)
+        {
+            return RegisterComposite(new RprVizComposeFilterComposite(Context, name));
+        }
     }
 }

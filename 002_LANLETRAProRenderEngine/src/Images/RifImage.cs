@@ -40,6 +40,15 @@ namespace LANLETRA.ProRender.Engine.Images
             return new RifImage(context, ptr);
         }
 
+        /// <summary>
+        /// Wraps an OpenGL texture in a new image without disposing any existing one.
+        /// </summary>
+        public static RifImage RifImageFromGL(RifContext context, uint target, int mipLevel, uint texture)
+        {
+            RifGL.ContextCreateImageFromOpenGlTexture(context.Ptr, target, mipLevel, texture, out IntPtr ptr);
+            return new RifImage(context, ptr);
+        }
+
         public IntPtr Map(MapType mapType)
         {
             ImageMap(Ptr, mapType, out IntPtr output);

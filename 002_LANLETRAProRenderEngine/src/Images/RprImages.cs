@@ -8,6 +8,7 @@ using LANLETRA.ProRender.Framework.Events;
 using LANLETRA.ProRender.Framework.Logging;
 using LANLETRA.ProRender.Framework.Maths;
 using static LANLETRA.ProRender.Engine.Core.Rpr;
+using ImageFormat = LANLETRA.ProRender.Engine.Core.Rpr.ImageFormat;
 
 namespace LANLETRA.ProRender.Engine.Images
 {

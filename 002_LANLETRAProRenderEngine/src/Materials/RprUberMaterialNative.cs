@@ -149,13 +149,13 @@ namespace LANLETRA.ProRender.Engine.Materials
                 // The hybrid context gets only colour, weight, roughness and IOR for refraction.
                 if (!this.System.Context.IsHybrid)
                 {
-                    SetParameter(MaterialInput.UBER_REFRACTION_THIN_SURFACE, (uint)(data.RefractionIsThinSurface > 0 ? 1 : 0));
+                    SetParameter(MaterialInput.UBER_REFRACTION_THIN_SURFACE, (uint)(data.RefractionIsThinSurface ? 1 : 0));
                     SetParameter(MaterialInput.UBER_REFRACTION_ABSORPTION_DISTANCE, data.RefractionAbsoprtionDistance);
                     SetParameter(MaterialInput.UBER_REFRACTION_ABSORPTION_COLOR, data.RefractionAbsoprtionColor);
                     SetParameter(MaterialInput.UBER_REFRACTION_CAUSTICS, (uint)(data.RefractionCaustics ? 1 : 0));
 
                     // This overrides the IOR set above, so it must come after it.
-                    if (data.RefractionIsThinSurface > 0.0f)
+                    if (data.RefractionIsThinSurface)
                     {
                         // for thin surface materials use 1 IOR
                         // from tahoe
@@ -432,7 +432,7 @@ namespace LANLETRA.ProRender.Engine.Materials
             {
                 Id = FlakesNormalTextureId, 
                 Path = IoUtilities.GetLocalPath(FlakesNormalTexturePath),
-                UvScale = new Vector3(density, density, density),
+                UvScale = new Vector2(density, density),
                 Multiplier = data.MetallicFlakeAngle * 1.2f, 
                 UvTriplanar = true
             };
@@ -441,7 +441,7 @@ namespace LANLETRA.ProRender.Engine.Materials
             {
                 Id = FlakesDensityTextureId, 
                 Path = IoUtilities.GetLocalPath(FlakesDensityTexturePath),
-                UvScale = new Vector3(density, density, density),
+                UvScale = new Vector2(density, density),
                 Multiplier = data.ReflectionWeight, 
                 UvTriplanar = true
             };
