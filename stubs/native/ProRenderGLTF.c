@@ -12,9 +12,10 @@
 #include <stdint.h>
 #include <stdio.h>
 
+/* Numbered as the Engine's Rpr.Status (stubs/Rpr/Rpr.cs). */
 #define STATUS_SUCCESS 0
-#define STATUS_INVALID_PARAMETER (-12)
-#define STATUS_IO_ERROR (-22)
+#define STATUS_INVALID_PARAMETER (-11)
+#define STATUS_IO_ERROR (-18)
 
 int rprExportToGLTF(const char *filename, void *context, void *material_system, void *uber_context,
                     void *scenes, int64_t scene_count)

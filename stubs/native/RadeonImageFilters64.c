@@ -61,6 +61,7 @@ typedef struct storage
     unsigned char *data;
     size_t bytes;
     int refs;
+    int external; /* data is the renderer's own frame buffer memory: not freed here */
     struct storage *next;
 } storage;
 
@@ -215,7 +216,8 @@ static void release_storage(storage *gone)
             *p = gone->next;
             break;
         }
-    free(gone->data);
+    if (!gone->external)
+        free(gone->data);
     free(gone);
 }
 
@@ -453,6 +455,14 @@ int rifContextCreateImageFromOpenClMemory(void *ctx, const rif_image_desc *desc,
     (void)is_image;
     pthread_mutex_lock(&lock);
     status = create_image(ctx, desc, mem, NULL, out_image);
+    /* The OpenCL memory handle is the address of the frame buffer's pixels: filter them in place. */
+    if (status == RIF_SUCCESS && mem != NULL && ((image *)*out_image)->store->refs == 1)
+    {
+        storage *s = ((image *)*out_image)->store;
+        free(s->data);
+        s->data = mem;
+        s->external = 1;
+    }
     pthread_mutex_unlock(&lock);
     return status;
 }

@@ -11,9 +11,10 @@
 #include <stdint.h>
 #include <stdio.h>
 
+/* Numbered as the Engine's Rpr.Status (stubs/Rpr/Rpr.cs). */
 #define STATUS_SUCCESS 0
-#define STATUS_INVALID_PARAMETER (-12)
-#define STATUS_IO_ERROR (-22)
+#define STATUS_INVALID_PARAMETER (-11)
+#define STATUS_IO_ERROR (-18)
 
 int rprsExport(const char *rprs_file_name, void *context, void *scene,
                int32_t int_number, const char **int_names, const int32_t *int_values,

@@ -111,12 +111,12 @@ namespace LANLETRA.ProRender.CADKit.Animations
             switch (Model.FrameCompletionType)
             {
                 case FrameCompletionType.Time:
-                    completion.Behavior = CompletionType.TimeLimit;
+                    completion.Type = CompletionType.Time;
                     completion.TimeLimit.TimeSpan = Model.Data.FrameCompletion.Time;
                     break;
 
                 case FrameCompletionType.Iterations:
-                    completion.Behavior = CompletionType.PassCount;
+                    completion.Type = CompletionType.Iterations;
                     completion.PassLimit.LimitCount = Model.Data.FrameCompletion.Iterations;
                     break;
             }

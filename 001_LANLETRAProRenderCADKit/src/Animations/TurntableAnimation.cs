@@ -78,7 +78,7 @@ namespace LANLETRA.ProRender.CADKit.Animations
             Camera.Distance = (float)Model.TurntableDistance;
             Camera.FocalLength = (float)Model.TurntableFocalLength;
 
-            Cameras.SetActiveCameraType(CameraType.Orbit);
+            Cameras.SetActiveCameraType(CameraType.OrbitCamera);
 
             // Initialize camera at start
             UpdateCamera();
@@ -107,7 +107,7 @@ namespace LANLETRA.ProRender.CADKit.Animations
             float azimuth = Maths.Lerp(startAngle, endAngle, TotalProgress);
             Camera.Azimuth = azimuth;
 
-            if (Model.TurntableType == TurntableType.Environment)
+            if (Model.TurntableType == TurntableType.RotateModel)
             {
                 // The same azimuth drives the environment, so the lighting turns in step with the
                 // camera.

@@ -233,9 +233,7 @@ namespace LANLETRA.ProRender.Engine.Cameras
             {
                 ApplyToScene();
 
-                // Direction is passed in the look-at slot, which in the renderer's call is the
-                // point being looked at.
-                Rpr.CameraLookAt(Ptr, Position.X, Position.Y, Position.Z, Direction.X, Direction.Y, Direction.Z, Up.X, Up.Y, Up.Z);
+                Rpr.CameraLookAt(Ptr, Position.X, Position.Y, Position.Z, _target.X, _target.Y, _target.Z, Up.X, Up.Y, Up.Z);
                 Rpr.CameraSetMode(Ptr, Rpr.CameraMode.PERSPECTIVE);
                 Rpr.CameraSetFocalLength(Ptr, _focalLength);
 

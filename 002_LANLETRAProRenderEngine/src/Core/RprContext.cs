@@ -375,7 +375,7 @@ namespace LANLETRA.ProRender.Engine.Core
             // below compares against the resolved value.
             _deviceFlags = RprDevices.GetCreationFlags(config);
             this.AllDevicesWhiteListed = RprDevices.AllWhiteListed(_deviceFlags);
-            this.IsUsingCpu = false;
+            this.IsUsingCpu = (_deviceFlags & (uint)Rpr.CreationFlags.ENABLE_CPU) != 0;
 
             var plugin = Path.Combine(IoUtilities.GetExecutingDirectory(), "Tahoe64.dll");
 

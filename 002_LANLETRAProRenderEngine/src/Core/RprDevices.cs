@@ -43,9 +43,9 @@ namespace LANLETRA.ProRender.Engine.Core
                 // flags only for GPU(s)
                 if (allGPUsFlag == null)
                 {
-                    // Takes the flag of the first device typed GPU. When there is none,
-                    // FirstOrDefault gives 0 and that 0 is cached for the life of the process.
-                    allGPUsFlag = RprDevices.RenderDevices.Where(rd => rd.Type == RenderDeviceType.GPU).Select(rd => rd.Flag).FirstOrDefault();
+                    // The flags of all GPUs (typed GPU0..GPU15) together; 0 without a GPU, cached
+                    // for the life of the process.
+                    allGPUsFlag = RprDevices.RenderDevices.Where(rd => rd.Type >= RenderDeviceType.GPU0).Aggregate(0u, (flags, rd) => flags | rd.Flag);
                 }
 
                 return allGPUsFlag.Value;
@@ -60,8 +60,7 @@ namespace LANLETRA.ProRender.Engine.Core
                 // flags for GPU(s) + CPU
                 if (allGPUsPlusCPUFlag == null)
                 {
-                    // Caches 0 when no device is typed GPU_CPU.
-                    allGPUsPlusCPUFlag = RprDevices.RenderDevices.Where(rd => rd.Type == RenderDeviceType.GPU_CPU).Select(rd => rd.Flag).FirstOrDefault();
+                    allGPUsPlusCPUFlag = AllGPUsFlag | (uint)Rpr.CreationFlags.ENABLE_CPU;
                 }
 
                 return allGPUsPlusCPUFlag.Value;
@@ -151,6 +150,8 @@ namespace LANLETRA.ProRender.Engine.Core
                 case RenderDeviceType.GPU7:
                     return (uint)Rpr.CreationFlags.ENABLE_GPU7;
                 default:
+                    if (device >= RenderDeviceType.GPU8 && device <= RenderDeviceType.GPU15)
+                        return (uint)Rpr.CreationFlags.ENABLE_GPU8 << (int)(device - RenderDeviceType.GPU8);
                     throw new NotSupportedException($"Unsupported RenderingType: {device}");
             }
         }

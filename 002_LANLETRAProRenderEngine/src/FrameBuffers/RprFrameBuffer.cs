@@ -47,6 +47,11 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
             }
         }
 
+        /// <summary>
+        /// The GL texture that holds the final output (see UseGLTexture), 0 while there is none.
+        /// </summary>
+        public uint GLTextureId => _glTexture != null ? _glTexture.Id : 0;
+
         [Flags]
         public enum Properties
         {
@@ -75,6 +80,8 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
 
         private bool _disposed;
 
+        private RprOpenGLTexture _glTexture;
+
         public RprFrameBuffer(IRprRenderer renderer, bool requiresResolve, bool normalizeOnly)
         {
             Renderer = renderer;
@@ -91,6 +98,7 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
             base.Dispose();
 
             DeleteBuffers();
+            _glTexture?.Dispose();
             _width = 0;
             _height = 0;
             IsEnabled = false;
@@ -155,6 +163,21 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
             }
         }
 
+        /// <summary>
+        /// Makes the buffer that holds the final output (ResolvedPtr) a frame buffer over a GL
+        /// texture, for a GL viewport to draw; the buffers are recreated on it.
+        /// </summary>
+        public void UseGLTexture()
+        {
+            if (_glTexture != null)
+            {
+                return;
+            }
+
+            _glTexture = new RprOpenGLTexture((RprContext)Context);
+            CreateBuffers();
+        }
+
         public virtual void Clear()
         {
             if (Ptr == IntPtr.Zero)
@@ -187,6 +210,11 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
             {
                 Core.Rpr.ContextResolveFrameBuffer(Context.Ptr, Ptr, _resolvedPtr, NormalizeOnly);
                 _resolved = true;
+            }
+
+            if (_glTexture != null)
+            {
+                Context.GLContext.SetFrameReady(true);
             }
         }
 
@@ -289,9 +317,20 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
                     Type = 3
                 };
 
-                Core.Rpr.ContextCreateFrameBuffer(Context.Ptr, format, new IntPtr(&desc), out _ptr);
+                if (_glTexture != null && !RequiresResolve)
+                {
+                    _glTexture.SetSize(Width, Height, ref _ptr);
+                }
+                else
+                {
+                    Core.Rpr.ContextCreateFrameBuffer(Context.Ptr, format, new IntPtr(&desc), out _ptr);
+                }
 
-                if (RequiresResolve)
+                if (RequiresResolve && _glTexture != null)
+                {
+                    _glTexture.SetSize(Width, Height, ref _resolvedPtr);
+                }
+                else if (RequiresResolve)
                 {
                     Core.Rpr.ContextCreateFrameBuffer(Context.Ptr, format, new IntPtr(&desc), out _resolvedPtr);
                 }

@@ -119,7 +119,7 @@ namespace LANLETRA.ProRender.CADKit.Data.Scene
             // Update targets
             foreach (DecalTarget target in Data.Targets)
             {
-                if (target.Id == null) return;
+                if (target.Id == null) continue;
                 BodyData body = ModelData.GetBodyByUid(target.Id);
                 target.SetTransform(body.Transform);
             }
@@ -215,7 +215,7 @@ namespace LANLETRA.ProRender.CADKit.Data.Scene
 
             RemoveTargetFace(face);
 
-            EndBatchUpdate(nameof(RemoveTargetBody), bodyId);
+            EndBatchUpdate(nameof(RemoveTargetFace), bodyId, faceId);
         }
 
         public void FitToObjects(double aspectRatio)
@@ -227,7 +227,7 @@ namespace LANLETRA.ProRender.CADKit.Data.Scene
 
             BeginBatchUpdate();
 
-            if (aspectRatio > 0)
+            if (aspectRatio > 1)
             {
                 // Data fields are written directly so the LockRatio setters do not rework the
                 // size. For size 4 and ratio 2: width 4, height 2.

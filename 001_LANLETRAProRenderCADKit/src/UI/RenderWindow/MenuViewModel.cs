@@ -199,7 +199,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow
 
 			// Fire up a SaveFileDialog
 			ImageFileUtility imageFileUtility = new ImageFileUtility();
-			SaveFileDialog frameBufferSaveDialog = imageFileUtility.GetFileSaveDialog();
+			SaveFileDialog frameBufferSaveDialog = imageFileUtility.GetFileSaveDialog(Data.SceneData.RenderCompletion.AutoSave.AutoSavePath);
 
 			// Set The Initial Directory
 			string initialDirectory = GetCurrentDirectory(ModelData.Directory);
@@ -375,8 +375,8 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow
 				}
 				catch (Exception e)
 				{
-					Log.Error(string.Format("MenuViewModel::ExportSceneAsGltf(): Failed to Export ProRender Scene to '{0}' due to '{1}'.", dialog.FileName, e.Message), e, true);
-					MessageBox.Show(string.Format("Failed to Export Pro Render Scene to '{0}' due to '{1}'.", dialog.FileName, e.Message));
+					Log.Error(string.Format("MenuViewModel::ExportSceneAsGltf(): Failed to Export glTF Scene to '{0}' due to '{1}'.", dialog.FileName, e.Message), e, true);
+					MessageBox.Show(string.Format("Failed to Export glTF Scene to '{0}' due to '{1}'.", dialog.FileName, e.Message));
 				}
 			}
 		}
@@ -412,7 +412,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow
 			// instead of failing on null.
 			var bounds = modelData == null || modelData.Bounds == null ? new Framework.Maths.BoundingBox() : modelData.Bounds;
 
-			Renderer.Systems.Cameras.OrbitCamera.LookAt(bounds, 0.0f, true);
+			Renderer.Systems.Cameras.OrbitCamera.LookAt(bounds, 0.0f, true, true);
 		}
 
 		private void UpdateCameras()
@@ -421,7 +421,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow
 
 			// This is true only when the active camera is of the Orbit type. Any other camera type
 			// clears it.
-			OrbitCameraActive = cameras.ActiveCamera.Type == CameraType.Orbit;
+			OrbitCameraActive = cameras.ActiveCamera.Type == CameraType.OrbitCamera;
 			// This lets the menu offer the data camera only when it has data.
 			HasDataCamera = cameras.DataCamera.HasData;
 		}

@@ -190,8 +190,8 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
             this.FrameBuffer = frameBuffer;
 
             /// init lists
-            this.FrameCompletionTypes = new List<FrameCompletionType> { FrameCompletionType.AllTiles, FrameCompletionType.OneSample };
-            this.TurntableTypes = new List<TurntableType> { TurntableType.Orbit, TurntableType.Elliptical };
+            this.FrameCompletionTypes = new List<FrameCompletionType> { FrameCompletionType.Time, FrameCompletionType.Iterations };
+            this.TurntableTypes = new List<TurntableType> { TurntableType.RotateCamera, TurntableType.RotateModel };
 
             /// setup model/descriptor
             this.Model = data.GetModel<AnimationModel>();
@@ -286,7 +286,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
         public void Handle(RprCameraChanged message)
         {
             /// just handle orbit cameras for now.
-            if (message.Camera.Type != CameraType.Orbit)
+            if (message.Camera.Type != CameraType.OrbitCamera)
             {
                 // Only orbit camera changes can seed the turntable distance, since it is copied
                 // from the orbit camera.
@@ -449,7 +449,8 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
             /// check if empty
             if (string.IsNullOrEmpty(outputPath))
             {
-                /// invalid
+                /// invalid, but nothing to report
+                this.OutputPathError = false;
                 this.OutputPathValid = false;
 
                 /// done

@@ -70,9 +70,9 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
         public CompletionViewModel(IDataService data, ICommandService commands, IEventAggregator events) : base(data, commands, events)
         {
             CompletionTypes = new List<CompletionType>();
-            CompletionTypes.Add(CompletionType.Pause);
-            CompletionTypes.Add(CompletionType.LogStats);
-            CompletionTypes.Add(CompletionType.Exit);
+            CompletionTypes.Add(CompletionType.Unlimited);
+            CompletionTypes.Add(CompletionType.Time);
+            CompletionTypes.Add(CompletionType.Iterations);
 
             var data_ = GlobalData.LoadFromRegistry();
             NotifyOnCompletion = data_.NotifyOnRenderCompletion;

@@ -299,7 +299,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
             ClearDecalViewModels();
             // The list shows Model.Decals in reverse, so the last decal in the model appears at
             // the top.
-            foreach (DecalModel dm in Model.Decals.Reverse())
+            foreach (DecalModel dm in Enumerable.Reverse(Model.Decals))
             {
                 DecalViewModel dvm = new DecalViewModel(this, _view, _renderer, _frameBuffers, dm, Data, Commands, Events);
                 Decals.Add(dvm);
@@ -310,7 +310,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
         }
         private void ReorderDecalViewModels()
         {
-            IEnumerable<DecalModel> reversedDecals = Model.Decals.Reverse();
+            IEnumerable<DecalModel> reversedDecals = Enumerable.Reverse(Model.Decals);
 
             string prevId = SelectedDecal != null ? SelectedDecal.DecalData.Id : null;
 

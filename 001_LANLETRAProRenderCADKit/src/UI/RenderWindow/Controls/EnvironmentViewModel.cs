@@ -85,13 +85,12 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
 
             BackgroundOptions = new List<BackgroundType>
             {
-                BackgroundType.Color, BackgroundType.Image, BackgroundType.Gradient, 
-                BackgroundType.SkySolidSun, BackgroundType.SkyPhysical
+                BackgroundType.Color, BackgroundType.Image, BackgroundType.Gradient
             };
 
             EnvironmentTypes = new List<EnvironmentType>
             {
-                EnvironmentType.Image
+                EnvironmentType.Ibl
             };
             
             // A 2x2 transparent placeholder for the gradient preview, because the gradient itself
@@ -142,7 +141,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
         {
             if (!Model.OverrideEnvironment && !EnvironmentData.CustomSettingsSet)
             {
-                _backgroundData = message.BackgroundData;
+                _backgroundData = message.Data;
                 LoadDefaults();
             }
         }
@@ -330,7 +329,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
             {
                 BackgroundImage = null;
                 BackgroundImageError = true;
-                Log.Error("Unable to load preview image " + path, ex, showMsgBox: true);
+                Log.Error("Unable to load preview image " + path, ex, writeToOutput: true);
             }
         }
 
@@ -364,7 +363,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
             {
                 EnvironmentImage = null;
                 EnvironmentImageError = true;
-                Log.Error("Unable to load preview image " + path, ex, showMsgBox: true);
+                Log.Error("Unable to load preview image " + path, ex, writeToOutput: true);
             }
         }
     }

@@ -42,7 +42,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
             _view = view;
 
             MeshQualities = new List<MeshQuality>();
-            MeshQualities.Add(MeshQuality.Lowest);
+            MeshQualities.Add(MeshQuality.Scene);
             MeshQualities.Add(MeshQuality.Low);
             MeshQualities.Add(MeshQuality.Medium);
             MeshQualities.Add(MeshQuality.High);

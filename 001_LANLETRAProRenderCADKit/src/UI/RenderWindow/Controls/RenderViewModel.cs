@@ -89,7 +89,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
                 // Certified devices show their plain name; others get the "(uncertified)" suffix.
                 string name = device.Name + (device.IsWhiteListed ? "" : " (uncertified)");
 
-                Devices.Add(new Device(name, device.RenderType));
+                Devices.Add(new Device(name, (RenderType)device.Type));
             }
 
             // Clear removes the selected item, so the selection is re-picked from the new list.

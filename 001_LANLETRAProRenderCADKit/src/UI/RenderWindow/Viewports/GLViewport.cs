@@ -51,15 +51,18 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Viewports
 
             renderer.Systems.FrameBuffers.Acquire(frameBuffers =>
             {
-                _frameWidth = frameBuffers.Width;
-                _frameHeight = frameBuffers.Height;
+                _frameWidth = frameBuffers.Size.X;
+                _frameHeight = frameBuffers.Size.Y;
 
                 UpdateRect();
 
                 // The "output" composite's GL texture is drawn first, and layers render in list
                 // order, so the highlight and axis layers are drawn over it.
                 var outputFrameBuffer = (RprOutputFrameBuffer)frameBuffers.GetComposite("output");
-                AddLayer(new RprGLLayer(Renderer, outputFrameBuffer.GLTextureId));
+                var depthFrameBuffer = frameBuffers.GetComposite("depth");
+                outputFrameBuffer.UseGLTexture();
+                depthFrameBuffer?.UseGLTexture();
+                AddLayer(new RprGLLayer(Renderer, outputFrameBuffer.GLTextureId, depthFrameBuffer?.GLTextureId ?? 0));
 
                 AddLayer(new HighlightGLLayer(Renderer, Events));
                 AddLayer(new AxisGLLayer(100));
@@ -113,8 +116,8 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Viewports
 
             Renderer.Systems.FrameBuffers.Acquire(frameBuffers =>
             {
-                _frameWidth = frameBuffers.Width;
-                _frameHeight = frameBuffers.Height;
+                _frameWidth = frameBuffers.Size.X;
+                _frameHeight = frameBuffers.Size.Y;
 
                 UpdateRect();
             });

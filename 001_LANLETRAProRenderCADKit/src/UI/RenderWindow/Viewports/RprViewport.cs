@@ -133,7 +133,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Viewports
             {
                 // On the CPU the colour AOV is used directly; other devices read the resolved
                 // "output" composite.
-                return frameBuffers.GetAovData32(Aov.Color, dest);
+                return frameBuffers.GetAovData32(Aov.COLOR, dest);
             }
 
             // otherwise get the fully resolved buffer

@@ -29,10 +29,11 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls.Effects
             {
                 UriSource = IoUtilities.GetPackUri("UI/RenderWindow/Controls/Effects/BackgroundPreviewFx.ps", typeof(BackgroundPreviewEffect))
             };
-            // Pushes the default black colours so the shader starts with defined values before any
-            // colour is set.
+            // Pushes the default black colours and the enabled flag so the shader starts with
+            // defined values before any colour is set.
             UpdateShaderValue(TopColorProperty);
             UpdateShaderValue(BottomColorProperty);
+            UpdateShaderValue(IsEnabledProperty);
         }
 
         public Color TopColor

@@ -31,13 +31,15 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls.Effects
                 {
                     UriSource = IoUtilities.GetPackUri("UI/RenderWindow/Controls/Effects/EnvironmentPreviewFx.ps", typeof(EnvironmentPreviewEffect))
                 };
-            // Pushes the initial sampler value so the shader has input before any property is set.
+            // Pushes the initial sampler value and the enabled flag so the shader has them before
+            // any property is set.
             UpdateShaderValue(InputProperty);
+            UpdateShaderValue(IsEnabledProperty);
         }
 
-        public System.Drawing.Brush Input
+        public System.Windows.Media.Brush Input
         {
-            get { return (System.Drawing.Brush)GetValue(InputProperty); }
+            get { return (System.Windows.Media.Brush)GetValue(InputProperty); }
             set { SetValue(InputProperty, value); }
         }
 

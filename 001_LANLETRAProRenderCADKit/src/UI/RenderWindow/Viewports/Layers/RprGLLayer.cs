@@ -55,7 +55,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Viewports.Layers
             uniform sampler2D depthTexture;
             uniform float zNear;
             uniform float zFar;
-            uniform int isPerspective;
+            uniform bool isPerspective;
             varying vec3 vTexCoord;
 
             void main()
