@@ -69,7 +69,7 @@ namespace LANLETRA.ProRender.CADKit.Animations
 
             _fileName = Path.GetFileNameWithoutExtension(Model.Data.FullOutputPath);
             // An output of out\clip.avi uses out\clip_frames for its frames.
-            _framesPath = Path.GetDirectoryName(Model.Data.FullOutputPath) + @"\" + _fileName + "_frames";
+            _framesPath = Path.Combine(Path.GetDirectoryName(Model.Data.FullOutputPath), _fileName + "_frames");
 
             // GetDuration runs before the subclass constructor body, so it must not depend on
             // state set there. At 24 fps, 2.5 s gives 60 frames and 0.1 s gives 3; zero duration
@@ -193,7 +193,7 @@ namespace LANLETRA.ProRender.CADKit.Animations
 
                 // Write the intermediate frame as a .PNG file.
                 string frameStr = _renderedFrames.ToString("D4");
-                string filePath = _framesPath + @"\" + _fileName + "_" + frameStr + ".png";
+                string filePath = Path.Combine(_framesPath, _fileName + "_" + frameStr + ".png");
 
                 FrameBuffer.WriteToFile(filePath, ImageFormat.Png);
 
@@ -298,7 +298,7 @@ namespace LANLETRA.ProRender.CADKit.Animations
             try
             {
                 string videoFileName = Path.ChangeExtension(Model.Data.FullOutputPath, "avi");
-                string inputPath = _framesPath + @"\" + _fileName + "_";
+                string inputPath = Path.Combine(_framesPath, _fileName + "_");
                 string encoderPath = Path.Combine(IoUtilities.GetExecutingDirectory(), VideoEncoder);
                 // -r before -i sets the input frame rate, -y overwrites an existing video, and
                 // %04d matches the frame names. At 24 fps this yields "-r 24 -y -i

@@ -1,5 +1,5 @@
 using System.IO;
-using System.Resources;
+using System.Runtime.CompilerServices;
 using LANLETRA.ProRender.CADKit.Commands;
 using LANLETRA.ProRender.CADKit.Data;
 using LANLETRA.ProRender.CADKit.Render;
@@ -51,7 +51,9 @@ namespace LANLETRA.ProRender.CADKit.Api
             Config = JsonConfig.CreateFromFile(configPath);
             Log.Start(Config, RprApiVersion);
             GlobalData.Initialize(Config);
-            Localize.Initialize(new ResourceManager("LANLETRA.ProRender.Framework.Localization.Strings", typeof(SceneData).Assembly));
+            // The device chosen in the Render panel (stored in the registry) takes effect here, at the next start.
+            Config.Renderer.DeviceFlags = RprDevices.GetCreationFlags((RenderDeviceType)GlobalData.LoadFromRegistry().RenderingType);
+            Localize.Initialize(Properties.Resources.ResourceManager);
 
             SceneData.SetModelDirectory(modelDirectory);
             SceneData.SetPlatformDirectory(platformDirectory);
@@ -60,10 +62,16 @@ namespace LANLETRA.ProRender.CADKit.Api
             var scripting = new ScriptEngine();
             Commands = new CommandService(scripting, Events);
             Data = new DataService(Commands, scripting, Events);
-            Data.SetSceneData(sceneData);
 
+            // The scene data is set once the renderer listens: the renderer takes its completion
+            // settings from the SceneDataChanged this publishes, and its systems the section messages.
             Renderer = new RprRenderer(Events);
-            Renderer.Initialize(Data.SceneData, Config);
+            Renderer.Initialize(sceneData, Config);
+            // Subscribed again, after the engine's systems: the background the data service sends
+            // in answer to the host's (environment override, lighting) then reaches them last.
+            Events.Unsubscribe(Data);
+            Events.Subscribe(Data);
+            Data.SetSceneData(sceneData);
 
             FrameBuffer = new FrameBuffer(Renderer);
 
@@ -77,11 +85,21 @@ namespace LANLETRA.ProRender.CADKit.Api
         /// </summary>
         public static void OpenRenderWindow()
         {
+            ShowRenderWindow();
+
+            Renderer.Start();
+        }
+
+        /// <summary>
+        /// Kept apart from the methods that run before the window, and never inlined into them:
+        /// where WPF is absent (Mono) only the call of this method fails, with the kit started.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void ShowRenderWindow()
+        {
             var window = new RenderWindowView();
             window.Initialize(Renderer.Systems.FrameBuffers);
             window.Show();
-
-            Renderer.Start();
         }
 
         public static void End()
@@ -96,7 +114,8 @@ namespace LANLETRA.ProRender.CADKit.Api
         /// </summary>
         private class KitEvents :
             IEventHandler<RenderAutoSave>,
-            IEventHandler<RenderError>
+            IEventHandler<RenderError>,
+            IEventHandler<RenderComplete>
         {
             public void Handle(RenderAutoSave message)
             {
@@ -117,6 +136,17 @@ namespace LANLETRA.ProRender.CADKit.Api
             public void Handle(RenderError message)
             {
                 Log.Error(message.Message);
+            }
+
+            /// <summary>
+            /// The user's choice (Completion panel) is read from the registry at each completion.
+            /// </summary>
+            public void Handle(RenderComplete message)
+            {
+                if (GlobalData.LoadFromRegistry().NotifyOnRenderCompletion)
+                {
+                    Log.Info($"Render complete: {Renderer.Iteration} iterations");
+                }
             }
         }
     }

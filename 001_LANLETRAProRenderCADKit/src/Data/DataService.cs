@@ -56,7 +56,7 @@ namespace LANLETRA.ProRender.CADKit.Data
             IntermediateData = new IntermediateData();
 
             // Subscribed before the models are built, so this service handles every message before
-            // the panels and the engine do.
+            // the panels do (CadKit.Start subscribes it again after the engine).
             events.Subscribe(this);
 
             Add(new AnimationModel(commands, scripting, events));

@@ -273,8 +273,10 @@ namespace LANLETRA.ProRender.Engine.Background
                     IblOverrideImage = envLight.Image;
                     IblOverrideLight = envLight.Light;
                     break;
+                case BackgroundType.None:
                 case BackgroundType.Keep:
-                    // Keep drops the override light and image, leaving only the environment light.
+                    // None and Keep drop the override light and image, leaving only the
+                    // environment light.
                     RprBackgroundUtil.ClearBackgroundImage(Context.Scene.Ptr, ImagesCache);
                     CleanUpIblOverrideLight();
                     break;

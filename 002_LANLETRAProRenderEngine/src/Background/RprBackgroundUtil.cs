@@ -452,9 +452,7 @@ namespace LANLETRA.ProRender.Engine.Background
             //if environment image is set use it for both env light and background
             if (!string.IsNullOrEmpty(data.EnvironmentImagePath) && File.Exists(data.EnvironmentImagePath))
             {
-                // The background is loaded from BackgroundImagePath, not from the environment path
-                // checked above.
-                return ApplyBackgroundImage(context, scene, IntPtr.Zero, imageList, data, data.BackgroundImagePath);
+                return ApplyBackgroundImage(context, scene, IntPtr.Zero, imageList, data, data.EnvironmentImagePath);
             }
 
             if (data.BackgroundImageHdr != null)

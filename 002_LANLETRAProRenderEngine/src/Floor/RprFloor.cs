@@ -143,6 +143,11 @@ namespace LANLETRA.ProRender.Engine.Floor
                     // leads to one rebuild on the next apply.
                     CreateFloorPlanes();
                     _floorDataChanged = false;
+                    // New planes start from their defaults, so the scene settings and the hidden
+                    // state are applied to them again below.
+                    _floorSceneDataChanged = true;
+                    _visibilityChanged = true;
+                    _visibilityInitialized = false;
 
                     refresh = RefreshFlags.RestartRender;
                 }

@@ -327,6 +327,7 @@ namespace LANLETRA.ProRender.Engine.Materials
                 {
                     _environmentBrightness = data.EnvironmentBrightness;
                     _environmnetBrightnessChanged = true;
+                    Changed();
                 }
 
                 // Only an Undefined environment type is scanned for light sources. Any other type

@@ -148,9 +148,10 @@ namespace LANLETRA.ProRender.Framework.Data
 		}
 
 		/// <summary>
-		/// Returns true when there is no previous state or when the path, type, mirror flag, image
-		/// buffers or sun and sky hash differ. Changes to rotation, colour, brightness, flip, size,
-		/// flatten or direction alone return false.
+		/// Returns true when there is no previous state or when the path, type, colour (the single
+		/// colour environment is built from it), mirror flag, image buffers or sun and sky hash
+		/// differ. Changes to rotation, brightness, flip, size, flatten or direction alone return
+		/// false.
 		/// </summary>
 		public bool CreateEnvironmentRequired(BackgroundData other)
 		{
@@ -160,7 +161,7 @@ namespace LANLETRA.ProRender.Framework.Data
 			}
 
 			if (Equals(EnvironmentImagePath, other.EnvironmentImagePath) && EnvironmentType.Equals(other.EnvironmentType) &&
-			    Equals(EnvironmentMirror, other.EnvironmentMirror) && Equals(EnvironmentImageHdr, other.EnvironmentImageHdr) &&
+			    EnvironmentColor.Equals(other.EnvironmentColor) && Equals(EnvironmentMirror, other.EnvironmentMirror) && Equals(EnvironmentImageHdr, other.EnvironmentImageHdr) &&
 			    Equals(EnvironmentImageLdr, other.EnvironmentImageLdr) && Equals(EnvironmentImageRgbe, other.EnvironmentImageRgbe) &&
 				SunSkySettingsHash.Equals(other.SunSkySettingsHash))
 			{

@@ -104,6 +104,7 @@ namespace LANLETRA.ProRender.Framework.Data
                 EnvironmentImagePath = FullEnvironmentImagePath.ToLower(),
                 BackgroundImagePath = FullBackgroundImagePath.ToLower(),
                 BackgroundType = BackgroundType,
+                EnvironmentType = EnvironmentType,
                 EnvironmentColor = TopGradientColor,
                 TopGradientColor = TopGradientColor,
                 BottomGradientColor = BottomGradientColor,

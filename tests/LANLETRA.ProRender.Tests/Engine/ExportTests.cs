@@ -96,7 +96,7 @@ namespace LANLETRA.ProRender.Tests.Engine
         [Fact]
         public void Export_IntoAMissingFolder_ThrowsIoError()
         {
-            using (var rig = new RendererRig())
+            using (var rig = RenderedRig())
             {
                 var missing = Path.Combine(_dir, "missing");
 

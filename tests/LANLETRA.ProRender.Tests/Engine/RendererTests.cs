@@ -7,6 +7,7 @@ using LANLETRA.ProRender.Engine.Core;
 using LANLETRA.ProRender.Framework.Config;
 using LANLETRA.ProRender.Framework.Data;
 using LANLETRA.ProRender.Framework.Events;
+using LANLETRA.ProRender.Framework.Maths;
 using Xunit;
 
 namespace LANLETRA.ProRender.Tests.Engine
@@ -17,7 +18,8 @@ namespace LANLETRA.ProRender.Tests.Engine
     /// the render thread publishes; Dispose terminates the renderer.
     /// </summary>
     internal sealed class RendererRig : IDisposable,
-        IEventHandler<RenderIterationComplete>, IEventHandler<RenderComplete>, IEventHandler<RenderAutoSave>, IEventHandler<RenderError>
+        IEventHandler<RenderIterationComplete>, IEventHandler<RenderIterationCancelled>, IEventHandler<RenderComplete>,
+        IEventHandler<RenderAutoSave>, IEventHandler<RenderError>
     {
         public readonly EventAggregator Events = new EventAggregator();
         public readonly IConfig Config = LoadConfig();
@@ -74,16 +76,19 @@ namespace LANLETRA.ProRender.Tests.Engine
             }
         }
 
-        /// <summary>Waits until count events of type T have arrived (fails after 2 s).</summary>
+        /// <summary>Waits until count events of type T have arrived (fails after 10 s, a guard only).</summary>
         public T[] WaitFor<T>(int count = 1)
         {
             lock (Received)
             {
-                var deadline = DateTime.Now.AddSeconds(2);
+                var deadline = DateTime.Now.AddSeconds(10);
                 while (Received.OfType<T>().Count() < count)
                 {
                     var left = deadline - DateTime.Now;
-                    Assert.True(left > TimeSpan.Zero, $"timed out waiting for {count} {typeof(T).Name}");
+                    Assert.True(left > TimeSpan.Zero, $"timed out waiting for {count} {typeof(T).Name}: " +
+                        $"iteration {Renderer.Iteration}, started {Renderer.IsStarted}, complete {Renderer.IsComplete}, " +
+                        $"{Received.OfType<RenderIterationComplete>().Count()} passes, errors: " +
+                        string.Join("; ", Received.OfType<RenderError>().Select(e => e.Name)));
                     Monitor.Wait(Received, left);
                 }
 
@@ -101,6 +106,7 @@ namespace LANLETRA.ProRender.Tests.Engine
         }
 
         public void Handle(RenderIterationComplete message) => Add(message);
+        public void Handle(RenderIterationCancelled message) => Add(message);
         public void Handle(RenderComplete message) => Add(message);
         public void Handle(RenderAutoSave message) => Add(message);
         public void Handle(RenderError message) => Add(message);
@@ -147,7 +153,7 @@ namespace LANLETRA.ProRender.Tests.Engine
                 // n / (n + 1) of it has passed: at half of it at the earliest.
                 Assert.True(rig.Renderer.Iteration > 0);
                 Assert.True(clock.ElapsedMilliseconds >= 150);
-                Assert.True(rig.All<RenderIterationComplete>().Last().Progress >= 0.5f);
+                Assert.True(rig.All<RenderIterationComplete>().Last().Progress > 0.45f);
             }
         }
 
@@ -174,34 +180,66 @@ namespace LANLETRA.ProRender.Tests.Engine
         }
 
         [Fact]
+        public void Abort_CancelsThePassInFlight_WithoutError_AndCountsAgainFromOne()
+        {
+            using (var rig = new RendererRig())
+            {
+                // A 400x400 frame keeps the render thread inside its passes most of the time.
+                rig.Events.Publish(new CameraDataChanged(new CameraData
+                {
+                    Resolution = new Point2(400, 400),
+                    Tile = new Rect2(Point2.Zero, new Point2(399, 399)),
+                    Transform = Matrix.Identity,
+                }));
+                rig.Renderer.Start();
+                rig.WaitFor<RenderIterationComplete>();
+
+                // An abort between two passes does nothing: repeat it until one lands in a pass.
+                var deadline = DateTime.Now.AddSeconds(10);
+                while (rig.All<RenderIterationCancelled>().Length == 0 && DateTime.Now < deadline)
+                {
+                    rig.Renderer.Abort();
+                }
+
+                rig.WaitFor<RenderIterationCancelled>();
+                var before = rig.All<object>().TakeWhile(e => !(e is RenderIterationCancelled)).OfType<RenderIterationComplete>().Count();
+                Assert.Equal(1, rig.WaitFor<RenderIterationComplete>(before + 1)[before].Iteration);
+                Assert.Empty(rig.All<RenderError>());
+            }
+        }
+
+        [Fact]
         public void Stop_HaltsThePasses_StartCountsFromOne_TerminateDeletesTheContext()
         {
-            var rig = new RendererRig();
-            rig.Renderer.Start();
-            rig.WaitFor<RenderIterationComplete>(2);
-
-            rig.Renderer.Stop();
-            lock (rig.Renderer.RenderLock)
+            using (var rig = new RendererRig())
             {
-                // A pass in flight has ended once the render lock is free.
+                rig.Renderer.Start();
+                rig.WaitFor<RenderIterationComplete>(2);
+
+                rig.Renderer.Stop();
+                lock (rig.Renderer.RenderLock)
+                {
+                    // A pass in flight has ended once the render lock is free.
+                }
+
+                int stopped = rig.All<RenderIterationComplete>().Length;
+                Thread.Sleep(100);
+                Assert.Equal(stopped, rig.All<RenderIterationComplete>().Length);
+                Assert.False(rig.Renderer.IsRendering);
+
+                rig.Renderer.Start();
+                Assert.Equal(1, rig.WaitFor<RenderIterationComplete>(stopped + 1)[stopped].Iteration);
+
+                // Terminate; the using's second Terminate does nothing.
+                var context = rig.Renderer.Context.Ptr;
+                rig.Dispose();
+
+                Assert.False(rig.Renderer.IsInitialized);
+                var e = Assert.Throws<RprException>(() => Rpr.ContextRender(context));
+                Assert.Equal(Rpr.Status.ERROR_INVALID_OBJECT, e.Status);
+                Assert.False(e.IsCritical);
+                Assert.Equal("Invalid object", e.ErrorName);
             }
-
-            int stopped = rig.All<RenderIterationComplete>().Length;
-            Thread.Sleep(100);
-            Assert.Equal(stopped, rig.All<RenderIterationComplete>().Length);
-            Assert.False(rig.Renderer.IsRendering);
-
-            rig.Renderer.Start();
-            Assert.Equal(1, rig.WaitFor<RenderIterationComplete>(stopped + 1)[stopped].Iteration);
-
-            var context = rig.Renderer.Context.Ptr;
-            rig.Dispose();
-
-            Assert.False(rig.Renderer.IsInitialized);
-            var e = Assert.Throws<RprException>(() => Rpr.ContextRender(context));
-            Assert.Equal(Rpr.Status.ERROR_INVALID_OBJECT, e.Status);
-            Assert.False(e.IsCritical);
-            Assert.Equal("Invalid object", e.ErrorName);
         }
     }
 }

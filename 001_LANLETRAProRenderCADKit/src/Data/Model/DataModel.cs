@@ -104,7 +104,7 @@ namespace LANLETRA.ProRender.CADKit.Data.Model
             Commands.Resume();
 
             // If a specific undo method was not specified, then check the memento data
-            if (_undoMethod != null ? !_undoMethod.ArgsEqual(args) : CompareMementoData(_mementoData))
+            if (_undoMethod != null ? _undoMethod.MethodName != executeMethodName || !_undoMethod.ArgsEqual(args) : CompareMementoData(_mementoData))
             {
                 var undoMethod = _undoMethod ?? (new CommandMethod(this, nameof(SetMementoData), _mementoData));
 

@@ -8,24 +8,25 @@ namespace LANLETRA.ProRender.CADKit.UI.Controls
     using System.Windows.Input;
 
     /// <summary>
-    /// Numeric entry with a text field and up/down buttons. Value is clamped to Minimum..Maximum
-    /// and rounded to DecimalPlaces; typed text is committed on ENTER or when the field loses
-    /// focus. CommandBatcher wraps each press (button or field) into one merged undo step.
+    /// Numeric entry with a text field and up/down buttons. What the user enters or steps to is
+    /// clamped to Minimum..Maximum and rounded to DecimalPlaces (a bound value is shown as it is,
+    /// never corrected back into its source); typed text is committed on ENTER or when the field
+    /// loses focus. CommandBatcher wraps each press (button or field) into one merged undo step.
     /// </summary>
     public class NumericUpDown : UserControl
     {
         public static readonly DependencyProperty ValueProperty =
             DependencyProperty.Register(nameof(Value), typeof(double), typeof(NumericUpDown),
                 new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
-                    OnValueChanged, OnCoerceValue));
+                    OnValueChanged));
 
         public static readonly DependencyProperty MinimumProperty =
             DependencyProperty.Register(nameof(Minimum), typeof(double), typeof(NumericUpDown),
-                new PropertyMetadata(double.MinValue, OnRangeChanged));
+                new PropertyMetadata(double.MinValue));
 
         public static readonly DependencyProperty MaximumProperty =
             DependencyProperty.Register(nameof(Maximum), typeof(double), typeof(NumericUpDown),
-                new PropertyMetadata(double.MaxValue, OnRangeChanged));
+                new PropertyMetadata(double.MaxValue));
 
         public static readonly DependencyProperty IncrementProperty =
             DependencyProperty.Register(nameof(Increment), typeof(double), typeof(NumericUpDown),
@@ -33,7 +34,7 @@ namespace LANLETRA.ProRender.CADKit.UI.Controls
 
         public static readonly DependencyProperty DecimalPlacesProperty =
             DependencyProperty.Register(nameof(DecimalPlaces), typeof(int), typeof(NumericUpDown),
-                new PropertyMetadata(2, OnRangeChanged));
+                new PropertyMetadata(2, OnDecimalPlacesChanged));
 
         private readonly TextBox _textBox;
 
@@ -103,7 +104,13 @@ namespace LANLETRA.ProRender.CADKit.UI.Controls
 
         private void Step(int direction)
         {
-            Value = Value + direction * Increment;
+            SetUserValue(Value + direction * Increment);
+        }
+
+        private void SetUserValue(double value)
+        {
+            value = Math.Round(value, Math.Min(15, Math.Max(0, DecimalPlaces)));
+            Value = Math.Max(Minimum, Math.Min(Maximum, value));
         }
 
         private void OnTextBoxKeyDown(object sender, KeyEventArgs e)
@@ -130,38 +137,33 @@ namespace LANLETRA.ProRender.CADKit.UI.Controls
         }
 
         /// <summary>
-        /// Text that does not parse restores the current value's text.
+        /// Text that does not parse restores the current value's text; text the user left as it
+        /// was changes nothing.
         /// </summary>
         private void CommitText()
         {
-            if (double.TryParse(_textBox.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var value))
+            if (_textBox.Text == FormatValue())
             {
-                Value = value;
+                return;
             }
 
-            // Also redisplays a value that the coercion changed or that stayed the same.
+            if (double.TryParse(_textBox.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var value) && !double.IsNaN(value))
+            {
+                SetUserValue(value);
+            }
+
+            // Also redisplays a value that was clamped or that stayed the same.
             UpdateText();
         }
 
         private void UpdateText()
         {
-            _textBox.Text = Value.ToString("F" + Math.Max(0, DecimalPlaces), CultureInfo.CurrentCulture);
+            _textBox.Text = FormatValue();
         }
 
-        private static object OnCoerceValue(DependencyObject d, object baseValue)
+        private string FormatValue()
         {
-            var control = (NumericUpDown)d;
-            var value = (double)baseValue;
-
-            if (double.IsNaN(value))
-            {
-                return control.Minimum > double.MinValue ? control.Minimum : 0.0;
-            }
-
-            value = Math.Round(value, Math.Min(15, Math.Max(0, control.DecimalPlaces)));
-            value = Math.Max(control.Minimum, Math.Min(control.Maximum, value));
-
-            return value;
+            return Value.ToString("F" + Math.Max(0, DecimalPlaces), CultureInfo.CurrentCulture);
         }
 
         private static void OnValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -169,11 +171,9 @@ namespace LANLETRA.ProRender.CADKit.UI.Controls
             ((NumericUpDown)d).UpdateText();
         }
 
-        private static void OnRangeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnDecimalPlacesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var control = (NumericUpDown)d;
-            control.CoerceValue(ValueProperty);
-            control.UpdateText();
+            ((NumericUpDown)d).UpdateText();
         }
     }
 }

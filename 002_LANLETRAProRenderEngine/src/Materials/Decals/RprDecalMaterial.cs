@@ -175,7 +175,7 @@ namespace LANLETRA.ProRender.Engine.Materials.Decals
 
             // With no color image (only a decal material) a 1x1 white image is used, so the color
             // multiply leaves the decal material unchanged.
-            RprImage colorImage = data.ColorImage == null
+            RprImage colorImage = !hasColor
                 ? Images.GetImage(1, 1, Color.White, ImageWrapType.REPEAT)
                 : Images.GetImage(data.ColorImage, wrapType, true);
 

@@ -457,11 +457,17 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
                 return null;
             }
 
+            // The panel hands the frame buffers over once the render window is initialized.
+            if (_frameBuffers == null)
+            {
+                return null;
+            }
+
             var modelData = ModelData;
             var camera = _renderer.Systems.Cameras.ActiveCamera;
             PickResult result = null;
 
-            _renderer.Systems.FrameBuffers.Acquire(frameBuffers =>
+            _frameBuffers.Acquire(frameBuffers =>
             {
                 if (!frameBuffers.HasComposite(ObjectIdFrameBufferName))
                 {
