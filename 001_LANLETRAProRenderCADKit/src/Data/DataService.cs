@@ -73,7 +73,7 @@ namespace LANLETRA.ProRender.CADKit.Data
 
         /// <summary>
         /// The data object is kept, not copied: the models edit it in place and the host reads it
-        /// back through SceneData. Listeners get one SceneDataChanged and one background at the end.
+        /// back through SceneData. Listeners get one SceneDataChanged, the post effects, the filters and one background at the end.
         /// </summary>
         public void SetSceneData(SceneData data)
         {
@@ -93,6 +93,9 @@ namespace LANLETRA.ProRender.CADKit.Data
             }
 
             _events.Publish(new SceneDataChanged(SceneData.Copy()));
+            // No data model holds these sections; the engine takes them from their own messages.
+            _events.Publish(new PostEffectsDataChanged(SceneData.PostProcess.Copy()));
+            _events.Publish(new FiltersDataChanged(SceneData.Filters.Copy()));
             PublishBackground();
         }
 

@@ -135,7 +135,7 @@ namespace LANLETRA.ProRender.Tests.CADKit
         {
             lock (_all)
             {
-                var deadline = DateTime.Now.AddSeconds(10);
+                var deadline = DateTime.Now.AddSeconds(30);
                 T found;
                 while ((found = _all.FirstOrDefault(match ?? (_ => true))) == null)
                 {

@@ -291,7 +291,7 @@ namespace LANLETRA.ProRender.Tests.Engine
                 Assert.Null(Host.Material(rig, new MaterialData { Id = "" }));
 
                 // An AxF file under the Id of a template material gives no material.
-                var xml = Host.Material(rig, new MaterialData { Id = "c", XmlTemplatePath = Path.Combine(Path.GetTempPath(), "none.xml") });
+                var xml = Host.Material(rig, new MaterialData { Id = "c", XmlTemplatePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml") });
                 Assert.IsType<RprXmlMaterial>(xml);
                 Assert.Null(Host.Material(rig, new MaterialData { Id = "c", FilePath = "x.axf", FileType = MaterialFileType.AxF }));
             }

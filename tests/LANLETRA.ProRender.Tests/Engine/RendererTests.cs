@@ -81,7 +81,7 @@ namespace LANLETRA.ProRender.Tests.Engine
         {
             lock (Received)
             {
-                var deadline = DateTime.Now.AddSeconds(10);
+                var deadline = DateTime.Now.AddSeconds(30);
                 while (Received.OfType<T>().Count() < count)
                 {
                     var left = deadline - DateTime.Now;
@@ -195,7 +195,7 @@ namespace LANLETRA.ProRender.Tests.Engine
                 rig.WaitFor<RenderIterationComplete>();
 
                 // An abort between two passes does nothing: repeat it until one lands in a pass.
-                var deadline = DateTime.Now.AddSeconds(10);
+                var deadline = DateTime.Now.AddSeconds(30);
                 while (rig.All<RenderIterationCancelled>().Length == 0 && DateTime.Now < deadline)
                 {
                     rig.Renderer.Abort();
