@@ -1,4 +1,5 @@
 using System.IO;
+using System.Resources;
 using System.Runtime.CompilerServices;
 using LANLETRA.ProRender.CADKit.Commands;
 using LANLETRA.ProRender.CADKit.Data;
@@ -53,7 +54,7 @@ namespace LANLETRA.ProRender.CADKit.Api
             GlobalData.Initialize(Config);
             // The device chosen in the Render panel (stored in the registry) takes effect here, at the next start.
             Config.Renderer.DeviceFlags = RprDevices.GetCreationFlags((RenderDeviceType)GlobalData.LoadFromRegistry().RenderingType);
-            Localize.Initialize(Properties.Resources.ResourceManager);
+            Localize.Initialize(new ResourceManager("LANLETRA.ProRender.Framework.Localization.Strings", typeof(SceneData).Assembly));
 
             SceneData.SetModelDirectory(modelDirectory);
             SceneData.SetPlatformDirectory(platformDirectory);
