@@ -243,14 +243,15 @@ namespace LANLETRA.ProRender.Tests.CADKit
         [Fact]
         public void Completion_AutoSaveFile_IsChecked_AndSavedAtTheIterationLimit()
         {
-            using (var kit = new Kit(s =>
-            {
-                s.RenderCompletion.Type = CompletionType.Iterations;
-                s.RenderCompletion.PassLimit.LimitCount = 2;
-                s.RenderCompletion.AutoSave.Enabled = true;
-            }))
+            using (var kit = new Kit(s => s.RenderCompletion.AutoSave.Enabled = true))
             {
                 var completion = kit.Get<CompletionModel>();
+                // The panel's stop criterion; the time limit is kept in whole minutes and undone.
+                completion.Type = CompletionType.Iterations;
+                completion.PassLimit = 2;
+                completion.TimeLimitMinutes = 3;
+                CadKit.Commands.Undo();
+                Assert.Equal(TimeSpan.FromMinutes(TimeLimitData.DefaultTimeLimitSeconds / 60), CadKit.Data.SceneData.RenderCompletion.TimeLimit.TimeSpan);
                 var png = new ImageFormatsInfo().GetFormatInfo(ImageFormat.Png);
                 var path = Path.Combine(kit.Dir, "renders", "final.png");
 

@@ -6,10 +6,39 @@ using LANLETRA.ProRender.Framework.Events;
 namespace LANLETRA.ProRender.CADKit.Data.Scene
 {
     /// <summary>
-    /// Exposes the auto-save settings of SceneData.RenderCompletion.
+    /// Exposes the stop criterion and the auto-save settings of SceneData.RenderCompletion.
     /// </summary>
     public class CompletionModel : SceneDataModel
     {
+        /// <summary>
+        /// Editable whole minutes of Data.TimeLimit; PostSetProperty writes them back.
+        /// </summary>
+        private uint _timeLimitMinutes;
+
+        public CompletionType Type
+        {
+            get { return Data.Type; }
+            set { SetProperty(ref Data.Type, value); }
+        }
+
+        /// <summary>
+        /// The number of passes when Type is Iterations.
+        /// </summary>
+        public uint PassLimit
+        {
+            get { return Data.PassLimit.LimitCount; }
+            set { SetProperty(ref Data.PassLimit.LimitCount, value); }
+        }
+
+        /// <summary>
+        /// The render time when Type is Time.
+        /// </summary>
+        public uint TimeLimitMinutes
+        {
+            get { return _timeLimitMinutes; }
+            set { SetProperty(ref _timeLimitMinutes, value); }
+        }
+
         /// <summary>
         /// The stored path, relative to its asset location unless it is absolute.
         /// </summary>
@@ -70,6 +99,7 @@ namespace LANLETRA.ProRender.CADKit.Data.Scene
             bool changed = SceneData == null || !Data.Equals(sceneData.RenderCompletion);
 
             base.SetSceneData(sceneData);
+            _timeLimitMinutes = (uint)Data.TimeLimit.TimeSpan.TotalMinutes;
 
             if (!changed)
             {
@@ -78,6 +108,16 @@ namespace LANLETRA.ProRender.CADKit.Data.Scene
 
             NotifyPropertyChanged(null);
             Changed();
+        }
+
+        protected override void PostSetProperty<T>(string propertyName, T newValue, T oldValue)
+        {
+            if (propertyName == nameof(TimeLimitMinutes))
+            {
+                Data.TimeLimit.TimeSpan = System.TimeSpan.FromMinutes(_timeLimitMinutes);
+            }
+
+            base.PostSetProperty(propertyName, newValue, oldValue);
         }
 
         protected override void Changed()
