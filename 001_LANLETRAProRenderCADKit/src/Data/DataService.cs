@@ -19,8 +19,9 @@ namespace LANLETRA.ProRender.CADKit.Data
     /// It turns model changes into the messages the engine handles: each DataModelChanged gives a
     /// SceneDataChanged with a copy of the scene data (the engine reads resolution, frame buffers
     /// and completion from it) and a StoreSceneData for the host; environment and lighting changes
-    /// give the BackgroundDataChanged the engine renders with. The models publish the other data
-    /// messages themselves (decals, floor, quality).
+    /// give the BackgroundDataChanged the engine renders with. A new scene's post effects and
+    /// filters, which no model holds, are sent from SetSceneData; the models publish the other
+    /// data messages themselves (decals, floor, quality).
     /// </summary>
     public class DataService : IDataService,
         IEventHandler<DataModelChanged>,

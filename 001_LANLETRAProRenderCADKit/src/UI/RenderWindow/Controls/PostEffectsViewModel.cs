@@ -10,8 +10,8 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
     /// <summary>
     /// Edits SceneData.PostProcess in place. Every change is sent to the renderer as
     /// PostEffectsDataChanged (a copy) and reported as DataModelChanged so the scene data is
-    /// stored; a scene data swap that brings other post effects refreshes the panel and the
-    /// renderer.
+    /// stored; a scene data swap that brings other post effects refreshes the panel (the data
+    /// service sends them to the renderer).
     /// </summary>
     internal class PostEffectsViewModel : ControlViewModel, IEventHandler<SceneDataChanged>
     {
@@ -139,27 +139,23 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
 
         public void Handle(SceneDataChanged message)
         {
-            // The panel's own edits were already published; only post effects that arrived with
-            // other scene data (import, undo of a scene swap) are passed on.
+            // The panel's own edits were already published; post effects that arrived with other
+            // scene data (import, deleted scene data) reach the renderer from the data service, and
+            // the panel only shows them.
             if (PostEffects.Equals(_published))
             {
                 return;
             }
 
+            _published = PostEffects.Copy();
             NotifyPropertyChanged(null);
-            PublishPostEffects();
         }
 
         private void PostEffectsChanged()
         {
-            PublishPostEffects();
-            Events.Publish(new DataModelChanged());
-        }
-
-        private void PublishPostEffects()
-        {
             _published = PostEffects.Copy();
             Events.Publish(new PostEffectsDataChanged(PostEffects.Copy()));
+            Events.Publish(new DataModelChanged());
         }
     }
 }
