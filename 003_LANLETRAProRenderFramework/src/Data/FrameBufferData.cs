@@ -1,4 +1,5 @@
 using System;
+using Newtonsoft.Json;
 
 namespace LANLETRA.ProRender.Framework.Data
 {
@@ -25,6 +26,7 @@ namespace LANLETRA.ProRender.Framework.Data
         /// <summary>
         /// Creates a new instance of the <see cref="FrameBufferData"/> class.
         /// </summary>
+        [JsonConstructor]
         public FrameBufferData(FrameBufferType type, bool requiresResolve = false, bool normalizeOnly = true)
         {
             // By default a buffer is not resolved and is normalized only, with no custom curve.

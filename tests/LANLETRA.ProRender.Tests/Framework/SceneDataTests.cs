@@ -19,15 +19,25 @@ namespace LANLETRA.ProRender.Tests.Framework
             scene.Quality.MaxRayBounces = 7;
             scene.RenderCompletion.Type = CompletionType.Iterations;
             scene.RenderCompletion.PassLimit.LimitCount = 42;
+            scene.RenderCompletion.AutoSave.Enabled = true;
+            scene.RenderCompletion.AutoSave.AutoSavePath = "auto/shot.jpg";
+            scene.RenderCompletion.AutoSave.ImageFormatInfo = new ImageFormatsInfo().GetFormatInfo(ImageFormat.Jpeg);
             scene.Environment.BackgroundType = BackgroundType.Gradient;
             scene.Environment.TopGradientColor = Color.Red;
             scene.Floor.Roughness = 0.25;
             scene.Animation.FramesPerSecond = 24;
+            scene.Animation.FrameCompletion.Time = TimeSpan.FromSeconds(90);
+            scene.Animation.Turntable.EndAngle = 180;
             scene.Lighting.EnvironmentMultiplier = 2;
+            scene.Lighting.EmissiveMultiplier = 3;
+            scene.FrameBuffers.Add(new FrameBufferData(FrameBufferType.Color, true));
+            scene.FrameBuffers.Add(new FrameBufferData(FrameBufferType.Depth, false, false));
             scene.PostProcess.Bloom.Enabled = true;
             scene.Filters.ToneMapper.Exposure = 1.5f;
             var decal = new DecalData("logo.png", AssetLocation.ModelDirectory) { Width = 2, Height = 1 };
             decal.AddTarget("body1");
+            decal.Targets[0].AddFace(5);
+            decal.Targets[0].SetTransform(Matrix.Translation(1, 2, 3));
             scene.Decals.AddDecal(decal);
             return scene;
         }
@@ -43,6 +53,7 @@ namespace LANLETRA.ProRender.Tests.Framework
 
             Assert.False(new SceneData().Equals(scene));
             Assert.True(read.Equals(scene));
+            Assert.Equal(File.ReadAllText(path), read.Serialize(true));
             Assert.Equal("body1", read.Decals.Decals[0].Targets[0].Id);
         }
 
