@@ -75,6 +75,7 @@ namespace LANLETRA.ProRender.Engine.Core
             //> the number of maximum bounces to take in the renderer. 
 
             Rpr.ContextSetParameter1u(Context.Ptr, MaxRecursion, _qualityData.MaxRayBounces);
+            Rpr.ContextSetParameter1f(Context.Ptr, RayEpsilon, _qualityData.RayEpsilon);
 
             // Taking the first clipping plane only
             if (_clippingData != null && _clippingData.Planes.Count > 0)

@@ -112,6 +112,11 @@ namespace LANLETRA.ProRender.Engine.Materials {
 
 		public virtual void SetEnvironmentBrightness(float brightness) { }
 
+		/// <summary>
+		/// Applies the emission again with the material system's emissive multiplier.
+		/// </summary>
+		public virtual void ApplyEmissiveMultiplier() { }
+
 		#endregion
 
 		#region Create Nodes

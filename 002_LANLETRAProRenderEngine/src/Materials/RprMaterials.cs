@@ -23,6 +23,7 @@ namespace LANLETRA.ProRender.Engine.Materials
         IEventHandler<RprActiveCameraChanged>,
         IEventHandler<RprLightsChanged>,
         IEventHandler<BackgroundDataChanged>,
+        IEventHandler<LightingDataChanged>,
         IRprMaterials
     {
         private Dictionary<string, RprUberMaterial> _uberMaterials;
@@ -43,6 +44,9 @@ namespace LANLETRA.ProRender.Engine.Materials
 
         private float _environmentBrightness = 1.0f;
         private bool _environmnetBrightnessChanged;
+
+        private float _emissiveMultiplier = 1.0f;
+        private bool _emissiveMultiplierChanged;
 
         public RprMaterialSystem System { get; private set; }
 
@@ -258,7 +262,7 @@ namespace LANLETRA.ProRender.Engine.Materials
                 // Every Apply step runs, because the flags are OR-ed rather than short-circuited.
                 // Each step clears its own pending flag, and the result restarts the render if any
                 // step changed something.
-                return RefreshFlags.None | ApplyDecals() | ApplyCameraData() | ApplyLightsData() | ApplyEnvinronmentBrightness();
+                return RefreshFlags.None | ApplyDecals() | ApplyCameraData() | ApplyLightsData() | ApplyEnvinronmentBrightness() | ApplyEmissiveMultiplier();
             }
         }
 
@@ -363,6 +367,43 @@ namespace LANLETRA.ProRender.Engine.Materials
                 _lightsChanged = true;
                 Changed();
             }
+        }
+
+        public void Handle(LightingDataChanged message)
+        {
+            lock (Lock)
+            {
+                var multiplier = (float)message.Data.EmissiveMultiplier;
+
+                if (_emissiveMultiplier != multiplier)
+                {
+                    _emissiveMultiplier = multiplier;
+                    _emissiveMultiplierChanged = true;
+                    Changed();
+                }
+            }
+        }
+
+        /// <summary>
+        /// New materials take the multiplier from the material system; the emissive ones already
+        /// made apply their emission again.
+        /// </summary>
+        private RefreshFlags ApplyEmissiveMultiplier()
+        {
+            if (!_emissiveMultiplierChanged)
+                return RefreshFlags.None;
+
+            System.EmissiveMultiplier = _emissiveMultiplier;
+
+            foreach (var mat in _materials)
+            {
+                if (mat.Data != null && mat.Data.HasEmission)
+                    mat.ApplyEmissiveMultiplier();
+            }
+
+            _emissiveMultiplierChanged = false;
+
+            return RefreshFlags.RestartRender | RefreshFlags.StartInteractiveMode;
         }
 
         private RefreshFlags ApplyEnvinronmentBrightness()
@@ -511,6 +552,11 @@ namespace LANLETRA.ProRender.Engine.Materials
         public virtual System.IntPtr XPtr => _xPtr;
 
         public float MinRoughness { get; private set; }
+
+        /// <summary>
+        /// The lighting's emissive multiplier, which scales the emission of every material.
+        /// </summary>
+        public float EmissiveMultiplier { get; set; } = 1.0f;
 
         public IRprContext Context { get; }
 

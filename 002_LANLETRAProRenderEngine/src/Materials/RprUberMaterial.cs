@@ -103,6 +103,16 @@ namespace LANLETRA.ProRender.Engine.Materials
             Commit();
         }
 
+        /// <summary>
+        /// The data is set again, so that its emission takes the new multiplier.
+        /// </summary>
+        public override void ApplyEmissiveMultiplier()
+        {
+            var data = Data;
+            Data = null;
+            SetFromData(data);
+        }
+
         public void SetFromData(MaterialData data)
         {
             // Identical data is skipped, which also avoids a commit and change notification.
@@ -218,7 +228,7 @@ namespace LANLETRA.ProRender.Engine.Materials
                 else
                     emissionColor = new RprFloatValue(data.EmissionColor);
 
-                emissionColor = Mul(emissionColor, new RprFloatValue(Data.EmissionIntensity));
+                emissionColor = Mul(emissionColor, new RprFloatValue(Data.EmissionIntensity * System.EmissiveMultiplier));
                 var emissionWeight = (RprValue)new RprFloatValue(data.EmissionWeight);
 
                 // With transparency on, emission is scaled by opacity and the transparency image,

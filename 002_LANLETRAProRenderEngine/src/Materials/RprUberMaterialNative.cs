@@ -57,6 +57,16 @@ namespace LANLETRA.ProRender.Engine.Materials
         }
 
         /// <summary>
+        /// The data is set again, so that its emission takes the new multiplier.
+        /// </summary>
+        public override void ApplyEmissiveMultiplier()
+        {
+            var data = Data;
+            Data = null;
+            SetFromData(data);
+        }
+
+        /// <summary>
         /// Copies the stored settings onto the shader inputs, then rebinds every attached shape.
         /// Settings equal to the current Data are a no-op, so repeated calls with unchanged data
         /// don't re-fire Changed().
@@ -199,7 +209,7 @@ namespace LANLETRA.ProRender.Engine.Materials
                 }
 
                 // other stuff from Tahoe's calculations
-                emissionColor = Mul(emissionColor, new RprFloatValue(Data.EmissionIntensity));
+                emissionColor = Mul(emissionColor, new RprFloatValue(Data.EmissionIntensity * System.EmissiveMultiplier));
 
                 RprValue weight = new RprFloatValue(data.EmissionWeight);
 

@@ -4,6 +4,7 @@ using LANLETRA.ProRender.CADKit.Api;
 using LANLETRA.ProRender.CADKit.Data.Scene;
 using LANLETRA.ProRender.Engine.Core;
 using LANLETRA.ProRender.Framework.Data;
+using LANLETRA.ProRender.Framework.Localization;
 using LANLETRA.ProRender.Framework.Maths;
 using LANLETRA.ProRender.Tests.Engine;
 using Xunit;
@@ -83,6 +84,9 @@ namespace LANLETRA.ProRender.Tests.CADKit
                 Assert.Equal(new[] { 2.0, 1.0, 0.5 }, new[] { decal.Width, decal.Height, decal.Data.PositionZ });
                 kit.Pixel();
                 Assert.NotSame(paint, shape.Material);
+                decal.RemoveTargetFace("box", 0);
+                Assert.Equal("Remove Decal Target Face", Localize.Get(CadKit.Commands.UndoName, false)); // the menu's undo label
+                CadKit.Commands.Undo();
 
                 decal.SelectTargetBody("box", Vector3.Zero, Vector3.ZAxis, 2.0, false); // now the whole body
                 Assert.False(decal.Data.Targets.Single().HasFaces);

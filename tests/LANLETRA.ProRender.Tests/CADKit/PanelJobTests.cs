@@ -227,6 +227,7 @@ namespace LANLETRA.ProRender.Tests.CADKit
                 quality.MeshQuality = MeshQuality.High;
                 kit.Pixel();
                 Assert.Equal(25u, Kit.Parameter("maxRecursion"));
+                Assert.Equal(0.005f, Kit.Parameter("raycastepsilon"));
                 Assert.Equal("MeshQuality", changed.Last()); // the panel prompts for a reload on it
 
                 CadKit.Commands.Undo();
@@ -234,8 +235,7 @@ namespace LANLETRA.ProRender.Tests.CADKit
                 CadKit.Commands.Undo();
                 kit.Pixel();
                 Assert.Equal(15u, Kit.Parameter("maxRecursion"));
-                // The ray epsilon is kept in the scene data; the engine sets its own from the camera distance.
-                Assert.Equal(0.02f, CadKit.Data.SceneData.Quality.RayEpsilon);
+                Assert.Equal(0.02f, Kit.Parameter("raycastepsilon"));
                 Assert.Equal(MeshQuality.Scene, CadKit.Data.SceneData.Quality.MeshQuality);
             }
         }
@@ -243,7 +243,7 @@ namespace LANLETRA.ProRender.Tests.CADKit
         [Fact]
         public void Completion_AutoSaveFile_IsChecked_AndSavedAtTheIterationLimit()
         {
-            using (var kit = new Kit(s => s.RenderCompletion.AutoSave.Enabled = true))
+            using (var kit = new Kit())
             {
                 var completion = kit.Get<CompletionModel>();
                 // The panel's stop criterion; the time limit is kept in whole minutes and undone.
@@ -283,9 +283,15 @@ namespace LANLETRA.ProRender.Tests.CADKit
                 debug.DetailedLoggingEnabled = true;
                 Assert.True(Log.DetailedLogging);
                 debug.DetailedLoggingEnabled = false;
-                debug.RprTraceEnabled = true;
                 debug.RprTracePath = Path.Combine(kit.Dir, "trace");
+                debug.RprTraceEnabled = true;
+                debug.RprTracePath = Path.Combine(kit.Dir, "trace2");
                 Assert.Equal(debug.RprTracePath, GlobalData.LoadFromRegistry().TraceOutputPath);
+                // The engine traces into the folder while tracing is on, and stops when it is off.
+                Assert.Equal(debug.RprTracePath, RprContext.GetTracePath());
+                Assert.True(Directory.Exists(debug.RprTracePath));
+                debug.RprTraceEnabled = false;
+                Assert.Null(RprContext.GetTracePath());
 
                 // As the panel clears the cache: the renderer stops, the cache folder goes.
                 Assert.True(Directory.Exists(Path.Combine(kit.Dir, "cache")));
@@ -296,7 +302,7 @@ namespace LANLETRA.ProRender.Tests.CADKit
                 debug.DeleteSceneData();
                 Assert.Single(deleted.All);
                 Assert.False(Log.DetailedLogging);
-                Assert.True(debug.RprTraceEnabled);
+                Assert.False(debug.RprTraceEnabled);
                 Assert.False(CadKit.Commands.CanUndo);
             }
         }
@@ -345,6 +351,29 @@ namespace LANLETRA.ProRender.Tests.CADKit
 
                 Assert.False(environment.OverrideEnvironment);
                 Assert.Equal(new[] { 0f, 1f, 0f }, kit.Pixel());
+            }
+        }
+
+        [Fact]
+        public void Lighting_EmissiveMultiplier_ScalesTheEmissionOfTheMaterialsOnTheShapes()
+        {
+            using (var kit = new Kit())
+            {
+                var model = CadKit.Renderer.Systems.Model;
+                model.AddMesh(new MeshData(0, groupId: "box", vertices: new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, normals: new float[] { 0, 0, 1, 0, 0, 1, 0, 0, 1 },
+                    indices: new[] { 0, 1, 2 }, vertexCount: 3, faceCount: 1, transform: Matrix.Identity,
+                    material: new MaterialData { Id = "lamp", EmissionWeight = 1, EmissionColor = Color.White, EmissionIntensity = 2 }));
+                kit.Pixel();
+                var uber = RendererRig.StandIn<RprStandIn.ShapeObject>(model.ShapeGroups["box"].GetShape(0).Ptr).UberMaterial;
+                float[] Intensity() => (float[])Host.Inputs(((RprStandIn.MaterialNodeObject)uber.Parameters[Rprx.UberParameter.EMISSION_COLOR].Value).Handle)["color1"];
+                Assert.Equal(2f, Intensity()[0]);
+
+                kit.Get<LightingModel>().EmissiveMultiplier = 3;
+                kit.Pixel();
+                Assert.Equal(6f, Intensity()[0]);
+                CadKit.Commands.Undo();
+                kit.Pixel();
+                Assert.Equal(2f, Intensity()[0]);
             }
         }
 

@@ -69,8 +69,8 @@ namespace LANLETRA.ProRender.CADKit.Data.Scene
         }
 
         /// <summary>
-        /// Sets the file and its image format in one batch. The path is split into an asset
-        /// location and a path under it, as the other models store their files.
+        /// Sets the file and its image format and turns auto-save on, in one batch. The path is
+        /// split into an asset location and a path under it, as the other models store their files.
         /// </summary>
         public void SetAutoSaveFile(string path, string longName, string extension, ImageFileFlags flags, ImageFileWriter writer)
         {
@@ -81,6 +81,7 @@ namespace LANLETRA.ProRender.CADKit.Data.Scene
             Data.AutoSave.AutoSaveLocation = asset.Location;
             AutoSavePath = asset.Path;
             Data.AutoSave.ImageFormatInfo = new ImageFormatInfo(longName, extension, flags, writer);
+            Data.AutoSave.Enabled = true;
 
             EndBatchUpdate(nameof(SetAutoSaveFile), path, longName, extension, flags, writer);
         }

@@ -1,6 +1,7 @@
 using System.IO;
 using LANLETRA.ProRender.CADKit.Commands;
 using LANLETRA.ProRender.CADKit.Scripting;
+using LANLETRA.ProRender.Engine.Core;
 using LANLETRA.ProRender.Framework.Data;
 using LANLETRA.ProRender.Framework.Events;
 using LANLETRA.ProRender.Framework.Logging;
@@ -64,8 +65,11 @@ namespace LANLETRA.ProRender.CADKit.Data.Scene
                 try
                 {
                     Commands.Pause();
-                    // The trace flag is only stored here; nothing in this class acts on it.
-                    SetProperty(ref _rprTraceEnabled, value);
+                    // The flag is kept only here; the engine traces while it is on.
+                    if (SetProperty(ref _rprTraceEnabled, value))
+                    {
+                        ApplyTrace();
+                    }
                 }
                 finally
                 {
@@ -97,6 +101,7 @@ namespace LANLETRA.ProRender.CADKit.Data.Scene
                     GlobalData.TraceOutputPath = value;
                     // Writes the whole settings object, not just the path.
                     GlobalData.WriteToRegistry(GlobalData);
+                    ApplyTrace();
                     NotifyPropertyChanged("RprTracePath");
                     Changed();
                 }
@@ -116,6 +121,14 @@ namespace LANLETRA.ProRender.CADKit.Data.Scene
             : base("Debug", commands, scripting, events, false)
         {
             GlobalData = GlobalData.LoadFromRegistry();
+        }
+
+        /// <summary>
+        /// Traces to the folder while tracing is on, and stops tracing (a null path) while it is off.
+        /// </summary>
+        private void ApplyTrace()
+        {
+            RprContext.SetTracePath(_rprTraceEnabled ? RprTracePath : null);
         }
 
         /// <summary>

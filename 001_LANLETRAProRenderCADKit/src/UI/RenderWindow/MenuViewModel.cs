@@ -252,6 +252,8 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow
 
 					// Notify our ApplicationData
 					Data.SetSceneData(sceneData);
+					// The host keeps the imported settings, as it keeps every other change.
+					Events.Publish(new StoreSceneData());
 				}
 				catch (Exception e)
 				{

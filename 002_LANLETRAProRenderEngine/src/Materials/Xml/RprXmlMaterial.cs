@@ -93,6 +93,11 @@ namespace LANLETRA.ProRender.Engine.Materials.Xml
             }
         }
 
+        public override void ApplyEmissiveMultiplier()
+        {
+            UpdateMaterial();
+        }
+
         /// <summary>
         /// Pushes current Data onto node inputs as listed by the template properties. It does
         /// nothing without properties, which means the properties file or element is missing, or
@@ -167,9 +172,10 @@ namespace LANLETRA.ProRender.Engine.Materials.Xml
                             value = new RprFloatValue(Data.EmissionColor);
                         }
                         
-                        // Emission colour is scaled by intensity after choosing its source. For
-                        // example, colour (1, 0.5, 0) at intensity 2 gives (2, 1, 0).
-                        value = Mul(value, new RprFloatValue(Data.EmissionIntensity));
+                        // Emission colour is scaled by intensity and the emissive multiplier after
+                        // choosing its source. For example, colour (1, 0.5, 0) at intensity 2 gives
+                        // (2, 1, 0).
+                        value = Mul(value, new RprFloatValue(Data.EmissionIntensity * System.EmissiveMultiplier));
                     }
                     else if (property.Value == "EmissionWeight" && Data.HasTransparency)
                     {
