@@ -7,6 +7,8 @@ using LANLETRA.ProRender.CADKit.UI.Controls;
 using LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls;
 using LANLETRA.ProRender.CADKit.UI.RenderWindow.Viewports;
 using LANLETRA.ProRender.CADKit.UI.Utilities;
+using LANLETRA.ProRender.Engine.Core;
+using LANLETRA.ProRender.Framework.Data;
 using LANLETRA.ProRender.Framework.Events;
 
 namespace LANLETRA.ProRender.CADKit.UI.RenderWindow
@@ -19,7 +21,8 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow
     /// </summary>
     public partial class RenderWindowView : Window,
         IEventHandler<CloseRenderWindow>,
-        IEventHandler<DecalSelectionStateChanged>
+        IEventHandler<DecalSelectionStateChanged>,
+        IEventHandler<RenderComplete>
     {
         private readonly Viewport _viewport;
         private readonly ControlSurface _controlSurface;
@@ -121,6 +124,18 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow
         {
             // Picking on the viewport shows a cross-hair.
             _controlSurface.Cursor = message.Selecting ? Cursors.Cross : null;
+        }
+
+        /// <summary>
+        /// Tells the user that the render is complete when the Completion panel asks for it.
+        /// </summary>
+        public void Handle(RenderComplete message)
+        {
+            if (GlobalData.LoadFromRegistry().NotifyOnRenderCompletion)
+            {
+                var text = $"Render complete: {CadKit.Renderer.Iteration} iterations";
+                Dispatcher.InvokeAsync(() => MessageBox.Show(this, text, Title));
+            }
         }
 
         private void OnClosed(object sender, EventArgs e)

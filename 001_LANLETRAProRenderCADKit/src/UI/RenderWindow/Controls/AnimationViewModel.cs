@@ -272,6 +272,8 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
         /// <param name="message">The message.</param>
         public void Handle(UnitsChanged message)
         {
+            this.Units = message.Units;
+
             /// refresh model values
             this.Model.RefreshProperties();
 

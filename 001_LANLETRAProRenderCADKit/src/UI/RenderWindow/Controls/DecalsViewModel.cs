@@ -209,6 +209,8 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
         }
         public void Handle(UnitsChanged message)
         {
+            Units = message.Units;
+
             if (SelectedDecal != null)
             {
                 SelectedDecal.UnitsChanged();

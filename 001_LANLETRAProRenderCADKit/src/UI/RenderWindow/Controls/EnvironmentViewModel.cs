@@ -19,6 +19,7 @@ using Microsoft.Win32;
 using LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls.Effects;
 using LANLETRA.ProRender.CADKit.Commands;
 using PixelFormat = System.Windows.Media.PixelFormat;
+using Color = LANLETRA.ProRender.Framework.Maths.Color;
 
 namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
 {
@@ -73,6 +74,8 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
 
         public ICommand SelectImagePathCommand => new DelegateCommand(SelectEnvironmentImagePath);
         public ICommand SelectBackgroundImagePathCommand => new DelegateCommand(SelectBackgroundImagePath);
+        public ICommand SelectTopGradientColorCommand => new DelegateCommand(() => Model.TopGradientColor = SelectColor(Model.TopGradientColor));
+        public ICommand SelectBottomGradientColorCommand => new DelegateCommand(() => Model.BottomGradientColor = SelectColor(Model.BottomGradientColor));
         public EnvironmentModel Model { get; private set; }
         public EnvironmentData EnvironmentData => Model.Data;
         public ModelData ModelData => Data.IntermediateData.ActiveModelData;
@@ -259,6 +262,19 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
             }
         }
         
+        /// <summary>
+        /// The colour chosen in the colour dialog, or the given one when the dialog is cancelled.
+        /// </summary>
+        private static Color SelectColor(Color color)
+        {
+            using (var dialog = new System.Windows.Forms.ColorDialog { Color = System.Drawing.Color.FromArgb(color.R, color.G, color.B), FullOpen = true })
+            {
+                return dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK
+                    ? new Color(dialog.Color.R, dialog.Color.G, dialog.Color.B, color.A)
+                    : color;
+            }
+        }
+
         private void UpdateBackgroundImagePreview()
         {
             // The gradient preview needs no file. The shader draws it from the two model colours.
