@@ -218,6 +218,7 @@ namespace LANLETRA.ProRender.Tests.CADKit
         {
             using (var kit = new Kit())
             {
+                kit.Pixel(); // the camera first, which sets its own epsilon from its distance
                 var quality = kit.Get<QualityModel>();
                 var changed = new List<string>();
                 quality.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
