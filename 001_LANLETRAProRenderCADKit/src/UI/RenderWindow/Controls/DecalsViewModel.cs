@@ -356,6 +356,10 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
                 {
                     SelectedDecal = Decals[0];
                 }
+                else
+                {
+                    SelectedDecal = null;
+                }
             }
         }
         private void ClearDecalViewModels()
