@@ -31,9 +31,11 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls.Effects
                 {
                     UriSource = IoUtilities.GetPackUri("UI/RenderWindow/Controls/Effects/EnvironmentPreviewFx.ps", typeof(EnvironmentPreviewEffect))
                 };
-            // Pushes the initial sampler value and the enabled flag so the shader has them before
-            // any property is set.
+            // Pushes the initial sampler value and the default constants so the shader has them
+            // before any property is set.
             UpdateShaderValue(InputProperty);
+            UpdateShaderValue(MultiplierProperty);
+            UpdateShaderValue(RotationProperty);
             UpdateShaderValue(IsEnabledProperty);
         }
 
