@@ -110,8 +110,8 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Viewports
             }
 
             _updateInvoked = true;
-            // The camera is captured here, so Render throws a null reference exception if it runs
-            // before the first completed iteration.
+            // The camera is captured here, so Render does nothing if it runs before the first
+            // completed iteration.
             _camera = Renderer.Systems.Cameras.ActiveCamera;
 
             Renderer.Systems.FrameBuffers.Acquire(frameBuffers =>
@@ -149,7 +149,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Viewports
 
         private void Render()
         {
-            if (!Renderer.IsInitialized || !Context.IsFrameReady || !_camera.IsValid || _disposed)
+            if (!Renderer.IsInitialized || !Context.IsFrameReady || _camera == null || !_camera.IsValid || _disposed)
             {
                 return;
             }
