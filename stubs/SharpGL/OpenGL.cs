@@ -23,6 +23,8 @@ namespace SharpGL
         public const uint GL_LINES = 0x0001;
         public const uint GL_TRIANGLES = 0x0004;
         public const uint GL_TRIANGLE_STRIP = 0x0005;
+        public const uint GL_LESS = 0x0201;
+        public const uint GL_ALWAYS = 0x0207;
         public const uint GL_ONE = 1;
         public const uint GL_SRC_ALPHA = 0x0302;
         public const uint GL_ONE_MINUS_SRC_ALPHA = 0x0303;
@@ -31,6 +33,7 @@ namespace SharpGL
         public const uint GL_LINE_SMOOTH = 0x0B20;
         public const uint GL_LINE_SMOOTH_HINT = 0x0C52;
         public const uint GL_DEPTH_TEST = 0x0B71;
+        public const uint GL_DEPTH_FUNC = 0x0B74;
         public const uint GL_BLEND = 0x0BE2;
         public const uint GL_TEXTURE_2D = 0x0DE1;
         public const uint GL_NICEST = 0x1102;
@@ -48,6 +51,8 @@ namespace SharpGL
         public const uint GL_TEXTURE1 = 0x84C1;
 
         private uint _lastName;
+        private readonly HashSet<uint> _enabled = new HashSet<uint>();
+        private uint _depthFunc = GL_LESS;
 
         public IRenderContextProvider RenderContextProvider { get; private set; }
 
@@ -96,9 +101,32 @@ namespace SharpGL
             return 0;
         }
 
-        public void Enable(uint cap) { }
+        public void Enable(uint cap)
+        {
+            _enabled.Add(cap);
+        }
 
-        public void Disable(uint cap) { }
+        public void Disable(uint cap)
+        {
+            _enabled.Remove(cap);
+        }
+
+        public bool IsEnabled(uint cap)
+        {
+            return _enabled.Contains(cap);
+        }
+
+        public void DepthFunc(uint func)
+        {
+            _depthFunc = func;
+        }
+
+        /// <summary>Reads back the stored depth function; other values are not kept.</summary>
+        public void GetInteger(uint pname, int[] parameters)
+        {
+            if (pname == GL_DEPTH_FUNC)
+                parameters[0] = (int)_depthFunc;
+        }
 
         public void Hint(uint target, uint mode) { }
 

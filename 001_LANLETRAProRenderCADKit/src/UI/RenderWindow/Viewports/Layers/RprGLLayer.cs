@@ -75,7 +75,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Viewports.Layers
     
                 // Output fragment color and depth.
                 gl_FragColor = vec4(color.rgb, 1.0); // vec4(depth.r, depth.r, depth.r, 1);
-                gl_FragDepth = z;
+                gl_FragDepth = z * 0.5 + 0.5;
             }";
 
         public RprGLLayer(RprRenderer renderer, uint colorGLTextureId, uint depthGLTextureId)
@@ -139,8 +139,24 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Viewports.Layers
             _uvs.Bind(gl);
             _indices.Bind(gl);
 
+            // Depth is only stored while the depth test is on; ALWAYS keeps every pixel drawn.
+            bool depthTestEnabled = gl.IsEnabled(OpenGL.GL_DEPTH_TEST);
+            var depthFunc = new int[1];
+            if (!depthTestEnabled)
+            {
+                gl.GetInteger(OpenGL.GL_DEPTH_FUNC, depthFunc);
+                gl.Enable(OpenGL.GL_DEPTH_TEST);
+                gl.DepthFunc(OpenGL.GL_ALWAYS);
+            }
+
             // Four strip indices make two triangles that cover the whole viewport.
             gl.DrawElements(OpenGL.GL_TRIANGLE_STRIP, 4, OpenGL.GL_UNSIGNED_SHORT, IntPtr.Zero);
+
+            if (!depthTestEnabled)
+            {
+                gl.DepthFunc((uint)depthFunc[0]);
+                gl.Disable(OpenGL.GL_DEPTH_TEST);
+            }
 
             // Unit 1 is still active, so this clears it first. Unit 0 is then cleared and left
             // active.
