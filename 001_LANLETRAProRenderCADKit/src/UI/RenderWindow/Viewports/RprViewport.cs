@@ -32,8 +32,11 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Viewports
         {
             base.Dispose();
 
-            _frame.Dispose();
-            _frame = null;
+            lock (_frameLock)
+            {
+                _frame.Dispose();
+                _frame = null;
+            }
         }
 
         void IEventHandler<RenderIterationComplete>.Handle(RenderIterationComplete message)
@@ -49,6 +52,11 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Viewports
                 // replaces it.
                 lock (_frameLock)
                 {
+                    if (_frame == null)
+                    {
+                        return;
+                    }
+
                     // The previous pixel array is passed back in so the buffer can be reused
                     // across iterations.
                     _frame = GetFrameData32(Renderer, frameBuffers, _frame.Pixels);
