@@ -244,10 +244,9 @@ namespace LANLETRA.ProRender.Engine.Background
                     _useTile = message.Data.HasTiles && tileWidth > 0 && tileHeight > 0;
                     _tile = tile;
 
-                    // This is assigned rather than OR-ed, so a background rebuild requested
-                    // earlier but not yet applied is cancelled here unless the background is an
-                    // image.
-                    _createBackground = _backgroundData != null && _backgroundData.BackgroundType == BackgroundType.Image;
+                    // This is OR-ed, so a background rebuild requested earlier but not yet
+                    // applied is kept; an image background also requests one here.
+                    _createBackground |= _backgroundData != null && _backgroundData.BackgroundType == BackgroundType.Image;
 
                     Changed();
                 }

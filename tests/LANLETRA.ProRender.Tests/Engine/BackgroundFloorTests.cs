@@ -63,6 +63,17 @@ namespace LANLETRA.ProRender.Tests.Engine
                 Assert.Same(light, RendererRig.StandIn<SceneObject>(rig.Renderer.Context.Scene.Ptr).Lights.Single(l => l.Kind == LightKind.Environment));
                 Assert.Equal(3f, light.IntensityScale);
                 Assert.Equal(background, Background(rig));
+
+                // A new colour followed by a camera change before the next render is still built.
+                var red = data.Copy();
+                red.TopGradientColor = new Color(1f, 0f, 0f);
+                lock (rig.Renderer.RenderLock)
+                {
+                    rig.Events.Publish(new BackgroundDataChanged(red));
+                    rig.Events.Publish(new CameraDataChanged(new CameraData { Resolution = new Point2(8, 4), Tile = new Rect2(Point2.Zero, new Point2(3, 3)) }));
+                }
+                rig.Renderer.RenderImmediate(true);
+                Assert.All(Pixels(Background(rig)), p => Assert.Equal(new byte[] { 255, 0, 0, 255 }, p));
             }
         }
 
