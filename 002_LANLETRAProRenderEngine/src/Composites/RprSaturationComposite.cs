@@ -10,7 +10,8 @@ namespace LANLETRA.ProRender.Engine.Composites
     /// </summary>
     public class RprSaturationComposite : RprArithmeticComposite
     {
-        private RprComposite Color { get; }
+        private RprComposite Color { get; set; }
+        private bool PassThrough { get; set; }
         private RprConstantComposite Saturation { get; }
         private RprArithmeticComposite ColorSquared { get; }
         private RprArithmeticComposite ColorMinusP { get; }
@@ -42,14 +43,19 @@ namespace LANLETRA.ProRender.Engine.Composites
         }
  
         /// <summary>
-        /// Sets the new colour on the graph inputs only; Color itself stays as set, so at
-        /// saturation 1 the composite still reads the old colour.
+        /// Sets the new colour on the graph inputs and on the pass-through path used at
+        /// saturation 1.
         /// </summary>
         public void SetColor(RprComposite color)
         {
+            Color = color;
             ColorSquared.SetColor0(color);
             ColorSquared.SetColor1(color);
             ColorMinusP.SetColor0(color);
+            if (PassThrough)
+            {
+                SetColor0(Color);
+            }
         }
 
         public void SetSaturation(float saturation)
@@ -58,7 +64,8 @@ namespace LANLETRA.ProRender.Engine.Composites
 
             // At exactly 1 the graph is skipped and the colour passes through MIN directly, with
             // only the cap at 1 applied.
-            if (saturation == 1.0f)
+            PassThrough = saturation == 1.0f;
+            if (PassThrough)
             {
                 SetColor0(Color);
             }
