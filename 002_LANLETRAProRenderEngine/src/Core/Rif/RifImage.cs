@@ -495,9 +495,9 @@ namespace LANLETRA.ProRender.Engine.Core.Rif
                             uint pixel = x * rifDesc.num_components;
                             for (int c = 0; c < rifDesc.num_components; c++)
                             {
-                                // With convert, 0..1 floats are scaled to 0..255; the cast does
-                                // not clamp, so values above 1 wrap around.
-                                res[yb + pixel + c] = (byte)(fb128[offset + pixel + c] * (convert ? 255 : 1));
+                                // With convert, 0..1 floats are scaled to 0..255; results are
+                                // clamped to 0..255 before the cast.
+                                res[yb + pixel + c] = (byte)Math.Max(0f, Math.Min(255f, fb128[offset + pixel + c] * (convert ? 255 : 1)));
                             }
                         }
                     });
@@ -516,6 +516,20 @@ namespace LANLETRA.ProRender.Engine.Core.Rif
         public void Save(string path, bool invert = false)
         {
             byte[] data = GetBuffer32bpp(true, invert);
+
+            // Three-component data is widened to four bytes per pixel in BGR order.
+            if (NumComponents == 3)
+            {
+                byte[] expanded = new byte[Width * Height * 4];
+                for (uint p = 0; p < Width * Height; ++p)
+                {
+                    expanded[p * 4] = data[p * 3 + 2];
+                    expanded[p * 4 + 1] = data[p * 3 + 1];
+                    expanded[p * 4 + 2] = data[p * 3];
+                    expanded[p * 4 + 3] = 255;
+                }
+                data = expanded;
+            }
 
             // Swaps the first and third channels of each pixel, since the bitmap stores pixels in
             // BGR order.
@@ -544,8 +558,7 @@ namespace LANLETRA.ProRender.Engine.Core.Rif
 
             uint w = Width;
             int h = (int)Height;
-            // The stride assumes 4 bytes per pixel, so the bitmap layout matches only 4-component
-            // data.
+            // The stride assumes 4 bytes per pixel; three-component data was widened above.
             int stride = (int)(w * 4);
 
             // Pinned because the bitmap reads the array through a raw pointer for its whole
@@ -584,6 +597,11 @@ namespace LANLETRA.ProRender.Engine.Core.Rif
             CleanResources();
 
             Rif.ContextCreateImage(Context.RifContext.Ptr, imgDesc, IntPtr.Zero, out _ptr);
+
+            _width = imgDesc.image_width;
+            _height = imgDesc.image_height;
+            _numComponents = imgDesc.num_components;
+            _type = imgDesc.type;
         }
 
         /// <summary>
@@ -597,6 +615,11 @@ namespace LANLETRA.ProRender.Engine.Core.Rif
 
             // Passes false here, while RifImageFromCl passes true for the same argument.
             RifCL.CreateImageFromOpenClTexture(Context.RifContext.Ptr, ref imgDesc, data, false, out _ptr);
+
+            _width = imgDesc.image_width;
+            _height = imgDesc.image_height;
+            _numComponents = imgDesc.num_components;
+            _type = imgDesc.type;
         }
 
         public static RifImage RifImageFromCl(IRprContext context, ref Rif.rif_image_desc imgDesc, IntPtr data)
