@@ -70,6 +70,7 @@ namespace LANLETRA.ProRender.Engine.Core
             {
                 case Mode.Auto: UpdateAuto(flags); break;
                 case Mode.Manual: UpdateManual(); break;
+                case Mode.Disabled: Stop(); break;
             }
 
             Changed = Interactive != interactive;
