@@ -349,6 +349,7 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
                 Core.Rpr.ObjectDelete(ref _resolvedPtr);
 
                 _pixels = null;
+                _pixelsInvalid = true;
 
                 BufferLength = 0;
             }
