@@ -75,7 +75,7 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
         /// The tone mapper also runs while disabled whenever the exposure differs from 1.2, so any
         /// other exposure value still takes effect.
         /// </summary>
-        private bool IsToneMapperEnabled => _filtersData != null && _filtersData.ToneMapper != null &&
+        private bool IsToneMapperEnabled => ToneMapper != null && _filtersData != null && _filtersData.ToneMapper != null &&
                                             (_filtersData.ToneMapper.Enabled ||
                                              _filtersData.ToneMapper.Exposure != 1.2f);
 
@@ -267,7 +267,7 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
 
             // Bloom wins over the denoiser and tone mapper because its input was wired below to
             // the end of that chain. Final only selects which node is computed.
-            if (IsBloomEnabled)
+            if (IsBloomEnabled && Bloom != null)
             {
                 Final = Bloom;
             }

@@ -128,33 +128,35 @@ namespace LANLETRA.ProRender.Tests.Engine
         [Fact]
         public void Filters_ToneMapDenoiseAndBloom_TheOutput_BloomFromThirdPass()
         {
-            using (var rig = new RendererRig(s =>
+            var filters = new FiltersData();
+            filters.Bloom.Enabled = true;
+            filters.Bloom.Threshold = 0.5;
+            filters.Bloom.Weight = 1;
+            filters.Denoiser.State = DenoiserType.AI;
+            Color Output(RendererRig rig)
+            {
+                rig.Renderer.RenderImmediate(true);
+                var color = default(Color);
+                rig.Renderer.Systems.FrameBuffers.Acquire(a => color = a.GetCompositeData128("output").GetColor(0, 0));
+                return color;
+            }
+            Action<SceneData> setup = s =>
             {
                 foreach (var type in new[] { FrameBufferType.Background, FrameBufferType.Opacity, FrameBufferType.ShadowCatcher, FrameBufferType.ReflectionCatcher, FrameBufferType.BackgroundPrepass, FrameBufferType.OutputComposite })
                     s.FrameBuffers.Add(new FrameBufferData(type));
-            }))
+            };
+            foreach (var cpu in new[] { false, true })
+            using (var rig = new RendererRig(setup, cpu ? (uint)Rpr.CreationFlags.ENABLE_CPU : 0))
             {
                 rig.Events.Publish(new BackgroundDataChanged(new BackgroundData { BackgroundType = BackgroundType.Color, TopGradientColor = new Color(0.8f, 0.4f, 0.2f) }));
-                var filters = new FiltersData();
-                filters.Bloom.Enabled = true;
-                filters.Bloom.Threshold = 0.5;
-                filters.Bloom.Weight = 1;
-                filters.Denoiser.State = DenoiserType.AI;
                 rig.Events.Publish(new FiltersDataChanged(filters));
 
-                Color Output()
-                {
-                    rig.Renderer.RenderImmediate(true);
-                    var color = default(Color);
-                    rig.Renderer.Systems.FrameBuffers.Acquire(a => color = a.GetCompositeData128("output").GetColor(0, 0));
-                    return color;
-                }
-
-                Output();
-                Assert.Equal(0.8f, Output().r, 4);
-                // Third pass: red, above the 0.5 threshold, gains 1 x (0.8 - 0.5).
-                var bloomed = Output();
-                Assert.Equal(new[] { 1.1f, 0.4f, 0.2f }, new[] { bloomed.r, bloomed.g, bloomed.b }.Select(v => (float)Math.Round(v, 4)));
+                Output(rig);
+                Assert.Equal(0.8f, Output(rig).r, 4);
+                // Third pass: red, above the 0.5 threshold, gains 1 x (0.8 - 0.5), except on the
+                // CPU, which has no filter context, so the output stays unfiltered.
+                var bloomed = Output(rig);
+                Assert.Equal(cpu ? new[] { 0.8f, 0.4f, 0.2f } : new[] { 1.1f, 0.4f, 0.2f }, new[] { bloomed.r, bloomed.g, bloomed.b }.Select(v => (float)Math.Round(v, 4)));
             }
         }
 
