@@ -32,15 +32,19 @@ namespace LANLETRA.ProRender.Engine.Materials.Decals {
 		}
 
 		/// <summary>
-		/// Clears and drops the shared map, so every instance loses its ownership records, not just
-		/// this one.
+		/// Removes only this instance's parts from the shared map, so other instances keep their
+		/// ownership records.
 		/// </summary>
 		public void Dispose() {
-			_shapes.Clear();
 			if(_allShapes != null) {
-				_allShapes.Clear();
-				_allShapes = null;
+				foreach(RprShape shape in _shapes) {
+					RprDecalMaterialShapes owner;
+					if(_allShapes.TryGetValue(shape, out owner) && owner == this) {
+						_allShapes.Remove(shape);
+					}
+				}
 			}
+			_shapes.Clear();
 		}
 
 		/// <summary>
