@@ -483,7 +483,7 @@ namespace LANLETRA.ProRender.Engine.Materials {
 		}
 
 		protected RprValue GetNormal(ImageData data, bool isNormal) {
-			if(data == null) {
+			if(data == null || !data.HasImage) {
 				return null;
 			}
 
