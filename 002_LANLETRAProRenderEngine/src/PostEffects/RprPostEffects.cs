@@ -56,7 +56,8 @@ namespace LANLETRA.ProRender.Engine.PostEffects
         {
             lock (Lock)
             {
-                // Does not disable first; it relies on the state left by BeginNormalizeOnly.
+                // Disables first so the effect enabled by BeginNormalizeOnly is not attached twice.
+                DisableAll();
                 Update();
             }
         }
