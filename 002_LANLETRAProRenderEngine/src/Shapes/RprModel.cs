@@ -388,6 +388,9 @@ namespace LANLETRA.ProRender.Engine.Shapes
 
                     lock (Lock)
                     {
+                        if (_addMeshes.Count == 0)
+                            break;
+
                         data = _addMeshes[0];
                         _addMeshes.RemoveAt(0);
                     }
