@@ -49,8 +49,8 @@ namespace LANLETRA.ProRender.Engine.Shapes
 
             var posValues = new float[4 * 3];
             var normalValues = new float[4 * 3];
-            // UVs stay all zero; every corner maps to the same texture coordinate.
-            var uvValues = new float[4 * 2];
+            // UVs map the corners, in order, to the unit square counter-clockwise from bottom-left.
+            var uvValues = new float[] { 0, 0, 1, 0, 1, 1, 0, 1 };
             var indices = new int[6];
 
             for (int i = 0; i < 4; ++i)
