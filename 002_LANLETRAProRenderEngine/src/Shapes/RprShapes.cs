@@ -89,6 +89,7 @@ namespace LANLETRA.ProRender.Engine.Shapes
         public void Update(MeshData data)
         {
             Dispose();
+            Material = null;
 
             ObjectId = Context.GetObjectId();
             CreateMesh(data);
@@ -411,7 +412,10 @@ namespace LANLETRA.ProRender.Engine.Shapes
             }
 
             _attachToPrepassScene = data.Prepass;
-            AttachToScene();
+            if (IsActive)
+            {
+                AttachToScene();
+            }
         }
 
         /// <summary>

@@ -23,11 +23,11 @@ namespace LANLETRA.ProRender.Tests.Engine
     {
         private delegate void InfoCall(long size, IntPtr data, out long sizeRet);
 
-        public static RprShape AddMesh(RendererRig rig, string groupId, MaterialData material)
+        public static RprShape AddMesh(RendererRig rig, string groupId, MaterialData material, MeshDataType type = MeshDataType.BaseMesh)
         {
             var model = rig.Renderer.Systems.Model;
             model.BeginUpdate();
-            model.AddMesh(new MeshData(0, 0, groupId, groupId, MeshDataType.BaseMesh, null, false,
+            model.AddMesh(new MeshData(0, 0, groupId, groupId, type, null, false,
                 new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, new float[] { 0, 0, 1, 0, 0, 1, 0, 0, 1 },
                 new float[] { 0, 0, 1, 0, 0, 1 }, new[] { 0, 1, 2 }, 0, 3, 1, 1, Matrix.Identity));
             model.SetShapeMaterial(groupId, 0, material);
@@ -203,6 +203,10 @@ namespace LANLETRA.ProRender.Tests.Engine
                 var texture = Host.Inputs((IntPtr)Host.Inputs(gamma)["color0"]);
                 var desc = Host.ImageDesc((IntPtr)texture["data"]);
                 Assert.Equal(new uint[] { 4, 2 }, new[] { desc.Width, desc.Height });
+
+                // New geometry for the body rebuilds its mesh, which keeps the material.
+                shape = Host.AddMesh(rig, "body", data, MeshDataType.BaseMeshUpdate);
+                Assert.Equal(material.Ptr, RendererRig.StandIn<ShapeObject>(shape.Ptr).UberMaterial?.Handle);
             }
         }
 
