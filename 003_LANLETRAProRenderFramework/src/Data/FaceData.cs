@@ -15,7 +15,7 @@ namespace LANLETRA.ProRender.Framework.Data
             {
                 // WorldBounds is recomputed on every read; with no parent transform the local
                 // bounds are returned unchanged.
-                return (Parent.Transform != null) ?
+                return (Parent != null && Parent.Transform != null) ?
                     Bounds.Transform(Parent.Transform) : Bounds;
             }
         }
