@@ -79,9 +79,9 @@ namespace LANLETRA.ProRender.Framework.Data
             {
                 if (info.Extension == extension)
                 {
-                    // When an extension matches several formats, the HDR entry wins over the first
-                    // match, so "x.png" maps to 64bpp PNG and "x.tiff" to 64bpp TIFF.
-                    if (info.IsHDR || format == null)
+                    // When an extension matches several formats, the first match wins, so
+                    // "x.png" maps to PNG and "x.tiff" to TIFF.
+                    if (format == null)
                     {
                         format = info;
                     }
