@@ -49,8 +49,8 @@ namespace LANLETRA.ProRender.Framework.Data
 			{
 				return null;
 			}
-			// Unlike the Body lookups, this dereferences Root without a null check.
-			return Root.GetComponentByUid( uid );
+			// Like the Body lookups, this returns null when Root is not set.
+			return Root?.GetComponentByUid( uid );
 		}
 
 		/// <summary>
