@@ -132,9 +132,9 @@ namespace LANLETRA.ProRender.Framework.Data
 		{
 			linear = GetLinearMotion();
 			GetAngluarMotion(out axis, out angle);
-			// Both limits must be exceeded, and clamping needs clamp transforms, for the fallback
+			// Either limit must be exceeded, and clamping needs clamp transforms, for the fallback
 			// transforms to be tried.
-			if (linear.Length > MaxLinearMotion && Math.Abs(angle) > MaxAngularMotion
+			if ((linear.Length > MaxLinearMotion || Math.Abs(angle) > MaxAngularMotion)
 											   && _clampTransforms != null)
 			{//Clamp output motion to within tolerace, in case we actually jump around in space
 				// Once every clamp transform has been tried, the motion is reported as none. An
