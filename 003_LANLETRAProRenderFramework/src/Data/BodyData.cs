@@ -44,7 +44,7 @@ namespace LANLETRA.ProRender.Framework.Data
 		/// The axis aligned bounding box for the body transformed into world space.
 		/// </summary>
 		public BoundingBox WorldBounds =>
-			Parent.Transform == null
+			Parent?.Transform == null
 				? Bounds
 				: Bounds.Transform( Parent.Transform );
 
@@ -52,7 +52,7 @@ namespace LANLETRA.ProRender.Framework.Data
 		/// The body's local transform, inherited from its parent.
 		/// </summary>
 		public Matrix Transform =>
-			Parent.Transform == null
+			Parent?.Transform == null
 				? Matrix.Identity
 				: Parent.Transform;
 
