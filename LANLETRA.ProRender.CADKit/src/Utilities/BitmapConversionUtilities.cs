@@ -28,7 +28,7 @@ namespace LANLETRA.ProRender.CADKit.Utilities
         /// 8 bits per channel, each RGBA pixel stored in the byte order B G R A, as 32-bit WPF
         /// formats (Bgr32, Bgra32) read it and as the engine's own 32-bit frame data is laid out.
         /// </summary>
-        public static byte[] FloatRGBAToUByteRGBA(float[] pixels, int width, int height)
+        public static byte[] FloatRGBAToUByteBGRA(float[] pixels, int width, int height)
         {
             int count = width * height * 4;
             var result = new byte[count];

@@ -176,7 +176,7 @@ namespace LANLETRA.ProRender.CADKit.Utilities
             }
             else
             {
-                byte[] data = BitmapConversionUtilities.FloatRGBAToUByteRGBA(frameBuffer.Pixels, frameBuffer.Width, frameBuffer.Height);
+                byte[] data = BitmapConversionUtilities.FloatRGBAToUByteBGRA(frameBuffer.Pixels, frameBuffer.Width, frameBuffer.Height);
                 source = BitmapSource.Create(frameBuffer.Width, frameBuffer.Height, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, data, frameBuffer.Width * 4);
             }
 
