@@ -358,13 +358,13 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow
 				try
 				{
 					// The glTF export goes into a folder named after the chosen file. Picking
-					// "out\scene.gltf" gives dirPath "out\scene" and full_file_path
+					// "out\scene.gltf" gives dirPath "out\scene" and fullFilePath
 					// "out\scene\scene.gltf".
 					var directory = System.IO.Path.GetDirectoryName(dialog.FileName);
 					var baseName = System.IO.Path.GetFileNameWithoutExtension(dialog.FileName);
 					var dirPath = System.IO.Path.Combine(directory, baseName);
-					var filePath = System.IO.Path.GetFileName(dialog.FileName);
-					var full_file_path = System.IO.Path.Combine(dirPath, filePath);
+					var fileName = System.IO.Path.GetFileName(dialog.FileName);
+					var fullFilePath = System.IO.Path.Combine(dirPath, fileName);
 
 					// for glTF have a folder for the assets separate from the ".gltf", ".bin", and ".png" files
 					if (!string.IsNullOrEmpty(dirPath))
@@ -373,7 +373,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow
 					}
 
 					// Get our Renderer to export the scene
-					Renderer.ExportSceneAsGltf(full_file_path);
+					Renderer.ExportSceneAsGltf(fullFilePath);
 				}
 				catch (Exception e)
 				{

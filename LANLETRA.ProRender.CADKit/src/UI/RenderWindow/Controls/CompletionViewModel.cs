@@ -122,24 +122,24 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
 
             try {
 
-                ImageFileUtility fu = new ImageFileUtility();
-                SaveFileDialog dlg = fu.GetFileSaveDialog(Model.AutoSavePath, Model.AutoSaveImageFormatInfo);
+                ImageFileUtility imageFileUtility = new ImageFileUtility();
+                SaveFileDialog dialog = imageFileUtility.GetFileSaveDialog(Model.AutoSavePath, Model.AutoSaveImageFormatInfo);
 
-                if (dlg.ShowDialog() != true) {
+                if (dialog.ShowDialog() != true) {
                     return;
                 }
 
                 // Set the file extension of the selected format
-                ImageFormatInfo ifo = new ImageFormatsInfo().GetFormatForIndex(dlg.FilterIndex - 1);
+                ImageFormatInfo format = new ImageFormatsInfo().GetFormatForIndex(dialog.FilterIndex - 1);
                 // FilterIndex is 1-based and GetFormatForIndex is given a 0-based index, so the
                 // first filter maps to format 0. The extension of the chosen format replaces
                 // whatever extension was typed, or is appended if none was.
-                string fn = Path.ChangeExtension(dlg.FileName, ifo.Extension);
+                string fileName = Path.ChangeExtension(dialog.FileName, format.Extension);
                 // Throws on an invalid path before the model is touched; the catch below shows the
                 // message and the model keeps its previous file.
-                AutoSaveData.ValidatePath(fn);
+                AutoSaveData.ValidatePath(fileName);
 
-                Model.SetAutoSaveFile(fn, ifo.LongName, ifo.Extension, ifo.Flags, ifo.FileWriter);
+                Model.SetAutoSaveFile(fileName, format.LongName, format.Extension, format.Flags, format.FileWriter);
             
             } catch (Exception ex) {
                 Log.Debug($"SelectAutoSaveFile: Failure '{ex.Message}'.", true);

@@ -33,11 +33,11 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
                     // Counts down from the smaller side to the first common divisor, which is the
                     // GCD. For 1920x1080 that is 120, giving (16:9). For 2560x1600 it is 320,
                     // giving (8:5).
-                    var mod = Math.Min(Width, Height);
-                    for (; mod >= 1; --mod)
-                        if (Width % mod == 0 && Height % mod == 0)
+                    var divisor = Math.Min(Width, Height);
+                    for (; divisor >= 1; --divisor)
+                        if (Width % divisor == 0 && Height % divisor == 0)
                             break;
-                    return $"({Width / mod}:{Height / mod})";
+                    return $"({Width / divisor}:{Height / divisor})";
                 }
             }
 
