@@ -48,20 +48,20 @@ namespace LANLETRA.ProRender.CADKit.UI.Controls
             Type = type;
             Source = source;
 
-            Point clickPos = System.Windows.Input.Mouse.GetPosition(element);
-            Size s = element.RenderSize;
-            Point o = element.RenderTransformOrigin;
+            Point position = System.Windows.Input.Mouse.GetPosition(element);
+            Size size = element.RenderSize;
+            Point origin = element.RenderTransformOrigin;
             // The inverse is applied about RenderTransformOrigin, a fraction of RenderSize. For a
             // 200x100 element, origin (0.5, 0.5) and a 2x scale, (150, 50) becomes (50, 0), then
             // (25, 0), then (125, 50).
-            clickPos = new Point(clickPos.X - s.Width * o.X, clickPos.Y - s.Height * o.Y);
+            position = new Point(position.X - size.Width * origin.X, position.Y - size.Height * origin.Y);
             // A transform that cannot be inverted has a null Inverse, so this line throws for it.
-            clickPos = element.RenderTransform.Inverse.Transform(clickPos);
-            clickPos = new Point(clickPos.X + s.Width * o.X, clickPos.Y + s.Height * o.Y);
-            MousePosition = clickPos;
+            position = element.RenderTransform.Inverse.Transform(position);
+            position = new Point(position.X + size.Width * origin.X, position.Y + size.Height * origin.Y);
+            MousePosition = position;
             // From the example above this gives (0.625, 0.5). A zero width or height gives
             // Infinity or NaN.
-            MousePositionNormalized = new Point((clickPos.X) / element.RenderSize.Width, (clickPos.Y) / element.RenderSize.Height);
+            MousePositionNormalized = new Point((position.X) / element.RenderSize.Width, (position.Y) / element.RenderSize.Height);
         }
 
         public ControlSurfaceEvent(EventType type, ControlSurface source, UIElement element, MouseEventArgs args) : this(type, source, element)

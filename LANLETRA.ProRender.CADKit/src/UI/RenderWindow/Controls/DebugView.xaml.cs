@@ -79,7 +79,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
             {
                 return new DelegateCommand(() =>
                 {
-                    SelectedRprTracePath();
+                    SelectRprTracePath();
                 });
             }
         }
@@ -133,7 +133,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
             }
         }
 
-        private void SelectedRprTracePath()
+        private void SelectRprTracePath()
         {
             try
             {

@@ -301,11 +301,11 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
             ClearDecalViewModels();
             // The list shows Model.Decals in reverse, so the last decal in the model appears at
             // the top.
-            foreach (DecalModel dm in Enumerable.Reverse(Model.Decals))
+            foreach (DecalModel decalModel in Enumerable.Reverse(Model.Decals))
             {
-                DecalViewModel dvm = new DecalViewModel(this, _view, _renderer, _frameBuffers, dm, Data, Commands, Events);
-                Decals.Add(dvm);
-                _decalsMap.Add(dm.Data.Id, dvm);
+                DecalViewModel decalVM = new DecalViewModel(this, _view, _renderer, _frameBuffers, decalModel, Data, Commands, Events);
+                Decals.Add(decalVM);
+                _decalsMap.Add(decalModel.Data.Id, decalVM);
             }
 
             SelectDecal(prevId);
