@@ -176,8 +176,7 @@ namespace LANLETRA.ProRender.CADKit.UI.Controls
                     break;
             }
 
-            var bitmapSource = Imaging.CreateBitmapSourceFromHIcon(icon.Handle, new Int32Rect(), BitmapSizeOptions.FromEmptyOptions());
-            NotificationImage.Source = bitmapSource;
+            NotificationImage.Source = Imaging.CreateBitmapSourceFromHIcon(icon.Handle, new Int32Rect(), BitmapSizeOptions.FromEmptyOptions());
             NotificationImage.Visibility = Visibility.Visible;
         }
 

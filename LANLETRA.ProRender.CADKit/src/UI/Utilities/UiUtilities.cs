@@ -101,8 +101,7 @@ namespace LANLETRA.ProRender.CADKit.UI.Utilities
             IntPtr hBitmap = bitmap.GetHbitmap();
             try
             {
-                var bitmapSource = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, new IntPtr(), Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-                return bitmapSource;
+                return Imaging.CreateBitmapSourceFromHBitmap(hBitmap, new IntPtr(), Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
             }
             finally
             {

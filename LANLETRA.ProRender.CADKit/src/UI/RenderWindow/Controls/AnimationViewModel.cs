@@ -335,11 +335,8 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
                 // The dialog asks before an existing file is replaced.
                 dialog.OverwritePrompt = true;
 
-                /// show the dialog
-                var result = dialog.ShowDialog();
-
-                /// check result/set output path.
-                if (result.GetValueOrDefault() == true)
+                /// show the dialog, check result/set output path.
+                if (dialog.ShowDialog() == true)
                 {
                     this.Model.SetOutputPath(dialog.FileName);
                     // This scrolls to the end so the file name stays visible when the path is

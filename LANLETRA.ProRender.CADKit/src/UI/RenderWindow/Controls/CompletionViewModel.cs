@@ -74,8 +74,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
             CompletionTypes.Add(CompletionType.Time);
             CompletionTypes.Add(CompletionType.Iterations);
 
-            var data_ = GlobalData.LoadFromRegistry();
-            NotifyOnCompletion = data_.NotifyOnRenderCompletion;
+            NotifyOnCompletion = GlobalData.LoadFromRegistry().NotifyOnRenderCompletion;
 
             // Model must be assigned before CheckAutoSavePath, which reads it.
             Model = data.GetModel<CompletionModel>();

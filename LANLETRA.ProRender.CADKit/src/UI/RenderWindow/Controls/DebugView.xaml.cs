@@ -145,8 +145,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
                 folderBrowser.ShowNewFolderButton = true;
 
                 // Show the dialog to the user and let them pick a folder
-                System.Windows.Forms.DialogResult dialogResult = folderBrowser.ShowDialog();
-                if (dialogResult == System.Windows.Forms.DialogResult.OK)
+                if (folderBrowser.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     // Only on OK; cancelling leaves the stored path as it is. This setter writes
                     // to the registry.

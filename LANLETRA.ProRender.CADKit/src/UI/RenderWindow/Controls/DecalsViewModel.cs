@@ -321,8 +321,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
             Decals.Clear();
             foreach (DecalModel decalModel in reversedDecals)
             {
-                DecalViewModel decalVM = _decalsMap[decalModel.Data.Id];
-                Decals.Add(decalVM);
+                Decals.Add(_decalsMap[decalModel.Data.Id]);
             }
 
             SelectDecal(prevId);

@@ -124,7 +124,7 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
         {
             var fx = new EnvironmentPreviewEffect();
             fx.Multiplier = (float)LightingModel.EnvironmentMultiplier;
-            fx.Rotation = (float)Model.EnvironmentRotation;
+            fx.Rotation = Model.EnvironmentRotation;
             fx.IsEnabled = Model.OverrideEnvironment;
             _view.EnvironmentImagePreview.Effect = fx;
 
@@ -256,7 +256,6 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Controls
 
             if (dialog.ShowDialog() == true)
             {
-                var asset = SceneData.GetAssetData(dialog.FileName);
                 Model.SetBackgroundImage(dialog.FileName);
                 SetCurrentDirectory(Path.GetDirectoryName(dialog.FileName));
             }
