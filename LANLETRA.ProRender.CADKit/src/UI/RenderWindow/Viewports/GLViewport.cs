@@ -58,8 +58,8 @@ namespace LANLETRA.ProRender.CADKit.UI.RenderWindow.Viewports
 
                 // The "output" composite's GL texture is drawn first, and layers render in list
                 // order, so the highlight and axis layers are drawn over it.
-                var outputFrameBuffer = (RprOutputFrameBuffer)frameBuffers.GetComposite("output");
-                var depthFrameBuffer = frameBuffers.GetComposite("depth");
+                var outputFrameBuffer = (RprOutputFrameBuffer)frameBuffers.GetComposite(RprOutputFrameBuffer.CompositeName);
+                var depthFrameBuffer = frameBuffers.GetComposite(RprDepthFrameBuffer.CompositeName);
                 outputFrameBuffer.UseGLTexture();
                 depthFrameBuffer?.UseGLTexture();
                 AddLayer(new RprGLLayer(Renderer, outputFrameBuffer.GLTextureId, depthFrameBuffer?.GLTextureId ?? 0));
