@@ -1,6 +1,6 @@
 /*
  * Stand-in for the native AxF material converter "AxfConverter" that the Engine's binding loads
- * (002 src/Materials/Axf/AxfConverter.cs, DllImport "AxfConverter.dll"). Only the two entry
+ * (LANLETRA.ProRender.Engine/src/Materials/Axf/AxfConverter.cs, DllImport "AxfConverter.dll"). Only the two entry
  * points the AxF material path reaches (AxfConverter.ConvertFile with lights), written from that
  * caller and from the XML material reader that consumes the result (RprXmlMaterial, XmlParser).
  *

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the native glTF import/export library "ProRenderGLTF" that the Engine's binding
- * loads (002 src/Core/RprGLTF.cs). Only rprExportToGLTF, the entry point the scene export
+ * loads (LANLETRA.ProRender.Engine/src/Core/RprGLTF.cs). Only rprExportToGLTF, the entry point the scene export
  * reaches, written from that caller.
  *
  * The context, material system, uber-material context and scenes are opaque handles of the

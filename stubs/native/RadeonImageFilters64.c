@@ -1,6 +1,6 @@
 /*
  * Stand-in for the native image-filter library "RadeonImageFilters64" that the Engine's
- * bindings load (002 src/Core/Rif/Rif.cs and RifCL.cs). Only the entry points the Engine's
+ * bindings load (LANLETRA.ProRender.Engine/src/Core/Rif/Rif.cs and RifCL.cs). Only the entry points the Engine's
  * filter chain calls (tone mapper, bloom, denoiser) are here, written from those callers.
  *
  * Plain and in-process: contexts, queues, filters and images are heap objects; an image holds

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the native scene export library "RprLoadStore64" that the Engine's binding
- * loads (002 src/Core/RprLoadStore.cs, DllImport "RprLoadStore64.dll"). Only rprsExport, the
+ * loads (LANLETRA.ProRender.Engine/src/Core/RprLoadStore.cs, DllImport "RprLoadStore64.dll"). Only rprsExport, the
  * one entry point the binding declares, written from that caller.
  *
  * The context and scene are opaque handles of the renderer stand-in: their contents live in

@@ -130,7 +130,7 @@ namespace LANLETRA.ProRender.Tests.CADKit
             }
         }
 
-        /// <summary>Waits until a message matches (fails after 10 s) and returns it.</summary>
+        /// <summary>Waits until a message matches (fails after 30 s) and returns it.</summary>
         public T WaitFor(Func<T, bool> match = null)
         {
             lock (_all)

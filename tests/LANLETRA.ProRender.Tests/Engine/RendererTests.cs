@@ -76,7 +76,7 @@ namespace LANLETRA.ProRender.Tests.Engine
             }
         }
 
-        /// <summary>Waits until count events of type T have arrived (fails after 10 s, a guard only).</summary>
+        /// <summary>Waits until count events of type T have arrived (fails after 30 s, a guard only).</summary>
         public T[] WaitFor<T>(int count = 1)
         {
             lock (Received)
