@@ -79,9 +79,9 @@ namespace LANLETRA.ProRender.Framework.Data
         {
             if (OutputLocation == AssetLocation.None)
             {
-                var oldOutputData = SceneData.GetAssetData(OutputPath);
-                OutputLocation = oldOutputData.Location;
-                OutputPath = oldOutputData.Path;
+                var outputAssetData = SceneData.GetAssetData(OutputPath);
+                OutputLocation = outputAssetData.Location;
+                OutputPath = outputAssetData.Path;
             }
         }
 

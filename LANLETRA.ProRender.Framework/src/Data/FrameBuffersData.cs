@@ -29,9 +29,9 @@ namespace LANLETRA.ProRender.Framework.Data
         {
             // Each buffer is copied, so the new list shares no FrameBufferData instances with the
             // source.
-            foreach (FrameBufferData affector in other.FrameBuffers)
+            foreach (FrameBufferData frameBuffer in other.FrameBuffers)
             {
-                FrameBuffers.Add(affector.Copy());
+                FrameBuffers.Add(frameBuffer.Copy());
             }
         }
 

@@ -17,10 +17,10 @@ namespace LANLETRA.ProRender.Framework.Data
         /// <summary>
         /// The first argument sets EnvironmentMultiplier.
         /// </summary>
-        public LightingData(double ambientMultiplier, double emissiveMultipler)
+        public LightingData(double environmentMultiplier, double emissiveMultiplier)
         {
-            EnvironmentMultiplier = ambientMultiplier;
-            EmissiveMultiplier = emissiveMultipler;
+            EnvironmentMultiplier = environmentMultiplier;
+            EmissiveMultiplier = emissiveMultiplier;
         }
 
         public LightingData(LightingData other) : this(other.EnvironmentMultiplier, other.EmissiveMultiplier)

@@ -82,20 +82,20 @@ namespace LANLETRA.ProRender.Framework.Events
             public static Handler Initialize(object subscriber)
             {
                 var subscriberReference = new WeakReference(subscriber);
-                var ihandleType         = typeof(IEventHandler);
+                var eventHandlerType    = typeof(IEventHandler);
                 // Maps each handled event type to its Handle method. ToDictionary throws if two
                 // interfaces yield the same event type.
                 var subscribedEvents    = subscriber.GetType()
                     .GetInterfaces()
-                    .Where(i => i.IsGenericType && ihandleType.IsAssignableFrom(i))
+                    .Where(i => i.IsGenericType && eventHandlerType.IsAssignableFrom(i))
                     .Select(i => new
                     {
                         i,
-                        handlerType = i.GetGenericArguments().First()
+                        eventType = i.GetGenericArguments().First()
                     })
-                    .Select(a => new { a, method = a.i.GetMethod("Handle", new[] { a.handlerType }) })
-                    .Where(a => a.method != null).Select(a => new { a.a.handlerType, a.method })
-                    .ToDictionary(h => h.handlerType, h => h.method);
+                    .Select(a => new { a, method = a.i.GetMethod("Handle", new[] { a.eventType }) })
+                    .Where(a => a.method != null).Select(a => new { a.a.eventType, a.method })
+                    .ToDictionary(h => h.eventType, h => h.method);
 
                 if(!subscribedEvents.Any())
                 {

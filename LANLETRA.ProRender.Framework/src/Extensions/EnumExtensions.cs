@@ -9,10 +9,10 @@ namespace LANLETRA.ProRender.Framework.Extensions
         /// <summary>
         /// Returns the corresponding enum value from its description.
         /// </summary>
-        public static bool GetValueFromDescription<T>(string description, out T enumType)
+        public static bool GetValueFromDescription<T>(string description, out T value)
         {
             var type = typeof(T);
-            enumType = default(T);
+            value = default(T);
             if (!type.IsEnum)
             {
                 // Throws when T is not an enum type.
@@ -25,7 +25,7 @@ namespace LANLETRA.ProRender.Framework.Extensions
                 {
                     if (attribute.Description.IndexOf(description, StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        enumType = (T)field.GetValue(null);
+                        value = (T)field.GetValue(null);
                         return true;
                     }
                 }

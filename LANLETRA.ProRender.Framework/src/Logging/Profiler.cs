@@ -43,7 +43,7 @@ namespace LANLETRA.ProRender.Framework.Logging
                 // longer elapsed time as another sample.
                 ++Samples;
                 // Millisecond resolution, so calls shorter than 1 ms record 0.
-                long elapsed = (long)_timer.ElapsedMilliseconds;
+                long elapsed = _timer.ElapsedMilliseconds;
                 Min = System.Math.Min(Min, elapsed);
                 Max = System.Math.Max(Max, elapsed);
 
@@ -91,8 +91,7 @@ namespace LANLETRA.ProRender.Framework.Logging
         {
             lock (_lock)
             {
-                var entry = GetEntry(name);
-                entry.Begin();
+                GetEntry(name).Begin();
             }
         }
 
@@ -100,8 +99,7 @@ namespace LANLETRA.ProRender.Framework.Logging
         {
             lock (_lock)
             {
-                var entry = GetEntry(name);
-                entry.End();
+                GetEntry(name).End();
             }
         }
 
@@ -112,9 +110,9 @@ namespace LANLETRA.ProRender.Framework.Logging
 
             Log.Info("Profiler");
             Log.Info("--------------------------------------------------");
-            foreach (var pair in _entries.Values)
+            foreach (var entry in _entries.Values)
             {
-                pair.Print();
+                entry.Print();
             }
         }
 
