@@ -271,7 +271,7 @@ namespace LANLETRA.ProRender.Framework.Data
 				hashCode = (hashCode * 53) ^ YDirection.GetHashCode();
 				hashCode = (hashCode * 53) ^ ZDirection.GetHashCode();
 				hashCode = (hashCode * 53) ^ EnvironmentType.GetHashCode();
-				hashCode = (hashCode * 53) ^ (int)SunSkySettingsHash;
+				hashCode = (hashCode * 53) ^ SunSkySettingsHash;
 				return hashCode;
 			}
 		}

@@ -77,7 +77,7 @@ namespace LANLETRA.ProRender.Framework.Data
             if (object.ReferenceEquals(this, other))
                 return true;
 
-            if (Normal.Equals((object)other.Normal))
+            if (Normal.Equals(other.Normal))
             {
                 if (Width.Equals(other.Width))
                 {

@@ -101,14 +101,12 @@ namespace LANLETRA.ProRender.Framework.Data
 				angle = 0;
 				return;
 			}
-			Matrix lRotateA = _transformA;
-			Matrix lRotateB = _transformB;
-			Matrix lDelta = lRotateA * lRotateB.Inverse();
+			Matrix lDelta = _transformA * _transformB.Inverse();
 			Quaternion lQuat = lDelta.ToQuaternion();
 			lQuat.ToAxisAngle(out axis, out angle);
 			// Takes the shorter way round, so 3π/2 radians becomes -π/2.
 			if (angle > Math.PI)
-				angle -= 6.2831855f;
+				angle -= Maths.Maths.TwoPI;
 			// Converts to radians per second. For example, 0.5 rad over a deltaTime of 0.04 gives
 			// 12.5, which is then negated.
 			angle = -(angle / _deltaTime) * timeScale; //output vectors move backwards
@@ -125,8 +123,7 @@ namespace LANLETRA.ProRender.Framework.Data
 			Matrix lDelta = _transformA * _transformB.Inverse();
 			Vector3 lScale = lDelta.Scale;
 			// For example, a delta scale of 0.8 over 0.5 s gives 0.4 per second.
-			var lRes = (Vector3.One - lScale);
-			return lRes / _deltaTime * timeScale;
+			return (Vector3.One - lScale) / _deltaTime * timeScale;
 		}
 		public void GetClampedMotion(out Vector3 linear, out Vector3 axis, out float angle, int clampDepth = 0)
 		{
