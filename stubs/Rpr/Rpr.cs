@@ -704,8 +704,7 @@ namespace LANLETRA.ProRender.Engine.Core
             lock (Sync)
             {
                 Get<ContextObject>(context, nameof(ContextCreateImage));
-                var img = ImageObject.FromData(format, desc, data, nameof(ContextCreateImage));
-                image = Add(img);
+                image = Add(ImageObject.FromData(format, desc, data, nameof(ContextCreateImage)));
             }
         }
 

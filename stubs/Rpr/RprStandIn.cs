@@ -657,7 +657,7 @@ namespace LANLETRA.ProRender.Engine.Core
                 if (vertexIndices == null && indexCount > 0)
                     throw Fail(Status.ERROR_INVALID_PARAMETER, call, "no vertex indices");
 
-                var shape = new ShapeObject
+                return new ShapeObject
                 {
                     Vertices = Gather(vertices ?? new float[0], numVertices, vertexStride, 3, call),
                     Normals = normals == null ? new float[0] : Gather(normals, numNormals, normalStride, 3, call),
@@ -668,7 +668,6 @@ namespace LANLETRA.ProRender.Engine.Core
                     FaceVertexCounts = counts,
                     PolygonCount = numFaces
                 };
-                return shape;
             }
 
             private static float[] Gather(float[] source, long count, int strideBytes, int components, string call)
