@@ -61,12 +61,11 @@ namespace LANLETRA.ProRender.Engine.Background
             var backgroundImage = IntPtr.Zero;
             var topColor = background.TopGradientColor;
             var bottomColor = background.BottomGradientColor;
-            // Change per row for each channel. Despite the names, deltaY, deltaX and deltaZ are
-            // the R, G and B steps. Example: top R 200, bottom R 100, Height 2 gives a step of 50,
-            // so the rows are 200 and 150.
-            var deltaY = (double)(topColor.R - bottomColor.R) / Height;
-            var deltaX = (double)(topColor.G - bottomColor.G) / Height;
-            var deltaZ = (double)(topColor.B - bottomColor.B) / Height;
+            // Change per row for each channel. Example: top R 200, bottom R 100, Height 2 gives a
+            // step of 50, so the rows are 200 and 150.
+            var deltaR = (double)(topColor.R - bottomColor.R) / Height;
+            var deltaG = (double)(topColor.G - bottomColor.G) / Height;
+            var deltaB = (double)(topColor.B - bottomColor.B) / Height;
             var backgroundFormat = new ImageFormat();
             var backgroundImageDesc = new ImageDesc();
 
@@ -85,9 +84,9 @@ namespace LANLETRA.ProRender.Engine.Background
                 for (uint j = 0; j < backgroundImageDesc.Height; j++)
                 {
                     // Row 0 is the top colour. The cast to byte truncates the fraction.
-                    byte r = isGradient ? (byte)(topColor.R - (deltaY * j)) : (byte)topColor.R;
-                    byte g = isGradient ? (byte)(topColor.G - (deltaX * j)) : (byte)topColor.G;
-                    byte b = isGradient ? (byte)(topColor.B - (deltaZ * j)) : (byte)topColor.B;
+                    byte r = isGradient ? (byte)(topColor.R - (deltaR * j)) : (byte)topColor.R;
+                    byte g = isGradient ? (byte)(topColor.G - (deltaG * j)) : (byte)topColor.G;
+                    byte b = isGradient ? (byte)(topColor.B - (deltaB * j)) : (byte)topColor.B;
 
                     // Brightness scales the channels, and the result is capped at 255 before the
                     // byte cast so it cannot wrap. Example: 200 * 1.5 = 300 becomes 255.

@@ -40,10 +40,10 @@ namespace LANLETRA.ProRender.Engine.Background
 		public void SetImage(IntPtr ptr)
 		{
 			var image = new RprImage(ptr);
-			var transform = ImageTexture(image);
-			transform.SetUv(Rotation);
+			var texture = ImageTexture(image);
+			texture.SetUv(Rotation);
 
-			Brightness.SetColor0(transform);
+			Brightness.SetColor0(texture);
 			Front.SetColor(Brightness);
 		}
 

@@ -27,9 +27,9 @@ namespace LANLETRA.ProRender.Engine.Composites
             // Weights for the dot product; for grey 0.5, p = sqrt(0.25 * (0.299 + 0.587 + 0.114))
             // = 0.5.
             var luma = Constant(0.299f, 0.587f, 0.114f, 1.0f);
-            var pow = Dot3(ColorSquared, luma);
+            var weightedSum = Dot3(ColorSquared, luma);
             var half = Constant(0.5f);
-            var p = Pow(pow, half);
+            var p = Pow(weightedSum, half);
             ColorMinusP = Sub(color, p);
             
             var k = Mul(ColorMinusP, Saturation);

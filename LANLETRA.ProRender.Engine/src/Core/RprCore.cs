@@ -105,8 +105,8 @@ namespace LANLETRA.ProRender.Engine.Core
                 return;
 
             // No earlier quality data counts as a change.
-            var bothNull = _qualityData == null;
-            bool changed = bothNull ||
+            var noPreviousData = _qualityData == null;
+            bool changed = noPreviousData ||
                            _qualityData.MaxRayBounces != message.Data.MaxRayBounces ||
                            _qualityData.RayEpsilon != message.Data.RayEpsilon;
 

@@ -160,13 +160,13 @@ namespace LANLETRA.ProRender.Engine.Core
                 {
                     DenoiserEnabled = true;
                     
-                    IntPtr device = Context.GetCLContext();
-                    IntPtr cpuDevice = Context.GetCLDevice();
-                    IntPtr queue = Context.GetCLCommandQueue();
+                    IntPtr clContext = Context.GetCLContext();
+                    IntPtr clDevice = Context.GetCLDevice();
+                    IntPtr clQueue = Context.GetCLCommandQueue();
 
                     // The denoiser shares the OpenCL context, device and queue of the render
                     // context, so it only exists on GPU.
-                    RifCL.CreateContextFromOpenClContext(291608080173720804ul, device, cpuDevice, queue, null, out IntPtr rifContext);
+                    RifCL.CreateContextFromOpenClContext(Rif.Rif.RIF_API_VERSION, clContext, clDevice, clQueue, null, out IntPtr rifContext);
 
                     RifContext = new RifContext(rifContext);
                 }

@@ -259,13 +259,13 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
         {
             lock (Lock)
             {
-                foreach (var tuple in _frameBuffers)
+                foreach (var frameBuffer in _frameBuffers)
                 {
-                    string name = (tuple == _backgroundPrepass) ? "background_prepass" :
-                        (tuple is RprAovFrameBuffer) ? (tuple as RprAovFrameBuffer).Aov.ToString() :
-                        (tuple is RprOutputFrameBuffer) ? "output" :
-                        (tuple is RprAlphaFrameBuffer) ? "alpha" :
-                        (tuple is RprDepthFrameBuffer) ? "depth" :
+                    string name = (frameBuffer == _backgroundPrepass) ? "background_prepass" :
+                        (frameBuffer is RprAovFrameBuffer) ? (frameBuffer as RprAovFrameBuffer).Aov.ToString() :
+                        (frameBuffer is RprOutputFrameBuffer) ? "output" :
+                        (frameBuffer is RprAlphaFrameBuffer) ? "alpha" :
+                        (frameBuffer is RprDepthFrameBuffer) ? "depth" :
                         "frame_buffer";
 
                     // Iteration 0 writes name.png and removes an existing file first; later
@@ -277,7 +277,7 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
                         File.Delete(filename);
                     }
 
-                    tuple.Write(filename);
+                    frameBuffer.Write(filename);
                 }
             }
         }

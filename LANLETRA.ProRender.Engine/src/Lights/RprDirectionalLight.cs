@@ -36,13 +36,13 @@ namespace LANLETRA.ProRender.Engine.Lights
                 Vector3 dir = -data.Direction.Normalized;
                 // Pitch from vertical: a straight-down direction (Y = -1) gives acos of -1, which
                 // is 180 degrees, minus 90, so 90 degrees about X.
-                float alfa = (float)(Maths.ToDegrees(Math.Acos(dir.Y)) - 90);
+                float pitch = (float)(Maths.ToDegrees(Math.Acos(dir.Y)) - 90);
                 // Yaw from the horizontal components, measured about Y.
-                float[] rotInverse = Matrix.RotationByYGenerate((float)Maths.ToDegrees(Math.Atan2(dir.X, dir.Z)));
-                float[] transformInverse = Matrix.RotationByXGenerate(alfa);
+                float[] yawRotation = Matrix.RotationByYGenerate((float)Maths.ToDegrees(Math.Atan2(dir.X, dir.Z)));
+                float[] pitchRotation = Matrix.RotationByXGenerate(pitch);
                 // Combines the yaw and pitch matrices; swapping the operands changes the resulting
                 // orientation.
-                float[] transform = Matrix.Matrix4x4Multiply(rotInverse, transformInverse);
+                float[] transform = Matrix.Matrix4x4Multiply(yawRotation, pitchRotation);
 
                 Rpr.LightSetTransform(Ptr, true, transform);
             }

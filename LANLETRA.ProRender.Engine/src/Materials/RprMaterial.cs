@@ -540,25 +540,25 @@ namespace LANLETRA.ProRender.Engine.Materials {
 				var n		= InputLookup(MaterialNodeLookup.N);
 				var p		= InputLookup(MaterialNodeLookup.P);
 
-				var weights = Abs(Dot3(n, RprFloatValue.XAxis));
-				var faces	= Abs(Dot3(n, RprFloatValue.YAxis));
-				var faceZ	= Abs(Dot3(n, RprFloatValue.ZAxis));
+				var weightX = Abs(Dot3(n, RprFloatValue.XAxis));
+				var weightY	= Abs(Dot3(n, RprFloatValue.YAxis));
+				var weightZ	= Abs(Dot3(n, RprFloatValue.ZAxis));
 
 				var pX		= SelectX(p);
 				var pY		= SelectY(p);
 				var pZ		= SelectZ(p);
 
-				var XY		= Mul(weights, pY);
-				var XZ		= Mul(weights, pZ);
-				var YX		= Mul(faces, pX);
-				var YZ		= Mul(faces, pZ);
-				var ZX		= Mul(faceZ, pX);
-				var ZY		= Mul(faceZ, pY);
+				var XY		= Mul(weightX, pY);
+				var XZ		= Mul(weightX, pZ);
+				var YX		= Mul(weightY, pX);
+				var YZ		= Mul(weightY, pZ);
+				var ZX		= Mul(weightZ, pX);
+				var ZY		= Mul(weightZ, pY);
 
-				RprValue xpArgs = Add(Add(XY, YX), ZX);
-				RprValue ypArgs = Add(Add(XZ, YZ), ZY);
+				RprValue u = Add(Add(XY, YX), ZX);
+				RprValue v = Add(Add(XZ, YZ), ZY);
 		
-				return Combine(xpArgs, ypArgs);
+				return Combine(u, v);
 		}
 
 		/// <summary>

@@ -67,16 +67,16 @@ namespace LANLETRA.ProRender.Engine.Shapes
                         int lastRow = index - hSegments;
                         // In the last column the next-column index wraps back to the start of the
                         // same ring.
-                        int indexNextCol = (j < hSegments - 1) ? lastRow + 1 : lastRow - (hSegments - 1);
-                        int lastRowIndexNextCol = (j < hSegments - 1) ? index + 1 : index - (hSegments - 1);
+                        int lastRowNextCol = (j < hSegments - 1) ? lastRow + 1 : lastRow - (hSegments - 1);
+                        int indexNextCol = (j < hSegments - 1) ? index + 1 : index - (hSegments - 1);
 
                         indices.Add(lastRow);
                         indices.Add(index);
-                        indices.Add(indexNextCol);
+                        indices.Add(lastRowNextCol);
 
-                        indices.Add(indexNextCol);
+                        indices.Add(lastRowNextCol);
                         indices.Add(index);
-                        indices.Add(lastRowIndexNextCol);
+                        indices.Add(indexNextCol);
 
                         numFaces += 2;
                     }
