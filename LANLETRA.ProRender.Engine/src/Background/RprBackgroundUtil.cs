@@ -321,8 +321,8 @@ namespace LANLETRA.ProRender.Engine.Background
                         // Switches to the float overload. The tile is passed as null because
                         // cropping is already done. Aspect padding runs again there but finds the
                         // ratio already matched and returns the data as is.
-                        var data2 = InvertImageGammaFloat(width, height, data);
-                        return CreateImageFromData(context, width, height, data2, aspectRatio, invert, mirror, null);
+                        var floatData = InvertImageGammaFloat(width, height, data);
+                        return CreateImageFromData(context, width, height, floatData, aspectRatio, invert, mirror, null);
                     }
                     data = InvertImageGamma(width, height, data);
                 }

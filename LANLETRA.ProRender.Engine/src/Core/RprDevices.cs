@@ -219,10 +219,10 @@ namespace LANLETRA.ProRender.Engine.Core
                         }
                         else
                         {
-                            var n = $"Context creation failed reading render devices. Result is {rprexp.Status}";
+                            var message = $"Context creation failed reading render devices. Result is {rprexp.Status}";
                             // Any other status aborts the whole enumeration, and the Lazy fails
                             // with it.
-                            throw new RprException(rprexp.Status, n);
+                            throw new RprException(rprexp.Status, message);
                         }
                     }
                     // The name is read into a fixed 1024-byte buffer and treated as an ANSI
@@ -232,14 +232,14 @@ namespace LANLETRA.ProRender.Engine.Core
                     {
                         long size;
                         Rpr.ContextGetInfo(tempContext, device.ContextInfoParam, 1024, paramPtr, out size);
-                        string paramtrStr = Marshal.PtrToStringAnsi(paramPtr);
+                        string deviceName = Marshal.PtrToStringAnsi(paramPtr);
                         // An empty slot reports a placeholder name rather than an error, so it is
                         // filtered out by this text.
-                        if (!paramtrStr.ToLowerInvariant().Contains("no device found"))
+                        if (!deviceName.ToLowerInvariant().Contains("no device found"))
                         {
-                            bool isWhiteListed = RprDeviceWhiteList.IsDeviceNameWhiteListed(paramtrStr);
-                            Log.Info("Reading render device " + paramtrStr + ", white listed = " + isWhiteListed, true);
-                            renderDevices.Add(new RprRenderDevice(device.RenderType, paramtrStr, device.CreationFlags, isWhiteListed));
+                            bool isWhiteListed = RprDeviceWhiteList.IsDeviceNameWhiteListed(deviceName);
+                            Log.Info("Reading render device " + deviceName + ", white listed = " + isWhiteListed, true);
+                            renderDevices.Add(new RprRenderDevice(device.RenderType, deviceName, device.CreationFlags, isWhiteListed));
                         }
                     }
                     finally

@@ -163,11 +163,11 @@ namespace LANLETRA.ProRender.Engine.Floor
                     // With opacity 0.5, shadow intensity is multiplied by 2 and reflection
                     // intensity by 1 / 0.5 * 2 = 4. With no shadow plane the opacity counts as 0,
                     // and both factors stay 1.
-                    var invert = opacity > 0 ? 1.0f / opacity : 1.0f;
+                    var shadowFactor = opacity > 0 ? 1.0f / opacity : 1.0f;
                     // The range check keeps opacity 1 from dividing by zero; at 0 or 1 the
                     // reflection factor is 1.
-                    var invert2 = (opacity > 0 && opacity < 1) ? 1.0f / (1.0f - opacity) * 2.0f : 1.0f;
-                    Renderer.Systems.FrameBuffers.UpdateFloor((float)_floorSceneData.ShadowIntensity * invert,  (float)_floorSceneData.ReflectionIntensity * invert2);
+                    var reflectionFactor = (opacity > 0 && opacity < 1) ? 1.0f / (1.0f - opacity) * 2.0f : 1.0f;
+                    Renderer.Systems.FrameBuffers.UpdateFloor((float)_floorSceneData.ShadowIntensity * shadowFactor,  (float)_floorSceneData.ReflectionIntensity * reflectionFactor);
 
                     refresh = RefreshFlags.RestartRender;
                 }

@@ -62,9 +62,9 @@ namespace LANLETRA.ProRender.Engine.Floor
 			// Must be dependent on floor size
 			var input = InputLookup(Core.Rpr.MaterialNodeLookup.P);
 			var dif = Sub(input, new Materials.Nodes.Values.RprFloatValue(floorOrigin.X, floorOrigin.Y, floorOrigin.Z, 0f));
-			var len2 = Length3(dif);
-			var len3 = Div(len2, new Materials.Nodes.Values.RprFloatValue(global::System.Math.Min(floorData.Width, floorData.Depth) / 2.0f, 0f, 0f, 0f));
-			var fade1 = Sub(new Materials.Nodes.Values.RprFloatValue(1.0f, 0f, 0f, 0f), len3);
+			var distance = Length3(dif);
+			var normalizedDistance = Div(distance, new Materials.Nodes.Values.RprFloatValue(global::System.Math.Min(floorData.Width, floorData.Depth) / 2.0f, 0f, 0f, 0f));
+			var fade1 = Sub(new Materials.Nodes.Values.RprFloatValue(1.0f, 0f, 0f, 0f), normalizedDistance);
 			var fade2 = Max(fade1, new Materials.Nodes.Values.RprFloatValue(0f, 0f, 0f, 0f));
 			var fade3 = Min(fade2, new Materials.Nodes.Values.RprFloatValue(1f, 0f, 0f, 0f));
 			var fade = Pow(fade3, new Materials.Nodes.Values.RprFloatValue(2f, 0f, 0f, 0f));
@@ -76,11 +76,11 @@ namespace LANLETRA.ProRender.Engine.Floor
 			var dirDotNormal = Dot3(invec, new Materials.Nodes.Values.RprFloatValue(-floorNormal.X, -floorNormal.Y, -floorNormal.Z, 0f));
 			var dirDotNormalFacingPositive = Mul(dirDotNormal, new Materials.Nodes.Values.RprFloatValue(-1f, -1f, -1f, -1f));
 			var dirDotNormalFacing = Floor(dirDotNormalFacingPositive); // Take positive facing only
-			var dirDotNormalFacing2 = Mul(dirDotNormalFacing, new Materials.Nodes.Values.RprFloatValue(-1f, -1f, -1f, -1f));
+			var facingMask = Mul(dirDotNormalFacing, new Materials.Nodes.Values.RprFloatValue(-1f, -1f, -1f, -1f));
 
 			// Blend weight is side mask times edge fade times 0.9: 0 shows only the transparent
 			// shader, 1 only the reflection.
-			var enableReflection = Mul(dirDotNormalFacing2, fade);
+			var enableReflection = Mul(facingMask, fade);
 			_reflectionAlpha = Mul(enableReflection, new Materials.Nodes.Values.RprFloatValue(reflectionIntensity));
 			SurfaceShader = BlendShader(transparent, _reflection, _reflectionAlpha);
 		}

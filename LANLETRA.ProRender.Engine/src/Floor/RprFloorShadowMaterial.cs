@@ -19,22 +19,22 @@ namespace LANLETRA.ProRender.Engine.Floor
         public RprFloorShadowMaterial(RprMaterialSystem system, FloorData floorData, FloorSceneData floorSceneData) : base (system)
         {
             // get normalized floor normal
-            var normalNeg = floorData.Normal.Normalized;
+            var normal = floorData.Normal.Normalized;
 
             // create diffuse and transparent shaders
             var diffuse = DiffuseShader(new RprFloatValue(0, 0, 0, 1));
             var transparent = TransparentShader(new RprFloatValue(1, 1, 1, 1));
 
             // create and connect nodes
-            var nd = Dot3(InputLookup(MaterialNodeLookup.INVEC), new RprFloatValue(-normalNeg.X, -normalNeg.Y, -normalNeg.Z));
+            var nd = Dot3(InputLookup(MaterialNodeLookup.INVEC), new RprFloatValue(-normal.X, -normal.Y, -normal.Z));
             // Negates the dot product, then floor and a second negation turn it into a 0 or 1
             // mask, e.g. -0.3 floors to -1 and ends as 1.
             var nm = Mul(nd, new RprFloatValue(-1));
             var fl = Floor(nm);
-            var i = Mul(fl, new RprFloatValue(-1));
+            var facingMask = Mul(fl, new RprFloatValue(-1));
             // Scales the mask by the opacity; Update later replaces this second operand, so the
             // node must be kept.
-            _shadowAlpha = Mul(i, new RprFloatValue(Opacity));
+            _shadowAlpha = Mul(facingMask, new RprFloatValue(Opacity));
 
             // combine results
             SurfaceShader = BlendShader(transparent, diffuse, _shadowAlpha);

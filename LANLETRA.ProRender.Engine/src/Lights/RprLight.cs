@@ -45,6 +45,6 @@ namespace LANLETRA.ProRender.Engine.Lights
 
         protected abstract void SetIntensity(LightData data);
 
-        protected abstract void SetTransform(LightData dataw);
+        protected abstract void SetTransform(LightData data);
     }
 }

@@ -310,9 +310,9 @@ namespace LANLETRA.ProRender.Engine.Lights
         /// </summary>
         private static Vector2 SphereToEquirectangular(Vector3 pos, uint width, uint height)
         {
-            var invAtan = new Vector2(0.1591, 0.3183);
+            var angleScale = new Vector2(0.1591, 0.3183);
             var uv = new Vector2(Math.Atan2(pos[1], pos[0]), Math.Asin(pos[2]));
-            uv = Vector2.Scale(uv, invAtan);
+            uv = Vector2.Scale(uv, angleScale);
             uv += new Vector2(0.5f, 0.5f);
             return new Vector2(Clamp(uv.X * (width - 1), 0, width - 1), Clamp(uv.Y * (height - 1), 0, height - 1));
         }
@@ -325,10 +325,10 @@ namespace LANLETRA.ProRender.Engine.Lights
         {
             pos = Vector2.Scale(pos, new Vector2(1.0 / (width - 1), 1.0 / (height - 1)));
             pos -= new Vector2(0.5f, 0.5f);
-            var invAtan = new Vector2(2.0f * (float)Math.PI, (float)Math.PI);
-            pos = Vector2.Scale(pos, invAtan);
-            float tmp = (float)Math.Cos(pos.Y);
-            return new Vector3(Math.Cos(pos.X) * tmp, Math.Sin(pos.X) * tmp, Math.Sin(pos.Y));
+            var angleScale = new Vector2(2.0f * (float)Math.PI, (float)Math.PI);
+            pos = Vector2.Scale(pos, angleScale);
+            float cosLatitude = (float)Math.Cos(pos.Y);
+            return new Vector3(Math.Cos(pos.X) * cosLatitude, Math.Sin(pos.X) * cosLatitude, Math.Sin(pos.Y));
         }
 
         /// <summary>
@@ -339,7 +339,7 @@ namespace LANLETRA.ProRender.Engine.Lights
         private static Vector3 ComputeLocalLuminance(float[] luminance, uint width, uint height, uint x, uint y, uint size)
         {
             int s = (int)(size / 2);
-            float tl = 0.0f;
+            float maxLuminance = 0.0f;
             float u = x;
             float v = y;
             for (int j = -s; j < s; ++j)
@@ -349,16 +349,16 @@ namespace LANLETRA.ProRender.Engine.Lights
                 {
                     int x1 = Clamp((int)x + i, 0, (int)width - 1);
                     float l = luminance[y1 * width + x1];
-                    if (l > tl)
+                    if (l > maxLuminance)
                     {
-                        tl = l;
+                        maxLuminance = l;
                         u = x1;
                         v = y1;
                     }
                 }
             }
 
-            return new Vector3(u, v, tl);
+            return new Vector3(u, v, maxLuminance);
         }
 
         /// <summary>

@@ -66,12 +66,12 @@ namespace LANLETRA.ProRender.Engine.Materials
 
             var rampData = CalculateRampData(color);
 
-            var arg1 = (RprValue)InputLookup(MaterialNodeLookup.N);
-            var arg2 = (RprValue)InputLookup(MaterialNodeLookup.INVEC);
+            var normal = (RprValue)InputLookup(MaterialNodeLookup.N);
+            var incomingDirection = (RprValue)InputLookup(MaterialNodeLookup.INVEC);
 
             // Zero minus dot(N, INVEC) flips the sign, then scales by ramp + 1 to give a buffer
             // index. For example, with ramp 3, a value of 0.5 maps to index 2.
-            var dotNode = Dot3(arg1, arg2);
+            var dotNode = Dot3(normal, incomingDirection);
             dotNode = Sub(new RprFloatValue(0, 0, 0, 0), dotNode);
             var mulNode = Mul(dotNode,
                new RprFloatValue(_rampArrayLength + 1, _rampArrayLength + 1, _rampArrayLength + 1, _rampArrayLength + 1));

@@ -20,10 +20,10 @@ namespace LANLETRA.ProRender.Engine.Materials.Axf
 
         public static void ConvertFile(string filePath, out string outXmlFilePath)
         {
-            StringBuilder outXmlFilePathPtr = new StringBuilder(255);
+            StringBuilder outXmlFilePathBuffer = new StringBuilder(255);
 
-            convertAxFFile(filePath, outXmlFilePathPtr);
-            outXmlFilePath = outXmlFilePathPtr.ToString();
+            convertAxFFile(filePath, outXmlFilePathBuffer);
+            outXmlFilePath = outXmlFilePathBuffer.ToString();
         }
 
         public static void ConvertFile(string filePath, int xmlLightsCount, out string outXmlData, out Image[] outImages)
@@ -52,10 +52,10 @@ namespace LANLETRA.ProRender.Engine.Materials.Axf
                 imagePtrs[i] = Marshal.AllocHGlobal(imageSize);
             }
 
-            StringBuilder outXmlDataPtr = new StringBuilder(128 * 1024);
-            convertAxfFileTo(filePath, outXmlDataPtr, outXmlDataPtr.Capacity, xmlLightsCount, imagePtrs);
+            StringBuilder outXmlDataBuffer = new StringBuilder(128 * 1024);
+            convertAxfFileTo(filePath, outXmlDataBuffer, outXmlDataBuffer.Capacity, xmlLightsCount, imagePtrs);
 
-            outXmlData = outXmlDataPtr.ToString();
+            outXmlData = outXmlDataBuffer.ToString();
 
             int dataIndex = -1;
 
@@ -98,22 +98,22 @@ namespace LANLETRA.ProRender.Engine.Materials.Axf
 
             if (dataIndex != -1)
             {
-                ImageInfo info1 = info[dataIndex];
+                ImageInfo flakesInfo = info[dataIndex];
 
-                int flakeLevelsCount = Math.Min(5, info1.depth);
+                int flakeLevelsCount = Math.Min(5, flakesInfo.depth);
 
                 Image[] newImages = new Image[flakeLevelsCount];
 
-                int elementCount1 = info1.width * info1.height * info1.channelCount;
+                int flakeElementCount = flakesInfo.width * flakesInfo.height * flakesInfo.channelCount;
 
                 for (int j = 0; j < flakeLevelsCount; j++)
                 {
                     newImages[j].name = outImages[dataIndex].name + "_" + j;
-                    newImages[j].info = info1;
+                    newImages[j].info = flakesInfo;
                     newImages[j].info.type = ImageType.Byte;
 
-                    newImages[j].dataLdr = new byte[elementCount1];
-                    convertImageLdr(imagePtrs[dataIndex], j * elementCount1, info1.channelCount, elementCount1 / info1.channelCount, newImages[j].dataLdr);
+                    newImages[j].dataLdr = new byte[flakeElementCount];
+                    convertImageLdr(imagePtrs[dataIndex], j * flakeElementCount, flakesInfo.channelCount, flakeElementCount / flakesInfo.channelCount, newImages[j].dataLdr);
                 }
 
                 Marshal.FreeHGlobal(imagePtrs[dataIndex]);

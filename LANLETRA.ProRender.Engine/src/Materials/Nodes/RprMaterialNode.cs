@@ -168,17 +168,17 @@ namespace LANLETRA.ProRender.Engine.Materials.Nodes {
 		public unsafe void LogInfo(string nodeName) {
 			Log.Info(nodeName, true);
 			Log.Info("-----------------------------------------------------------------------------", true);
-			long[] data = new long[1];
-			uint[] data2 = new uint[1];
-			fixed(uint* fixedData = &data2[0]) {
+			long[] inputCount = new long[1];
+			uint[] nodeType = new uint[1];
+			fixed(uint* fixedData = &nodeType[0]) {
 				Rpr.MaterialNodeGetInfo(Ptr, MaterialNodeInfo.TYPE, sizeof(uint), new IntPtr(fixedData), out _);
 			}
-			Log.Info("type | " + ((MaterialNodeType)data2[0]), true);
-			fixed(long* fixedData = &data[0]) {
+			Log.Info("type | " + ((MaterialNodeType)nodeType[0]), true);
+			fixed(long* fixedData = &inputCount[0]) {
 				Rpr.MaterialNodeGetInfo(Ptr, MaterialNodeInfo.INPUT_COUNT, sizeof(long), new IntPtr(fixedData), out _);
 			}
 			// Input count is read into a 64-bit slot, so the loop runs up to that count.
-			for(int paramIndex = 0; paramIndex < data[0]; ++paramIndex) {
+			for(int paramIndex = 0; paramIndex < inputCount[0]; ++paramIndex) {
 				String paramName = GetStringParameterInfo(Ptr, paramIndex, MaterialNodeInput.NAME_STRING);
 				ParameterType paramType = (ParameterType)GetUintParameterInfo(Ptr, paramIndex, MaterialNodeInput.TYPE);
 				String paramValue = null;
