@@ -175,9 +175,9 @@ namespace LANLETRA.ProRender.Engine.Background
 
                 // For example, 1920x1080 gives 1.777f. A height of zero yields infinity or NaN
                 // rather than an exception.
-                var newAspectRation = (float)data.Width / (float)data.Height;
+                var newAspectRatio = (float)data.Width / (float)data.Height;
                 bool needsUpdate = _backgroundData != null && (
-                    (_backgroundData.BackgroundType == BackgroundType.Image && _aspectRatio != newAspectRation)
+                    (_backgroundData.BackgroundType == BackgroundType.Image && _aspectRatio != newAspectRatio)
                     || (_backgroundData.BackgroundType == BackgroundType.Gradient && _resolutionHeight != data.Height));
 
                 // The values are stored even when no rebuild follows, so a later switch to image

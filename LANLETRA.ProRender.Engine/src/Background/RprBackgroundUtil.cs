@@ -138,8 +138,8 @@ namespace LANLETRA.ProRender.Engine.Background
         /// </summary>
         private static T[] AdjustImageAspect<T>(ref uint width, ref uint height, T[] data, float aspectRatio)
         {
-            var imageRoration = (float)width / height;
-            if (aspectRatio <= 0 || Compare.IsEqual(aspectRatio, imageRoration, 0.0001f))
+            var imageAspectRatio = (float)width / height;
+            if (aspectRatio <= 0 || Compare.IsEqual(aspectRatio, imageAspectRatio, 0.0001f))
             {
                 return data; //no need to create a new image, we can use the existing one
             }
@@ -149,7 +149,7 @@ namespace LANLETRA.ProRender.Engine.Background
             var numComponents = (uint)(data.Length / (width * height));
 
             //determine what is the limiting size and extend the other size according to the aspect ratio
-            if (aspectRatio > imageRoration)
+            if (aspectRatio > imageAspectRatio)
             {
                 // The image is too narrow, so columns are added. Example: 100x50 with aspect 4
                 // gives an adjusted width of 200, and each row starts at column 200/2 - 100/2 =
@@ -565,12 +565,12 @@ namespace LANLETRA.ProRender.Engine.Background
 
         public static EnvironmentLight ApplyEnvironmentImage(IntPtr context, IntPtr scene, RprObjectList imageList, BackgroundData background, float[] data, uint width, uint height, bool invert, bool mirror, float brightness)
         {
-            var bckgrdData = new float[data.Length];
+            var dataCopy = new float[data.Length];
             // The copy is counted in bytes, 4 per float. It shields the caller's array from the
             // in-place flip.
-            Buffer.BlockCopy(data, 0, bckgrdData, 0, data.Length * 4);
+            Buffer.BlockCopy(data, 0, dataCopy, 0, data.Length * 4);
 
-            var image = CreateImageFromData(context, width, height, bckgrdData, 0, invert, mirror);
+            var image = CreateImageFromData(context, width, height, dataCopy, 0, invert, mirror);
             if (image == IntPtr.Zero)
                 return new EnvironmentLight(IntPtr.Zero, IntPtr.Zero);
 
@@ -581,11 +581,11 @@ namespace LANLETRA.ProRender.Engine.Background
 
         public static EnvironmentLight ApplyEnvironmentImage(IntPtr context, IntPtr scene, RprObjectList imageList, BackgroundData background, byte[] data, uint width, uint height, bool invert, bool mirror)
         {
-            var bckgrdData = new byte[data.Length];
+            var dataCopy = new byte[data.Length];
             // Copy taken because the flip step writes into the array it is given.
-            Buffer.BlockCopy(data, 0, bckgrdData, 0, data.Length);
+            Buffer.BlockCopy(data, 0, dataCopy, 0, data.Length);
 
-            var image = CreateImageFromData(context, width, height, bckgrdData, 0, invert, mirror);
+            var image = CreateImageFromData(context, width, height, dataCopy, 0, invert, mirror);
             if (image == IntPtr.Zero)
                 return new EnvironmentLight(IntPtr.Zero, IntPtr.Zero);
 
@@ -709,13 +709,13 @@ namespace LANLETRA.ProRender.Engine.Background
         {
             Width = DefImageWidth;
             Height = DefImageHeight;
-            var bgrd = CreateBackgroundImage(context, background);
+            var backgroundImage = CreateBackgroundImage(context, background);
             var light = new EnvironmentLight(IntPtr.Zero, IntPtr.Zero);
-            if (bgrd != IntPtr.Zero)
+            if (backgroundImage != IntPtr.Zero)
             {
-                light = ApplyBackgroundImage(context, scene, bgrd, images, background, background.BackgroundImagePath);
+                light = ApplyBackgroundImage(context, scene, backgroundImage, images, background, background.BackgroundImagePath);
                 // The image is added to the list after it is attached, so the list owns it.
-                images.Add(bgrd);
+                images.Add(backgroundImage);
             }
 
             return light;
@@ -726,12 +726,12 @@ namespace LANLETRA.ProRender.Engine.Background
             // Only Width is reset here. Height keeps its last value and sets the number of
             // gradient rows.
             Width = DefImageWidth;
-            var bgrd = CreateBackgroundImage(context, background, true);
+            var backgroundImage = CreateBackgroundImage(context, background, true);
             var light = new EnvironmentLight(IntPtr.Zero, IntPtr.Zero);
-            if (bgrd != IntPtr.Zero)
+            if (backgroundImage != IntPtr.Zero)
             {
-                light = ApplyBackgroundImage(context, scene, bgrd, images, background, background.BackgroundImagePath);
-                images.Add(bgrd);
+                light = ApplyBackgroundImage(context, scene, backgroundImage, images, background, background.BackgroundImagePath);
+                images.Add(backgroundImage);
             }
 
             return light;

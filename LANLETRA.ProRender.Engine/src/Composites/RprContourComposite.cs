@@ -45,11 +45,11 @@ namespace LANLETRA.ProRender.Engine.Composites
         /// <summary>
         /// Set edge color from an endge color
         /// </summary>
-        /// <param name="endgeColor"></param>
-        public void SetEdgeColor(Color3F endgeColor)
+        /// <param name="edgeColor"></param>
+        public void SetEdgeColor(Color3F edgeColor)
         {
             // Alpha is fixed at 1, so the edge color is always opaque.
-            RifComposite.SetInput4f("edgeColor", endgeColor.R, endgeColor.G, endgeColor.B, 1.0f);
+            RifComposite.SetInput4f("edgeColor", edgeColor.R, edgeColor.G, edgeColor.B, 1.0f);
         }
 
 

@@ -157,13 +157,13 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers {
         /// <summary>
         /// Tells RenderBufferSpec to use the requested resolution 
         /// </summary>
-        public bool RequestResolutionChange(uint prequested_width, uint prequested_height)
+        public bool RequestResolutionChange(uint requestedWidth, uint requestedHeight)
         {
             // Returns false and keeps the current calculation when the size is unchanged.
-            if (!HasChanged(prequested_width, prequested_height))
+            if (!HasChanged(requestedWidth, requestedHeight))
                 return false;
-            _requestedWidth = prequested_width;
-            _requestedHeight = prequested_height;
+            _requestedWidth = requestedWidth;
+            _requestedHeight = requestedHeight;
 
             // Without a ratio each side is clamped to at least 100 on its own. For example, 50x400
             // becomes 100x400 with ratio 0.25.

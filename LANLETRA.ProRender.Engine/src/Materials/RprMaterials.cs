@@ -43,7 +43,7 @@ namespace LANLETRA.ProRender.Engine.Materials
         private RprLightSourceDetector _lightSourceDetector;
 
         private float _environmentBrightness = 1.0f;
-        private bool _environmnetBrightnessChanged;
+        private bool _environmentBrightnessChanged;
 
         private float _emissiveMultiplier = 1.0f;
         private bool _emissiveMultiplierChanged;
@@ -262,7 +262,7 @@ namespace LANLETRA.ProRender.Engine.Materials
                 // Every Apply step runs, because the flags are OR-ed rather than short-circuited.
                 // Each step clears its own pending flag, and the result restarts the render if any
                 // step changed something.
-                return RefreshFlags.None | ApplyDecals() | ApplyCameraData() | ApplyLightsData() | ApplyEnvinronmentBrightness() | ApplyEmissiveMultiplier();
+                return RefreshFlags.None | ApplyDecals() | ApplyCameraData() | ApplyLightsData() | ApplyEnvironmentBrightness() | ApplyEmissiveMultiplier();
             }
         }
 
@@ -330,7 +330,7 @@ namespace LANLETRA.ProRender.Engine.Materials
                 if (_environmentBrightness != data.EnvironmentBrightness)
                 {
                     _environmentBrightness = data.EnvironmentBrightness;
-                    _environmnetBrightnessChanged = true;
+                    _environmentBrightnessChanged = true;
                     Changed();
                 }
 
@@ -340,7 +340,7 @@ namespace LANLETRA.ProRender.Engine.Materials
                     return;
 
                 // The detector sees only three quarters of the brightness, while materials receive
-                // the full value through ApplyEnvinronmentBrightness.
+                // the full value through ApplyEnvironmentBrightness.
                 _lightSourceDetector.EnvBrightness = data.EnvironmentBrightness * 0.75f;
                 _lightSourceDetector.EnvRadius = data.EnvironmentRadius;
 
@@ -406,9 +406,9 @@ namespace LANLETRA.ProRender.Engine.Materials
             return RefreshFlags.RestartRender | RefreshFlags.StartInteractiveMode;
         }
 
-        private RefreshFlags ApplyEnvinronmentBrightness()
+        private RefreshFlags ApplyEnvironmentBrightness()
         {
-            if (!_environmnetBrightnessChanged)
+            if (!_environmentBrightnessChanged)
                 return RefreshFlags.None;
 
             foreach (var mat in _materials)
@@ -416,7 +416,7 @@ namespace LANLETRA.ProRender.Engine.Materials
                 mat.SetEnvironmentBrightness(_environmentBrightness);
             }
 
-            _environmnetBrightnessChanged = false;
+            _environmentBrightnessChanged = false;
 
             return RefreshFlags.RestartRender | RefreshFlags.StartInteractiveMode;
         }

@@ -90,11 +90,11 @@ namespace LANLETRA.ProRender.Engine.Shapes
         /// This overload sets shadow and reflection visibility separately instead of copying
         /// visible.
         /// </summary>
-        public ShapeGroupVisibilityChange(string groupId, bool visible, bool shadowVisible, bool refelectionVisible)
+        public ShapeGroupVisibilityChange(string groupId, bool visible, bool shadowVisible, bool reflectionVisible)
             : this(groupId, visible)
         {
             ShadowVisible = shadowVisible;
-            ReflectionVisible = refelectionVisible;
+            ReflectionVisible = reflectionVisible;
         }
     }
 
