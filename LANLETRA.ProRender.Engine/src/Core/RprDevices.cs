@@ -85,8 +85,7 @@ namespace LANLETRA.ProRender.Engine.Core
         {
             if (!allowNonWhiteListed)
             {
-                var result = RenderDevices.Where(rd => rd.IsWhiteListed).ToList();
-                return result;
+                return RenderDevices.Where(rd => rd.IsWhiteListed).ToList();
             }
             else
             {
@@ -199,12 +198,11 @@ namespace LANLETRA.ProRender.Engine.Core
             {
                 try
                 {
-                    uint flag = (uint)device.CreationFlags;
                     try
                     {
                         // A context is created for each slot in turn, using the temp folder as its
                         // cache, only to read that slot's device name.
-                        Rpr.CreateContext(1061889, pluginIds, pluginIds.Length, (Rpr.CreationFlags)flag, IntPtr.Zero,
+                        Rpr.CreateContext(1061889, pluginIds, pluginIds.Length, device.CreationFlags, IntPtr.Zero,
                             System.IO.Path.GetTempPath(), out tempContext);
                     }
                     catch (RprException rprexp)

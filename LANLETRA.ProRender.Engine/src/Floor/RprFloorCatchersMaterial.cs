@@ -26,9 +26,9 @@ namespace LANLETRA.ProRender.Engine.Floor
 
             // Color, normal and IOR are left unset; only roughness is given.
             _reflection = MicrofacetReflectionShader(
-                (RprValue)null,
-                (RprValue)null,
-                (RprValue)null,
+                null,
+                null,
+                null,
                 new RprFloatValue(roughness, roughness, roughness, 1.0f)
                 );
 

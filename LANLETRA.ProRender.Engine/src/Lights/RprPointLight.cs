@@ -27,7 +27,7 @@ namespace LANLETRA.ProRender.Engine.Lights
 			if (data.Transform != null)
 				Core.Rpr.LightSetTransform(Ptr, true, data.Transform);
 			else
-				Core.Rpr.LightSetTransform(Ptr, true, (Framework.Maths.Matrix) Framework.Maths.Matrix.Translation(data.Position));
+				Core.Rpr.LightSetTransform(Ptr, true, Framework.Maths.Matrix.Translation(data.Position));
 		}
 	}
 }

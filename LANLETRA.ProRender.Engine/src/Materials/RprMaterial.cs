@@ -196,7 +196,7 @@ namespace LANLETRA.ProRender.Engine.Materials {
 		protected RprMaterialNode ImageTexture(ImageData data) {
 			var image = Images.GetImage(data);
 			RprMaterialNode img = ImageTexture(image);
-			var uv = (UvSource ?? InputLookup(MaterialNodeLookup.UV)) as RprValue;
+			var uv = UvSource ?? InputLookup(MaterialNodeLookup.UV);
 			// Triplanar mapping replaces both UvSource and the UV lookup. The lookup node is still
 			// created and registered, so Dispose releases it too.
 			if(data.UvTriplanar) {
@@ -235,7 +235,7 @@ namespace LANLETRA.ProRender.Engine.Materials {
 			// Inversion is applied after the UV is set, so the returned node is the SUB node and
 			// not the image node. Callers get 1 minus the sampled colour.
 			if(data.InvertColor){
-				img = Sub(RprFloatValue.One, (RprValue)img);
+				img = Sub(RprFloatValue.One, img);
 			}
 
 			return img;

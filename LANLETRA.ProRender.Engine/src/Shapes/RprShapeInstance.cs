@@ -156,7 +156,7 @@ namespace LANLETRA.ProRender.Engine.Shapes
 
             // Group id 0 or less is left unset on the native shape.
             if (ObjectId > 0)
-                Rpr.ShapeSetObjectGroupID(Ptr, (uint)ObjectId);
+                Rpr.ShapeSetObjectGroupID(Ptr, ObjectId);
             AttachToScene();
         }
     }

@@ -81,8 +81,7 @@ namespace LANLETRA.ProRender.Engine.Materials.Decals
             // Update also refresh it.
             materialShapes.AddShape(shape);
 
-            RprMaterial shapeMaterial = materialShapes.GetShapeMaterial(_mergedDecals, shape);
-            return shapeMaterial;
+            return materialShapes.GetShapeMaterial(_mergedDecals, shape);
         }
 
         public bool Update(string groupId = null)

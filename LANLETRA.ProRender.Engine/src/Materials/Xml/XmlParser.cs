@@ -432,11 +432,9 @@ namespace LANLETRA.ProRender.Engine.Materials.Xml
                                     option.Parameter = optionNode.Attributes?["property"]?.Value;
                                     if (option.Type == "FILE_PATH")
                                     {
-                                        bool searchSw = optionNode.Attributes?["searchsw"]?.Value == "true";
-                                        option.SearchSw = searchSw;
+                                        option.SearchSw = optionNode.Attributes?["searchsw"]?.Value == "true";
 
-                                        bool bump = optionNode.Attributes?["textureType"]?.Value == "bump";
-                                        option.IsBump = bump;
+                                        option.IsBump = optionNode.Attributes?["textureType"]?.Value == "bump";
                                     }
                                     option.Value = optionNode.Attributes?["value"]?.Value;
                                     option.Multiplier = optionNode.Attributes?["multiplier"]?.Value;
