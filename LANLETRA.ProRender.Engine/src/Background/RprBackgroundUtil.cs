@@ -568,7 +568,7 @@ namespace LANLETRA.ProRender.Engine.Background
             var dataCopy = new float[data.Length];
             // The copy is counted in bytes, 4 per float. It shields the caller's array from the
             // in-place flip.
-            Buffer.BlockCopy(data, 0, dataCopy, 0, data.Length * 4);
+            Buffer.BlockCopy(data, 0, dataCopy, 0, data.Length * ImageComponentSize);
 
             var image = CreateImageFromData(context, width, height, dataCopy, 0, invert, mirror);
             if (image == IntPtr.Zero)

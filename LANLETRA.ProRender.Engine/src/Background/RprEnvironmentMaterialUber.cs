@@ -57,7 +57,7 @@ namespace LANLETRA.ProRender.Engine.Background
             _shader.SetInput(MaterialInput.UBER_DIFFUSE_WEIGHT, new RprFloatValue(0.0f));
             _shader.SetInput(MaterialInput.UBER_EMISSION_WEIGHT, new RprFloatValue(1.0f));
             _shader.SetInput(MaterialInput.UBER_EMISSION_COLOR, Brightness);
-            _shader.SetInput(MaterialInput.UBER_EMISSION_MODE, new RprUintValue(1));
+            _shader.SetInput(MaterialInput.UBER_EMISSION_MODE, new RprUintValue(UberMaterialEmissionMode.SINGLESIDED));
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace LANLETRA.ProRender.Engine.Background
         {            
             // Degrees map to a UV offset in turns, centred on 0.5, e.g. 90 gives -0.25+0.5 = 0.25.
             // The sign is negated.
-            var r = Maths.ToRadians(-rotation) / 6.2831855f + 0.5f;            
+            var r = Maths.ToRadians(-rotation) / Maths.TwoPI + 0.5f;            
             Rotation.SetColor1(new RprFloatValue(r, 0.0f, 0.0f, 0.0f));
         }
 

@@ -100,7 +100,7 @@ namespace LANLETRA.ProRender.Engine.Core
             this.PrepassScene = new RprScene(this);
             this.Scene = new RprScene(this);
 
-            Rpr.ContextSetParameter1u(this.Ptr, "transparentbackground", 1u);           // PRO-4902
+            Rpr.ContextSetParameter1u(this.Ptr, "transparentbackground", 1u);
             Rpr.ContextSetParameter1u(this.Ptr, "imagefilter.type", 3u);
             Rpr.ContextSetParameter1f(this.Ptr, "imagefilter.gaussian.radius", 1.5f);
             Rpr.ContextSetParameter1f(this.Ptr, "radianceclamp", 10.0f);

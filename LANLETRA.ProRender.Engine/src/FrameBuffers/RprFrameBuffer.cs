@@ -314,7 +314,7 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
                 var format = new Core.Rpr.ImageFormat()
                 {
                     NumComponents = 4,
-                    Type = 3
+                    Type = (uint)Core.Rpr.ImageComponentType.Float32
                 };
 
                 if (_glTexture != null && !RequiresResolve)

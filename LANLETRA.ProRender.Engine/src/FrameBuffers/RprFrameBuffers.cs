@@ -26,7 +26,7 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
         public Point2 Size => _tile.Size;
         public bool PrepassRequired => _backgroundPrepass != null && _backgroundData != null && _backgroundData.BackgroundType == BackgroundType.Wireframe;
 
-        private RprOutputFrameBuffer Output => (_composites.ContainsKey("output")) ? _composites["output"] as RprOutputFrameBuffer : null;
+        private RprOutputFrameBuffer Output => (_composites.ContainsKey(RprOutputFrameBuffer.CompositeName)) ? _composites[RprOutputFrameBuffer.CompositeName] as RprOutputFrameBuffer : null;
 
         private const double InteractiveWidth = 400.0;
         private const int DefaultSize = 10;
@@ -243,10 +243,10 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
             // Goes through Acquire so the render lock is held while the floor settings change.
             Renderer.Systems.FrameBuffers.Acquire((frameBuffers) =>
             {
-                var output = frameBuffers.GetComposite("output") as RprOutputFrameBuffer;
+                var output = frameBuffers.GetComposite(RprOutputFrameBuffer.CompositeName) as RprOutputFrameBuffer;
                 output?.UpdateFloor(shadowIntensity, reflectionIntensity);
 
-                var alpha = frameBuffers.GetComposite("alpha") as RprAlphaFrameBuffer;
+                var alpha = frameBuffers.GetComposite(RprAlphaFrameBuffer.CompositeName) as RprAlphaFrameBuffer;
                 alpha?.UpdateFloor(shadowIntensity, reflectionIntensity);
             });
         }
@@ -475,28 +475,28 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
                 switch (fbData.Type)
                 {
                     case FrameBufferType.OutputComposite:
-                        if (!_composites.ContainsKey("output"))
+                        if (!_composites.ContainsKey(RprOutputFrameBuffer.CompositeName))
                         {
                             AddFrameBuffer(new RprOutputFrameBuffer(Renderer, Config));
                             changed = true;
                         }
                         break;
                     case FrameBufferType.AlphaComposite:
-                        if (!_composites.ContainsKey("alpha"))
+                        if (!_composites.ContainsKey(RprAlphaFrameBuffer.CompositeName))
                         {
                             AddFrameBuffer(new RprAlphaFrameBuffer(Renderer));
                             changed = true;
                         }
                         break;
                     case FrameBufferType.DepthComposite:
-                        if (!_composites.ContainsKey("depth"))
+                        if (!_composites.ContainsKey(RprDepthFrameBuffer.CompositeName))
                         {
                             AddFrameBuffer(new RprDepthFrameBuffer(Renderer));
                             changed = true;
                         }
                         break;
                     case FrameBufferType.ObjectIdComposite:
-                        if (!_composites.ContainsKey("objectId"))
+                        if (!_composites.ContainsKey(RprObjectIdFrameBuffer.CompositeName))
                         {
                             AddFrameBuffer(new RprObjectIdFrameBuffer(Renderer));
                             changed = true;

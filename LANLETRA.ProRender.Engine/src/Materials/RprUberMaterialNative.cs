@@ -135,7 +135,7 @@ namespace LANLETRA.ProRender.Engine.Materials
                 SetParameter(MaterialInput.UBER_REFLECTION_ANISOTROPY_ROTATION, anisotropyRotation);
                 // Mode 2 is metalness and mode 1 is IOR; only the input matching the chosen mode
                 // is set.
-                SetParameter(MaterialInput.UBER_REFLECTION_MODE, (UberMaterialMode)(data.ReflectionIsMetallic ? 2 : 1));
+                SetParameter(MaterialInput.UBER_REFLECTION_MODE, data.ReflectionIsMetallic ? UberMaterialMode.METALNESS : UberMaterialMode.PBR);
 
                 // only apply metallic or IOR up to the mode
                 if (data.ReflectionIsMetallic)
@@ -183,7 +183,7 @@ namespace LANLETRA.ProRender.Engine.Materials
                 SetParameter(MaterialInput.UBER_COATING_COLOR, data.CoatingColor);
                 SetParameter(MaterialInput.UBER_COATING_WEIGHT, data.CoatingWeight);
                 SetParameter(MaterialInput.UBER_COATING_ROUGHNESS, data.CoatingRoughness);
-                SetParameter(MaterialInput.UBER_COATING_MODE, (UberMaterialMode)(data.CoatingIsMetallic ? 2 : 1));
+                SetParameter(MaterialInput.UBER_COATING_MODE, data.CoatingIsMetallic ? UberMaterialMode.METALNESS : UberMaterialMode.PBR);
                 SetParameter(MaterialInput.UBER_COATING_METALNESS, data.CoatingMetalness);
                 SetParameter(MaterialInput.UBER_COATING_IOR, data.CoatingIor);
             }
@@ -226,7 +226,7 @@ namespace LANLETRA.ProRender.Engine.Materials
 
                 if (!this.System.Context.IsHybrid)
                 {
-                    SetParameter(MaterialInput.UBER_EMISSION_MODE, (UberMaterialEmissionMode)(data.EmissionIsDoubleSided ? 2 : 1));
+                    SetParameter(MaterialInput.UBER_EMISSION_MODE, data.EmissionIsDoubleSided ? UberMaterialEmissionMode.DOUBLESIDED : UberMaterialEmissionMode.SINGLESIDED);
                 }
             }
             else
@@ -308,7 +308,6 @@ namespace LANLETRA.ProRender.Engine.Materials
             else if (data.IsMetallicPaint && data.EnableFlakes && !this.System.Context.IsHybrid)
             {
                 // the hybrid pro render significantly scales this texture back
-                // issue was filed with the team and they are looking into it
                 SetMetallicPaintFlakes(data, normal);
 
                 // This check repeats the outer condition and always holds here.
