@@ -15,7 +15,7 @@ namespace LANLETRA.ProRender.Engine.Background
     /// </summary>
     public class RprEnvironmentMaterialUber : RprNodeMaterial
     {
-        private RprShader _shader { get; }
+        private RprShader Shader { get; }
 
         private RprArithmeticNode Brightness { get; }
         private RprUvProceduralNode Uv { get; }
@@ -28,13 +28,13 @@ namespace LANLETRA.ProRender.Engine.Background
         public RprEnvironmentMaterialUber(RprMaterialSystem system)
             : base(system)
         {
-            _shader = UberShader();
+            Shader = UberShader();
             Brightness = Mul(null, null);
             Uv = UvProcedural(MaterialNodeUvType.SPHERICAL);
             // Rotation adds an offset to the spherical UV; SetRotation fills in the second
             // operand.
             Rotation = Add(Uv, null);
-            SurfaceShader = _shader;
+            SurfaceShader = Shader;
         }
 
         /// <summary>
@@ -54,10 +54,10 @@ namespace LANLETRA.ProRender.Engine.Background
 
             // Diffuse weight 0 and emission weight 1 make the environment show only the emitted
             // image color.
-            _shader.SetInput(MaterialInput.UBER_DIFFUSE_WEIGHT, new RprFloatValue(0.0f));
-            _shader.SetInput(MaterialInput.UBER_EMISSION_WEIGHT, new RprFloatValue(1.0f));
-            _shader.SetInput(MaterialInput.UBER_EMISSION_COLOR, Brightness);
-            _shader.SetInput(MaterialInput.UBER_EMISSION_MODE, new RprUintValue(UberMaterialEmissionMode.SINGLESIDED));
+            Shader.SetInput(MaterialInput.UBER_DIFFUSE_WEIGHT, new RprFloatValue(0.0f));
+            Shader.SetInput(MaterialInput.UBER_EMISSION_WEIGHT, new RprFloatValue(1.0f));
+            Shader.SetInput(MaterialInput.UBER_EMISSION_COLOR, Brightness);
+            Shader.SetInput(MaterialInput.UBER_EMISSION_MODE, new RprUintValue(UberMaterialEmissionMode.SINGLESIDED));
         }
 
         /// <summary>
