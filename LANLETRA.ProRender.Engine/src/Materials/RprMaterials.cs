@@ -145,6 +145,7 @@ namespace LANLETRA.ProRender.Engine.Materials
             }
 
             mat = new RprXmlMaterial(System, Renderer.Systems.Images, data, uvSource);
+            mat.SetEnvironmentBrightness(_environmentBrightness);
             _xmlMaterials.Add(data.Id, mat);
             _materials.Add(mat);
             return mat;
@@ -193,6 +194,7 @@ namespace LANLETRA.ProRender.Engine.Materials
 
                 _xmlMaterials.Add(data.Id, mat);
                 _materials.Add(mat);
+                mat.SetEnvironmentBrightness(_environmentBrightness);
 
                 // Cameras stay null until the first RprActiveCameraChanged, so until then a new
                 // AxF material gets no camera position.

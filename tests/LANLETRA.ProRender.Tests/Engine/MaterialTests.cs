@@ -238,6 +238,27 @@ namespace LANLETRA.ProRender.Tests.Engine
                 rig.Renderer.RenderImmediate(true);
 
                 Assert.Equal(new[] { 2f, 2f, 2f, 0f }, Host.Inputs(glow)["color0"]);
+
+                // A material made after the change starts at the scene's brightness.
+                var later = Assert.IsType<RprXmlMaterial>(Host.Material(rig, new MaterialData { Id = "paint2", XmlTemplatePath = data.XmlTemplatePath }));
+                var laterTint = Host.Inputs((IntPtr)Host.Inputs(later.SurfaceShader.Ptr)["color"]);
+                Assert.Equal(new[] { 2f, 2f, 2f, 0f }, Host.Inputs((IntPtr)laterTint["color1"])["color0"]);
+            }
+        }
+
+        [Fact]
+        public void ToonMaterial_NewDataOnAnAttachedShape_ReachesTheShape()
+        {
+            using (var rig = new RendererRig())
+            {
+                var shape = Host.AddMesh(rig, "body", new MaterialData { Id = "plain" });
+                lock (rig.Renderer.RenderLock)
+                {
+                    var toon = new RprToonShadedMaterial(rig.Renderer.Systems.Materials.System, new MaterialData { DiffuseColor = Color.Red });
+                    toon.AttachToShape(shape);
+                    toon.SetFromData(new MaterialData { DiffuseColor = Color.Blue, Ramp = 2 });
+                    Assert.Equal(toon.SurfaceShader.Ptr, RendererRig.StandIn<ShapeObject>(shape.Ptr).Material.Handle);
+                }
             }
         }
 
