@@ -58,6 +58,12 @@ namespace LANLETRA.ProRender.Engine.Materials
             {
                 CreateMaterial(data.DiffuseColor, data.Ramp);
             }
+
+            // Attached shapes are pointed at the newly built shader.
+            foreach (RprShape shape in _attachedShapes)
+            {
+                ShapeSetMaterial(shape.Ptr, SurfaceShader.Ptr);
+            }
         }
 
         private void CreateMaterial(Color color, int ramp)
