@@ -318,12 +318,12 @@ namespace LANLETRA.ProRender.Framework.Data
         /// <returns>True if equal</returns>
         public bool Equals(AutoSaveData other)
         {
-            // AutoSaveLocation is left out, so two settings with the same path under different
-            // base directories compare equal. A null AutoSavePath on this side throws.
+            // A null AutoSavePath on this side throws.
             return other != null &&
                    this.Enabled.Equals(other.Enabled) &&
                    this.MinuteCycle.Equals(other.MinuteCycle) &&
                    this.AutoSavePath.Equals(other.AutoSavePath) &&
+                   this.AutoSaveLocation == other.AutoSaveLocation &&
                    this.ImageFormatInfo.Equals(other.ImageFormatInfo);
         }
 

@@ -85,6 +85,7 @@ namespace LANLETRA.ProRender.Tests.Framework
             var scene = new SceneData();
             scene.RenderCompletion.AutoSave.AutoSaveLocation = AssetLocation.Absolute;
             Assert.Equal(AssetLocation.Absolute, scene.Copy().RenderCompletion.AutoSave.AutoSaveLocation);
+            Assert.False(scene.RenderCompletion.Equals(new SceneData().RenderCompletion));
 
             var body = new BodyStateData("b", "Body", "c") { MeshQuality = MeshQuality.High };
             Assert.True(new BodyStateData(body).Equals(body));
