@@ -457,19 +457,19 @@ namespace LANLETRA.ProRender.Engine.Background
             if (data.BackgroundImageHdr != null)
             {
                 //calculated aspect ratio for the background image
-                return ApplyBackgroundImage(context, scene, data.BackgroundImageHdr, data.BackgroundImageWidth, data.BackgroundImageHeight, aspectRatio, imageList, data, false, false, tile);
+                return ApplyBackgroundImage(context, scene, data.BackgroundImageHdr, data.BackgroundImageWidth, data.BackgroundImageHeight, aspectRatio, imageList, data, invert, mirror, tile);
             }
 
             if (data.BackgroundImageLdr != null)
             {
                 //calculated aspect ratio for the background image
-                return ApplyBackgroundImage(context, scene, data.BackgroundImageLdr, data.BackgroundImageWidth, data.BackgroundImageHeight, aspectRatio, imageList, data, false, false, true, tile);
+                return ApplyBackgroundImage(context, scene, data.BackgroundImageLdr, data.BackgroundImageWidth, data.BackgroundImageHeight, aspectRatio, imageList, data, invert, mirror, true, tile);
             }
 
             if (data.BackgroundImageRgbe != null)
             {
                 //calculated aspect ratio for the background image
-                return ApplyBackgroundImageRgbe(context, scene, data.BackgroundImageRgbe, data.BackgroundImageWidth, data.BackgroundImageHeight, aspectRatio, imageList, data, false, false, tile);
+                return ApplyBackgroundImageRgbe(context, scene, data.BackgroundImageRgbe, data.BackgroundImageWidth, data.BackgroundImageHeight, aspectRatio, imageList, data, invert, mirror, tile);
             }
 
             return new EnvironmentLight();
@@ -659,7 +659,7 @@ namespace LANLETRA.ProRender.Engine.Background
 
                 if (light.Image != IntPtr.Zero)
                 {
-                    Core.Rpr.ObjectDelete(ref light.Image);
+                    imageList.DestroyRemove(light.Image);
                 }
 
                 light = new EnvironmentLight(IntPtr.Zero, IntPtr.Zero);
