@@ -158,6 +158,7 @@ namespace LANLETRA.ProRender.Engine.FrameBuffers
                 gl.BindTexture(Target, 0);
 
                 Image = RifImage.RifImageFromGL(RifContext, Target, 0, Id);
+                ptr = Image.Ptr;
             });
 
             // Only a non-zero pointer marks the texture ready and is handed back to the caller.
