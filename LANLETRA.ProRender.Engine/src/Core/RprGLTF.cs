@@ -67,17 +67,17 @@ namespace LANLETRA.ProRender.Engine.Core
 
 
         /// <summary>
-        /// The group name is passed as a managed string with a size and a size_ret pointer for the
-        /// returned length.
+        /// The group name is written into a caller's buffer of the given size, with a size_ret
+        /// pointer for the returned length.
         /// </summary>
         [System.Runtime.InteropServices.DllImport(DllName, EntryPoint = "rprGLTF_GetParentGroupFromShape")]
-        private static extern Int32 rprGLTF_GetParentGroupFromShape(IntPtr shape, UIntPtr size, string groupName, IntPtr size_ret);
+        private static extern Int32 rprGLTF_GetParentGroupFromShape(IntPtr shape, UIntPtr size, System.Text.StringBuilder groupName, IntPtr size_ret);
 
         [System.Runtime.InteropServices.DllImport(DllName, EntryPoint = "rprGLTF_GetParentGroupFromCamera")]
-        private static extern Int32 rprGLTF_GetParentGroupFromCamera(IntPtr camera, UIntPtr size, string groupName, IntPtr size_ret);
+        private static extern Int32 rprGLTF_GetParentGroupFromCamera(IntPtr camera, UIntPtr size, System.Text.StringBuilder groupName, IntPtr size_ret);
 
         [System.Runtime.InteropServices.DllImport(DllName, EntryPoint = "rprGLTF_GetParentGroupFromGroup")]
-        private static extern Int32 rprGLTF_GetParentGroupFromGroup(string groupChild, UIntPtr size, string groupName, IntPtr size_ret);
+        private static extern Int32 rprGLTF_GetParentGroupFromGroup(string groupChild, UIntPtr size, System.Text.StringBuilder groupName, IntPtr size_ret);
 
 
         /// <summary>
@@ -175,17 +175,17 @@ namespace LANLETRA.ProRender.Engine.Core
             Check(rprGLTF_AssignParentGroupToGroup(groupChild, groupParent));
         }
 
-        public static void GLTF_GetParentGroupFromShape(IntPtr shape, UIntPtr size, string groupName, IntPtr size_ret)
+        public static void GLTF_GetParentGroupFromShape(IntPtr shape, UIntPtr size, System.Text.StringBuilder groupName, IntPtr size_ret)
         {
             Check(rprGLTF_GetParentGroupFromShape(shape, size, groupName, size_ret));
         }
 
-        public static void GLTF_GetParentGroupFromCamera(IntPtr camera, UIntPtr size, string groupName, IntPtr size_ret)
+        public static void GLTF_GetParentGroupFromCamera(IntPtr camera, UIntPtr size, System.Text.StringBuilder groupName, IntPtr size_ret)
         {
             Check(rprGLTF_GetParentGroupFromCamera(camera, size, groupName, size_ret));
         }
 
-        public static void GLTF_GetParentGroupFromGroup(string groupChild, UIntPtr size, string groupName, IntPtr size_ret)
+        public static void GLTF_GetParentGroupFromGroup(string groupChild, UIntPtr size, System.Text.StringBuilder groupName, IntPtr size_ret)
         {
             Check(rprGLTF_GetParentGroupFromGroup(groupChild, size, groupName, size_ret));
         }
