@@ -30,13 +30,13 @@ namespace LANLETRA.ProRender.Engine.Core.Rif
         /// <param name="frameBuffer">The frame buffer to use</param>
         public void SetFrameBuffer(RprFrameBuffer frameBuffer)
         {
-            // Skips all work when the same frame buffer is passed again unchanged; a resize or a
-            // new resolved pointer forces the image to be rebuilt.
-            if (frameBuffer == null || (frameBuffer.ResizeCount == _resizeCount && frameBuffer.ResolvedPtr == _frameBufferPtr))
+            // Skips all work when the same frame buffer is passed again unchanged and the image
+            // shares its GPU memory; a resize, a new resolved pointer or a host copy rebuilds it.
+            if (frameBuffer == null || (frameBuffer.ResizeCount == _resizeCount && frameBuffer.ResolvedPtr == _frameBufferPtr && frameBuffer.GetCLMem() != IntPtr.Zero))
                 return;
 
             // Record the resize count and pointer before rebuilding, so the next call with the
-            // same buffer returns early.
+            // same GPU buffer returns early.
             _resizeCount = frameBuffer.ResizeCount;
             _frameBufferPtr = frameBuffer.ResolvedPtr;
 
